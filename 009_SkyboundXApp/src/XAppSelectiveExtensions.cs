@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using Skybound.Responsive;
+using Skybound.Selective;
+
+namespace Skybound.XApp
+{
+    public static class XAppSelectiveExtensions
+    {
+        /// <summary>
+        /// Hands applyPatch a factory that attaches a new extender to each target and returns the
+        /// undo. A null extender yields a null undo, so nothing is attached for that target.
+        /// </summary>
+        private static Action ApplyExtender<T>(Func<Func<T, Action>, Action> applyPatch, Func<T, IExtender> createExtender) where T : class
+        {
+            return applyPatch(
+                t =>
+                {
+                    var x = createExtender(t);
+
+                    if (x == null)
+                    {
+                        return null;
+                    }
+
+                    x.Source = t;
+                    return delegate
+                    {
+                        x.Source = null;
+                    };
+                });
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Skybound.Responsive.Storage {
+	public enum StorageItemKind {
+		/// <summary>
+		/// Special covers places such as Computer and Network that are neither file nor folder.
+		/// </summary>
+		File, Folder, Special
+	}
+}

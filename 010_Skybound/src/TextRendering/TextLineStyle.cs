@@ -1,0 +1,8 @@
+namespace Skybound.TextRendering {
+	public enum TextLineStyle {
+		/// <summary>
+		/// Solid is 0 and so is the default.
+		/// </summary>
+		Solid, Dotted, Dashed, Double
+	}
+}

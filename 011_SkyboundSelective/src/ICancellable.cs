@@ -1,0 +1,10 @@
+namespace Skybound.Selective
+{
+    public interface ICancellable
+    {
+        /// <summary>
+        /// Stops delivery of further notifications for a subscription.
+        /// </summary>
+        void Cancel();
+    }
+}

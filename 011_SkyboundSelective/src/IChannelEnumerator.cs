@@ -1,0 +1,12 @@
+namespace Skybound.Selective
+{
+    public interface IChannelEnumerator<out T> : ICancellable
+    {
+        bool MoveNext();
+
+        /// <summary>
+        /// hasValue false means the channel currently has no value.
+        /// </summary>
+        T GetValue(out bool hasValue);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Skybound.Selective
+{
+    public interface IFlushCancellable : ICancellable
+    {
+        /// <summary>
+        /// Adds Flush to a cancellable handle.
+        /// </summary>
+        void Flush();
+    }
+}
