@@ -232,6 +232,14 @@ namespace Skybound.XBrowse.Mozilla
 		{
 			if (ServiceManager == null) throw new InvalidOperationException();
 		}
+
+		/// <summary>
+		/// Gets a value indicating whether the engine has been initialized.
+		/// </summary>
+		internal static bool IsInitialized
+		{
+			get { return ServiceManager != null; }
+		}
 		#endregion
 		#region InitializeProfile
 		private static string _ProfileDirectory;

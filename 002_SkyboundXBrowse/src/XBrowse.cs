@@ -17,6 +17,10 @@ namespace Skybound.XBrowse
 		/// </summary>
 		Stopped,
 		/// <summary>
+		/// The <see cref="IXBrowseFactory"/> can be launched; the same state as <see cref="Stopped"/>.
+		/// </summary>
+		Available = Stopped,
+		/// <summary>
 		/// The <see cref="IXBrowseFactory"/> has been launched but has not initiated browser services.
 		/// </summary>
 		Launched,

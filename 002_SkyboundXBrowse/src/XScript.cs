@@ -19,7 +19,11 @@ namespace Skybound.XBrowse
 		/// <summary>
 		/// An exception occurred within the <see cref="XJSON"/> framework that was intercepted by the <see cref="XScriptFramework"/>.
 		/// </summary>
-		InternalScriptError
+		InternalScriptError,
+		/// <summary>
+		/// The browser failed to run the script; the same source as <see cref="BrowserError"/>.
+		/// </summary>
+		Application = BrowserError
 	}
 
 	/// <summary>

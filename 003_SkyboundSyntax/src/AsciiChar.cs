@@ -3,6 +3,30 @@ namespace Skybound.Syntax
     // Useful inherent methods of the char type dealing only with ASCII characters.
     public static class AsciiChar
     {
+        public const char Null = '\0';
+        public const char CharacterTabulation = '\t';
+        public const char LineFeed = '\n';
+        public const char FormFeed = '\f';
+        public const char CarriageReturn = '\r';
+        public const char Space = ' ';
+        public const char ExclamationMark = '!';
+        public const char DoubleQuote = '"';
+        public const char NumberSign = '#';
+        public const char Ampersand = '&';
+        public const char Apostrophe = '\'';
+        public const char Asterisk = '*';
+        public const char Hyphen = '-';
+        public const char Solidus = '/';
+        public const char Digit9 = '9';
+        public const char Colon = ':';
+        public const char Semicolon = ';';
+        public const char LeftSquareBracket = '[';
+        public const char Backslash = '\\';
+        public const char RightSquareBracket = ']';
+        public const char Underscore = '_';
+        public const char RightCurlyBracket = '}';
+        public const char Tilde = '~';
+
         // Returns whether the specified character is an uppercase character A-Z.
         public static bool IsUpper(this char ch)
         {

@@ -372,7 +372,7 @@ namespace Skybound.Syntax
         /// </summary>
         /// <param name="tokens">The tokens that are contained directly within this node.</param>
         /// <param name="childNodes">A list of child nodes that are contained within this node.</param>
-        public SyntaxNode(IReadOnlyList<Token> tokens, IEnumerable<SyntaxNode> childNodes)
+        public SyntaxNode(IReadOnlyList<Token> tokens, IEnumerable<SyntaxNode> childNodes = null)
             : this()
         {
             Tokens = tokens;

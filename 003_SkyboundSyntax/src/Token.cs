@@ -22,6 +22,11 @@ namespace Skybound.Syntax {
 			this._ErrorIdentity = errorIdentity;
 		}
 		/// <summary>
+		/// Creates a new token with no error identity.
+		/// </summary>
+		public Token(String value, TokenClass tokenClass)
+			: this(value, tokenClass, null) { }
+		/// <summary>
 		/// Creates a new major token with no error identity.
 		/// </summary>
 		public Token(String value)

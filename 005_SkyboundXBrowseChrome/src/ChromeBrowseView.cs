@@ -28,6 +28,7 @@ namespace Skybound.XBrowse.Chrome
 		private bool _CanGoForward;
 		private bool _BeforeBrowseCalledBeforeLoadStart;
 		private readonly string _Identity;
+		private readonly SynchronizationContext SyncContext = SynchronizationContext.Current;
 
 		public ChromeBrowseView(XBrowseViewCreateParams createParams)
 		{

@@ -43,7 +43,7 @@ namespace Skybound.Cairo
 		/// <summary>Creates an <see cref="EdgeImage"/> for which the center is transparent.</summary>
 		public static EdgeImage CreateShadow(int depth, ColorD color)
 		{
-			return CreateShadow(depth, color, RectRadiusD.Zero);
+			return CreateShadow(depth, color, RectRadiusD.Empty);
 		}
 
 		/// <summary>Creates an <see cref="EdgeImage"/> for which the center is transparent.</summary>

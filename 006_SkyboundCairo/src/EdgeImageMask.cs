@@ -48,6 +48,26 @@ namespace Skybound.Cairo
 		/// <summary>
 		/// The bottom-right part of the image.
 		/// </summary>
-		BottomRight = 1 << 8
+		BottomRight = 1 << 8,
+
+		/// <summary>
+		/// The top row of the image.
+		/// </summary>
+		Top = TopLeft | TopCenter | TopRight,
+
+		/// <summary>
+		/// The middle row of the image.
+		/// </summary>
+		Middle = MiddleLeft | MiddleCenter | MiddleRight,
+
+		/// <summary>
+		/// The bottom row of the image.
+		/// </summary>
+		Bottom = BottomLeft | BottomCenter | BottomRight,
+
+		/// <summary>
+		/// All nine parts of the image.
+		/// </summary>
+		All = Top | Middle | Bottom
 	}
 }

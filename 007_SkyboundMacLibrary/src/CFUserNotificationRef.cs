@@ -18,6 +18,11 @@ namespace Skybound.MacLibrary
         public const uint kCFUserNotificationCautionAlertLevel = 2;
         public const uint kCFUserNotificationPlainAlertLevel = 3;
 
+        /// <summary>
+        /// The low bits of the response flags tell which button closed the notification.
+        /// </summary>
+        public const uint kCFUserNotificationAlternateResponse = 1;
+
         public const uint kCFUserNotificationNoDefaultButtonFlag = 1 << 5;
         public const uint kCFUserNotificationUseRadioButtonsFlag = 1 << 6;
 
@@ -138,12 +143,12 @@ namespace Skybound.MacLibrary
         }
 
         /// <summary>
-        /// ReleaseToString releases what it converts, but CFUserNotificationGetResponseValue
-        /// follows the Get rule and returns a string it does not hand over.
+        /// CFUserNotificationGetResponseValue follows the Get rule: the string still belongs to the
+        /// notification, so it is read without being released.
         /// </summary>
         public string GetResponseValue(CFStringRef key, int idx)
         {
-            return CFUserNotificationGetResponseValue(this.Pointer, (IntPtr)key, new IntPtr(idx)).ReleaseToString();
+            return CFUserNotificationGetResponseValue(this.Pointer, (IntPtr)key, new IntPtr(idx)).ToString();
         }
 
         /// <summary>
@@ -159,12 +164,11 @@ namespace Skybound.MacLibrary
         }
 
         /// <summary>
-        /// Only a return of exactly 1 counts as success; the native call returns 0 on success, so a
-        /// successful update is reported as false.
+        /// The native call returns 0 on success.
         /// </summary>
         public bool Update(CFTimeInterval timeout, uint flags, IntPtr CFDictionaryRef_dictionary)
         {
-            return CFUserNotificationUpdate(this.Pointer, timeout, (IntPtr)(long)flags, CFDictionaryRef_dictionary) == 1;
+            return CFUserNotificationUpdate(this.Pointer, timeout, (IntPtr)(long)flags, CFDictionaryRef_dictionary) == 0;
         }
     }
 }

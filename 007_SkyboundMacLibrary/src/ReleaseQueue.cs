@@ -57,8 +57,8 @@ namespace Skybound.MacLibrary
 				return;
 			}
 
-			// These pointers are rejected outright. The marker ObjectPtr uses is -1, not 1.
-			if ((pointer == IntPtr.Zero) || (pointer == new IntPtr(1)))
+			// A zero pointer and the marker of a disposed ObjectPtr are rejected outright.
+			if ((pointer == IntPtr.Zero) || (pointer == ObjectPtr.ReleasedPointer))
 			{
 				throw new Exception("Attempted to release a NULL or RELEASED pointer.");
 			}

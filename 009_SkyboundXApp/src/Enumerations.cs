@@ -216,6 +216,7 @@ namespace Skybound.XApp {
         Vertical,
     }
 
+#if false // XScreenPopupOptions is declared again in XScreen.cs, beside the code that reads it; that copy builds.
     /// <summary>
     /// The low four bits (PositionMask = 0xF) hold the position bits. Combining PositionLeft with
     /// PositionTop gives 3, and RightToLeft = 16 lies outside the mask.
@@ -228,6 +229,7 @@ namespace Skybound.XApp {
         PositionBottom = 1 << 3,
         RightToLeft    = 1 << 4,
     }
+#endif
 
     public enum XScrollBarButtonVisibility {
         PlatformDependant,
@@ -282,6 +284,7 @@ namespace Skybound.XApp {
         AcceptButton  = 1 << 14,
         WindowInactive = 1 << 15,
         DarkBackground = 1 << 16,
+        MouseFlags    = Hot | Pressed | DropDownButtonHot | DropDownButtonPressed,
     }
 
     public enum XTopBottomAlignment {

@@ -75,7 +75,7 @@ namespace Skybound.XApp
 			XDialog modalParent = modalFor.IfNotNull(mf => mf.Window) as XDialog;
 			// The search walks down owned modal dialogs to the deepest one, so the alert is owned
 			// by the topmost modal. It falls back to the original dialog when none is found.
-			modalParent = modalParent.CreateManyRecursive(
+			modalParent = EnumerableEx.CreateManyRecursive(modalParent,
 					dialog => dialog != null,
 					dialog => dialog.OwnedWindows.OfType<XDialog>().Where(owned => owned.IsModal))
 				.LastOrDefault() ?? modalParent;

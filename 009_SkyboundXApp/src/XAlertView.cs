@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Skybound.Geometry;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;

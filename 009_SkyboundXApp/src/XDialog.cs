@@ -153,7 +153,7 @@ namespace Skybound.XApp
 			{
 				// Walks down the chain of modal owned dialogs; the last one reached is the
 				// deepest, or this dialog itself when it has none.
-				return this.CreateManyRecursive(dialog => dialog != null, dialog => dialog.OwnedWindows.OfType<XDialog>().Where(owned => owned.IsModal)).LastOrDefault();
+				return EnumerableEx.CreateManyRecursive(this, dialog => dialog != null, dialog => dialog.OwnedWindows.OfType<XDialog>().Where(owned => owned.IsModal)).LastOrDefault();
 			}
 		}
 
@@ -590,6 +590,38 @@ namespace Skybound.XApp
 		{
 			get { return _ActiveDocWindowOrWorkspaceResponder; }
 		}
+
+		private IXDialogButton _AcceptButton;
+		private IXDialogButton _CancelButton;
+
+		/// <summary>
+		/// The button that Enter presses. The old and the new button both repaint, since either
+		/// one's look may depend on being the default button.
+		/// </summary>
+		public IXDialogButton AcceptButton
+		{
+			get { return _AcceptButton; }
+			set
+			{
+				if (_AcceptButton != value)
+				{
+					if (_AcceptButton != null)
+						_AcceptButton.RequestRepaint();
+					_AcceptButton = value;
+					if (_AcceptButton != null)
+						_AcceptButton.RequestRepaint();
+				}
+			}
+		}
+
+		public IXDialogButton CancelButton
+		{
+			get { return _CancelButton; }
+			set { _CancelButton = value; }
+		}
+
+		[Browsable(false)]
+		public XDialogResult DialogResult { get; set; }
 	}
 
 	public interface IXDialogView : IXWindowView

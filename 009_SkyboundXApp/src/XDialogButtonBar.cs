@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Skybound.Geometry;
-using Skybound.Responsive.KeyValueComponent;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;
 
@@ -42,7 +40,7 @@ namespace Skybound.XApp
             // Assigns AcceptButton and CancelButton on the enclosing dialog view, and refreshes
             // them whenever the buttons, the default result or AssignDialogViewButtons change.
             DialogViewChannel().ApplyPatch(dv => AssignDialogViewButtonsChannel()
-                                                        .ApplyPatchWhenTrue(() => Channel.Combine(ButtonsChannel().DefaultIfEmpty(), DefaultResultChannel(), (buttons, defaultResult) => new { buttons, defaultResult })
+                                                        .ApplyPatchWhenTrue(() => Channel.Zip(ButtonsChannel().DefaultIfEmpty(), DefaultResultChannel(), (buttons, defaultResult) => new { buttons, defaultResult })
                                                                                          .ApplyPatch(opt =>
                                                                                          {
                                                                                              // With no value yet, the combined option is null, so
@@ -323,7 +321,7 @@ namespace Skybound.XApp
 
             // The && binds tighter than ||, so Automatic takes the OSX ordering only when running
             // on OSX.
-            bool unsafeResultOnRight = ButtonOrder == XDialogButtonOrder.OSX || ButtonOrder == XDialogButtonOrder.Automatic && Platform.OS == PlatformOS.OSX;
+            bool unsafeResultOnRight = ButtonOrder == XDialogButtonOrder.OSX || ButtonOrder == XDialogButtonOrder.PlatformDependant && Platform.OS == PlatformOS.OSX;
             if (unsafeResultOnRight)
             {
                 // IF butons are to be ordered custom-style with the unsafe result on the right

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using Skybound.Drawing;
 using Skybound.Responsive.DocumentModel;
 
 namespace Skybound.XApp

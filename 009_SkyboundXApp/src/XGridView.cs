@@ -5,7 +5,6 @@ using System.Linq;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;
-using Skybound.Responsive.Reflection;
 
 namespace Skybound.XApp
 {
@@ -71,7 +70,7 @@ namespace Skybound.XApp
             while (revisionEnumerator.MoveNext())
             {
                 var rev = revisionEnumerator.GetRevision();
-                if (rev.Operation == RevisionOperation.Add)
+                if (rev.Operation == RevisionOperation.Insert)
                 {
                     rev.Item.RowColumnChanged += CellView_RowColumnChanged;
                     var rc = rev.Item.RowColumn;

@@ -1,14 +1,8 @@
 using System;
 using Skybound.ApplicationServices;
-using Skybound.Geometry;
-using Skybound.Graphics;
-using Skybound.Graphics.Imaging;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;
-using Skybound.Text.PersistTree;
-using Skybound.Text.PersistTree.Compilers;
-using Skybound.Text.PersistTree.DataSerializer;
 
 namespace Skybound.XApp
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Skybound.Collections;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;
@@ -337,7 +336,7 @@ namespace Skybound.XApp
         public void InvalidateVariableItemHeights()
         {
             this._VariableHeightCache =
-                this.Overflow == XTextOverflow.None && this.ItemHandler.UsesFixedItemHeight ?
+                this.Overflow == XTextOverflow.Clip && this.ItemHandler.UsesFixedItemHeight ?
                     null :
                     new XListView.VariableHeightCache(this);
         }
@@ -936,7 +935,7 @@ namespace Skybound.XApp
             RectD paddedItemBounds = itemBounds.DeflateCopy(this.ItemPadding);
             // The text is drawn directly only when there is no overflow handling and no attribute
             // map. Otherwise a layout is used to wrap or clip and to apply the attributes.
-            if (listView.Overflow == XTextOverflow.None && attributeMap == TextRendering.AttributeMap.Empty)
+            if (listView.Overflow == XTextOverflow.Clip && attributeMap == TextRendering.AttributeMap.Empty)
             {
                 e.DrawText(text, font, paddedItemBounds.Location, textEffects);
             }

@@ -41,9 +41,9 @@ namespace Skybound.XApp {
 
 		public IChannel<XMenu> ParentMenuChannel() {
 			return Channel.Create<XMenu>(
-				subscribevalue: () => ParentMenu,
-				subscribechange: e => ParentMenuChanged += e,
-				unsubscribechange: e => ParentMenuChanged -= e);
+				getValue: () => ParentMenu,
+				addChanged: e => ParentMenuChanged += e,
+				removeChanged: e => ParentMenuChanged -= e);
 		}
 
 		#endregion
@@ -59,7 +59,7 @@ namespace Skybound.XApp {
 		private void OnMenuItemsRevision(IRevisionEnumerator<XMenuItem> enumerator) {
 			while (enumerator.MoveNext()) {
 				var revision = enumerator.GetRevision();
-				if (revision.Operation == RevisionOperation.Add) {
+				if (revision.Operation == RevisionOperation.Insert) {
 					revision.Item._ParentMenu = this;
 				}
 				else { // revision.Operation == RevisionOperation.Remove
@@ -194,9 +194,9 @@ namespace Skybound.XApp {
 
 		public IChannel<XView> ParentViewChannel() {
 			return Channel.Create<XView>(
-				subscribevalue: () => ParentView,
-				subscribechange: e => ParentViewChanged += e,
-				unsubscribechange: e => ParentViewChanged -= e);
+				getValue: () => ParentView,
+				addChanged: e => ParentViewChanged += e,
+				removeChanged: e => ParentViewChanged -= e);
 		}
 
 		#endregion
@@ -215,13 +215,13 @@ namespace Skybound.XApp {
 		public IChannel<bool> IsAvailableChannel()
 		{
 			return Channel.Create<bool>(
-					subscribevalue: () => this.MenuBar == XMenuBar.DesktopMenuBar, 
-					subscribechange: e => this.MenuBarChanged += e, 
-					unsubscribechange: e => this.MenuBarChanged -= e)
+					getValue: () => this.MenuBar == XMenuBar.DesktopMenuBar, 
+					addChanged: e => this.MenuBarChanged += e, 
+					removeChanged: e => this.MenuBarChanged -= e)
 				.OrElse(Channel.Create<XView>(
-						subscribevalue: () => ParentView, 
-						subscribechange: e => this.ParentViewChanged += e, 
-						unsubscribechange: e => this.ParentViewChanged -= e)
+						getValue: () => ParentView, 
+						addChanged: e => this.ParentViewChanged += e, 
+						removeChanged: e => this.ParentViewChanged -= e)
 					.SelectMany(v => v.WindowChannel())
 					.SelectMany(w => w.IsShownChannel())
 					.DefaultIfEmpty());
@@ -245,9 +245,9 @@ namespace Skybound.XApp {
 
 					if (dialog != null) {
 						var unsubscribeTitleChannel = Channel.Create(
-							subscribevalue: () => dialog.Title,
-							subscribechange: e => dialog.TitleChanged += e,
-							unsubscribechange: e => dialog.TitleChanged -= e
+							getValue: () => dialog.Title,
+							addChanged: e => dialog.TitleChanged += e,
+							removeChanged: e => dialog.TitleChanged -= e
 						).SubscribeLatest(opt => menuItem.Text = opt.GetValueOrDefault());
 
 						var unsubscribeIsActivateChannel = dialog.IsActivatedChannel().SubscribeLatest(
@@ -278,9 +278,9 @@ namespace Skybound.XApp {
 					var unsubscribeTitleChannel = DocSelector.TitleChannel(docTab).SubscribeLatest(opt => menuItem.Text = opt.GetValueOrDefault());
 											
 					var unsubscribeCheckStateChannel = button == null ? null : Channel.Create(
-						subscribevalue: () => button.CheckState, 
-						subscribechange: e => button.CheckStateChanged += e,
-						unsubscribechange: e => button.CheckStateChanged -= e
+						getValue: () => button.CheckState, 
+						addChanged: e => button.CheckStateChanged += e,
+						removeChanged: e => button.CheckStateChanged -= e
 					).SubscribeLatest(opt => menuItem.CheckState = opt.GetValueOrDefault());
 
 					menuItem.Disposed += delegate {

@@ -76,8 +76,8 @@ namespace Skybound.XApp
 				// If the active window has no document window, the first displayed window that has
 				// one is used. If no window has one, the document opens through the workspace.
 				if (w?.DocWindow == null) w = XWindow.EnumDisplayedWindows().OfType<IDocUIWindow>().FirstOrDefault(window => window.DocWindow != null);
-				if (w != null && w.DocWindow != null) await w.DocWindow.OpenTab(documentUri);
-				else await DocWorkspace.Instance.OpenTab(documentUri);
+				if (w != null && w.DocWindow != null) await w.DocWindow.OpenTab(documentUri, null);
+				else await DocWorkspace.Instance.OpenTab(documentUri, null);
 			};
 			return menuItem;
 		}

@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
 using Skybound.ApplicationServices;
-using Skybound.Collections;
-using Skybound.Geometry;
 using Skybound.Responsive;
-using Skybound.Storage;
 using Skybound.TextRendering;
 using Skybound.XApp.Storage;
 

@@ -1,5 +1,4 @@
 using Skybound.Responsive;
-using Skybound.Responsive.Drawing;
 using Skybound.Responsive.Layout;
 using SelectiveChannel = Skybound.Selective.Channel;
 

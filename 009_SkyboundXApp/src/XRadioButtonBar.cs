@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Skybound.Selective;
-using Skybound.Responsive.Drawing;
 using Skybound.Responsive.Layout;
 using SelectiveChannel = Skybound.Selective.Channel;
 using SelectiveSelector = Skybound.Selective.Selector;
@@ -101,7 +100,7 @@ namespace Skybound.XApp
 								Skybound.Selective.Revision<XView> buttonRevision = buttonEnumerator.GetRevision();
 								// Only additions need a position; removals and other operations
 								// are skipped.
-								if (buttonRevision.Operation == Skybound.Selective.RevisionOperation.Add)
+								if (buttonRevision.Operation == Skybound.Selective.RevisionOperation.Insert)
 								{
 									buttonRevision.Item.Position = StackPosition.Left;
 								}

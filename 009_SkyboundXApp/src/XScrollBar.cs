@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using Skybound.Selective;
-using Skybound.Responsive.Drawing;
 using Skybound.Responsive.Layout;
 
 namespace Skybound.XApp

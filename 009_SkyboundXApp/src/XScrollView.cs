@@ -419,7 +419,7 @@ namespace Skybound.XApp
 				Source.NoRepaintOnLocationChanged = true;
 				// Old bounds of zero location and maximum size ensure the size-change branch runs
 				// once on attach. This sets the line changes and maximums for the new child.
-				OffsetBoundsChanged(this, new XBoundsChangedEventArgs(new Rect32(Point32.Empty, Size32.MaxValue), XBoundsChangedSource.Application, handled: true));
+				OffsetBoundsChanged(this, new XBoundsChangedEventArgs(new Rect32(Point32.Empty, Size32.MaxValue), XBoundsChangedSource.Application, true));
 			}
 
 			protected override void OnDetach()
@@ -441,9 +441,9 @@ namespace Skybound.XApp
 					if (window != null && e.OldBounds.Location != Source.OffsetBounds.Location && e.OldBounds.Size == Source.Size)
 					{
 						// The viewport is worked out in the parent's coordinates and then
-						// translated into the child's coordinates. That way the repaint and copy
+						// translated into window coordinates. That way the repaint and copy
 						// areas line up with the child's window bounds.
-						Rect32 viewport = ParentView.Translate(XTranslation.ParentToDescendant, ParentView.LocalBounds.DeflateCopy(ParentView.EdgePadding).IntersectCopy(ParentView.ScrollableViewport));
+						Rect32 viewport = ParentView.Translate(XTranslation.LocalToWindow, ParentView.LocalBounds.DeflateCopy(ParentView.EdgePadding).IntersectCopy(ParentView.ScrollableViewport));
 						bool scrolled = false;
 						if (ParentView.SmoothScrollingEnabled > 0)
 						{

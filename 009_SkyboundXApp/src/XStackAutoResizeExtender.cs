@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Skybound.Geometry;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;

@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Skybound.Geometry;
-using Skybound.Graphics;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 

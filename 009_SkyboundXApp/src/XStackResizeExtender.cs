@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Skybound.Responsive;
-using Skybound.Drawing;
 
 
 using Skybound.Responsive.Layout;

@@ -17,7 +17,7 @@ namespace Skybound.XApp
                 while(subviewEnumerator.MoveNext())
                 {
                     Revision<XView> subviewRevision = Revision.GetRevision<XView>(subviewEnumerator);
-                    if(subviewRevision.Operation == RevisionOperation.Add)
+                    if(subviewRevision.Operation == RevisionOperation.Insert)
                     {
                         // position an added subview according to the current orientation
                         XView subview = subviewRevision.Item;
@@ -183,7 +183,7 @@ namespace Skybound.XApp
                 .SelectMany(btn => btn.TextChannel())
                 .DefaultIfEmpty()
                 .Select(
-                    title => !title.IsNullOrEmpty() ?
+                    title => !string.IsNullOrEmpty(title) ?
                         title + (includeProductName ? TitleDocumentSeparatorString + Skybound.ApplicationServices.AppInfo.ProductNameAndMajorVersion : "") :
                         Skybound.ApplicationServices.AppInfo.ProductNameAndMajorVersion
                     );

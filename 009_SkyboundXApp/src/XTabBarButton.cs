@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Skybound.Drawing;
 using Skybound.Responsive;
 using Skybound.Responsive.DocumentModel;
 using Skybound.Selective;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Skybound.Drawing;
 using Skybound.Responsive;
 using Skybound.Responsive.Layout;
 using Skybound.TextRendering;

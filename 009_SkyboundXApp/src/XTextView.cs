@@ -214,11 +214,11 @@ namespace Skybound.XApp
 					// padding.Left + 49.
 					bounds.X += (LocalBounds.DeflateCopy(padding).Width - XPlatform.Current.CaretWidth) / 2;
 				}
-				else if (ParagraphAlignment == TextAlignment.Trailing)
+				else if (ParagraphAlignment == TextAlignment.Right)
 				{
 					bounds.X += (LocalBounds.DeflateCopy(padding).Width - XPlatform.Current.CaretWidth);
 				}
-				return new TextFrame(0, 0, 0, bounds);
+				return new TextFrame(0, 0, 0, bounds, false, false);
 			}
 			// Layout frames are relative to the text origin. Adding TextOffset converts them to
 			// view-local coordinates for painting and hit tests.
@@ -777,7 +777,7 @@ namespace Skybound.XApp
 							// sits before the edit point or on earlier rows. The repaint therefore
 							// covers the full width from the top affected row down. Leading
 							// single-line text only changes from the edit point rightward.
-							if (MultiLine || ParagraphAlignment != TextAlignment.Leading)
+							if (MultiLine || ParagraphAlignment != TextAlignment.Left)
 							{
 								RequestRepaint(Rect32.FromLTRB(0,
 									Math.Min(bounds.Y, charRect.Y),
@@ -1326,8 +1326,8 @@ namespace Skybound.XApp
 		{
 			// The line end is found first, then its line start, so the selection covers the
 			// caret's whole line. The anchor is at the end and the caret at the start.
-			int endIndex = TextLayout.MoveCaret(SelectionStart, TextCaretMovement.LineEnd);
-			int startIndex = TextLayout.MoveCaret(endIndex, TextCaretMovement.LineStart);
+			int endIndex = TextLayout.MoveCaret(SelectionStart, TextCaretMovement.EndOfLine);
+			int startIndex = TextLayout.MoveCaret(endIndex, TextCaretMovement.StartOfLine);
 			return Select(endIndex, startIndex - endIndex);
 		}
 
@@ -1798,7 +1798,7 @@ namespace Skybound.XApp
 
 				// MoveCaret steps back one cluster, not one char, so surrogate pairs and combined
 				// marks are removed together.
-				int startAt = TextLayout.MoveCaret(SelectionStart, TextCaretMovement.Backward);
+				int startAt = TextLayout.MoveCaret(SelectionStart, TextCaretMovement.Left);
 				return TryEditText(startAt, SelectionStart, "", (a, e) =>
 				{
 					Select(startAt, 0);
@@ -1832,7 +1832,7 @@ namespace Skybound.XApp
 						return TrySetSelectedText(null, true);
 					}
 					return TryEditText(SelectionStart,
-						TextLayout.MoveCaret(SelectionStart, TextCaretMovement.Forward), null, null);
+						TextLayout.MoveCaret(SelectionStart, TextCaretMovement.Right), null, null);
 				}
 			}
 			return false;
@@ -2088,14 +2088,14 @@ namespace Skybound.XApp
 			else
 			{
 				Select(TextLayout.MoveCaret(SelectionStart,
-					TextCaretMovement.Backward), 0);
+					TextCaretMovement.Left), 0);
 			}
 			return true;
 		}
 		public virtual bool MoveLeftAndModifySelection()
 		{
 			Select(SelectionStart,
-				TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.Backward) -
+				TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.Left) -
 				SelectionStart);
 			return true;
 		}
@@ -2118,14 +2118,14 @@ namespace Skybound.XApp
 			else
 			{
 				Select(TextLayout.MoveCaret(SelectionStart,
-					TextCaretMovement.Forward), 0);
+					TextCaretMovement.Right), 0);
 			}
 			return true;
 		}
 		public virtual bool MoveRightAndModifySelection()
 		{
 			Select(SelectionStart,
-				TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.Forward) -
+				TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.Right) -
 				SelectionStart);
 			return true;
 		}
@@ -2198,12 +2198,12 @@ namespace Skybound.XApp
 		}
 		public virtual bool MoveToBeginningOfLine()
 		{
-			Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.LineStart), 0);
+			Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.StartOfLine), 0);
 			return true;
 		}
 		public virtual bool MoveToBeginningOfParagraph()
 		{
-			return Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.ParagraphStart), 0);
+			return Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.StartOfParagraph), 0);
 		}
 		public virtual bool MoveToBeginningOfDocumentAndModifySelection()
 		{
@@ -2212,7 +2212,7 @@ namespace Skybound.XApp
 		}
 		public virtual bool MoveToBeginningOfLineAndModifySelection()
 		{
-			int linePosition = TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.LineStart);
+			int linePosition = TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.StartOfLine);
 			Select(SelectionStart, linePosition - SelectionStart);
 			return true;
 		}
@@ -2227,12 +2227,12 @@ namespace Skybound.XApp
 		}
 		public virtual bool MoveToEndOfLine()
 		{
-			Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.LineEnd), 0);
+			Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.EndOfLine), 0);
 			return true;
 		}
 		public virtual bool MoveToEndOfParagraph()
 		{
-			return Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.ParagraphEnd), 0);
+			return Select(TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.EndOfParagraph), 0);
 		}
 		public virtual bool MoveToEndOfDocumentAndModifySelection()
 		{
@@ -2241,7 +2241,7 @@ namespace Skybound.XApp
 		}
 		public virtual bool MoveToEndOfLineAndModifySelection()
 		{
-			int linePosition = TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.LineEnd);
+			int linePosition = TextLayout.MoveCaret(SelectionEnd, TextCaretMovement.EndOfLine);
 			Select(SelectionStart, linePosition - SelectionStart);
 			return true;
 		}
@@ -2465,7 +2465,7 @@ namespace Skybound.XApp
 			{
 				// Only centred, trailing or wrapped text moves when the size changes. Leading
 				// unwrapped text keeps its pixels.
-				if (ParagraphAlignment != TextAlignment.Leading ||
+				if (ParagraphAlignment != TextAlignment.Left ||
 					Overflow == XTextOverflow.WordWrap)
 				{
 					RequestRepaint();

@@ -1,5 +1,4 @@
 using Skybound.Responsive;
-using Skybound.Responsive.KeyValueComponent;
 using Skybound.Responsive.Layout;
 using Skybound.Selective;
 using Skybound.Selective.Hierarchy;
@@ -481,7 +480,7 @@ namespace Skybound.XApp
                     }
                 }
             }
-            else if (IsOpen && e.EventOrigin == XEventOrigin.Local)
+            else if (IsOpen && e.EventOrigin == XEventOrigin.UserInteraction)
             {
                 ScrollIntoViewAfterLayout();
             }

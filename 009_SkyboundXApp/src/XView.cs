@@ -460,8 +460,8 @@ namespace Skybound.XApp
 			// window closes, and without a window the result is false.
 			return NullSafe.IfNotNull(
 				this.AncestorsAndSelf<XVisual>().OfType<XView>().FirstOrDefault((a) => a.IsModal),
-				(a) => a.Close(),
-				() => (Window == null ? Task.FromResult(false) : Window.Close()));
+				(a) => a.Close())
+				?? (Window == null ? Task.FromResult(false) : Window.Close());
 		}
 
 		/// <summary>
@@ -1355,7 +1355,7 @@ namespace Skybound.XApp
 			if ((!e.Handled && Platform.OS == PlatformOS.Mac
 				&& e.Key == Key.F10 && e.KeyModifiers == KeyModifiers.Control) || e.Key == Key.ContextualMenuKey)
 			{
-				e.Handled = ShowContextMenu(GetContextMenuNonOverlap());
+				e.Handled = ShowContextMenu(GetContextMenuNonOverlap(null));
 			}
 		}
 

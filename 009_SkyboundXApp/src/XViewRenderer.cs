@@ -28,12 +28,12 @@ namespace Skybound.XApp
 				}
 
 				// AcceptButton
-				if ((this.Source as IXDialogButton).IfNotNull(btn => btn.DialogResult != XDialogResult.Canceled))
+				if ((this.Source as IXDialogButton).IfNotNull(btn => btn.DialogResult != XDialogResult.Cancel))
 				{
 					// Shown as accept button when focused itself, or when it is the dialog's
 					// AcceptButton and the focused descendant is not a non-cancel dialog button.
 					if (this.Source.IsFocused || this.Source.DialogView.IfNotNull(dialog => (dialog.AcceptButton == this.Source
-						&& !((dialog as XView).IfNotNull(dialogView => dialogView.FocusedDescendant as IXDialogButton)).IfNotNull(btn => btn.DialogResult != XDialogResult.Canceled))))
+						&& !((dialog as XView).IfNotNull(dialogView => dialogView.FocusedDescendant as IXDialogButton)).IfNotNull(btn => btn.DialogResult != XDialogResult.Cancel))))
 					{
 						result |= XThemeFlags.AcceptButton;
 					}

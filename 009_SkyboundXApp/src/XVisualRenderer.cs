@@ -90,7 +90,7 @@ namespace Skybound.XApp
 
 					// Remember where the visual was last drawn so that area can be repainted on
 					// leave, even if the visual has moved since.
-					source.SetProperty<Rect32?>(WindowsBoundsOfLastRepaintProperty, Source.WindowBounds);
+					source.SetProperty<Rect32?>(WindowsBoundsOfLastRepaintProperty, Source.WindowBounds, null);
 				};
 				EventHandler leaveHandler = null;
 				leaveHandler = (a, b) =>
@@ -99,7 +99,7 @@ namespace Skybound.XApp
 
 					source.RequestRepaint();
 
-					var bounds = source.GetProperty<Rect32?>(WindowsBoundsOfLastRepaintProperty);
+					var bounds = source.GetProperty<Rect32?>(WindowsBoundsOfLastRepaintProperty, null);
 					if (bounds != null)
 					{
 						// Cleared before repainting so a later leave does not reuse stale bounds.

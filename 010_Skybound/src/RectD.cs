@@ -480,6 +480,10 @@ namespace Skybound
             this.X += amount.X;
             this.Y += amount.Y;
         }
+        public RoundRectD ToRoundRect(RectRadiusD radius)
+        {
+            return new RoundRectD(this, radius);
+        }
         public RectD OffsetCopy(double x, double y)
         {
             return new RectD(_X + x, _Y + y, _Width, _Height);

@@ -1,6 +1,6 @@
 namespace Skybound.Selective
 {
-    public interface IChannelEnumerator<out T> : ICancellable
+    public interface IChannelEnumerator<out T> : IRevisionEnumerator<T>
     {
         bool MoveNext();
 

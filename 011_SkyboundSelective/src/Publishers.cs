@@ -127,7 +127,7 @@ namespace Skybound.Selective
   }
 
   [DebuggerStepThrough]
-  internal sealed class SinglePublisher<T> : IInvariantPublisher<T>
+  internal sealed class SinglePublisher<T> : IInvariantPublisher<T>, IChannel<T>
   {
     private readonly T _InvariantValue;
 

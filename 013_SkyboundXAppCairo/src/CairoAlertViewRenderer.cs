@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Skybound.Cairo;
-using Skybound.Drawing;
 using Skybound.Responsive;
 using Skybound.Selective;
 

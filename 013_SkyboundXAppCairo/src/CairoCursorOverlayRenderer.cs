@@ -1,5 +1,4 @@
 using System;
-using Skybound.Drawing;
 using Skybound.Responsive;
 
 namespace Skybound.XApp.Cairo

@@ -1,6 +1,5 @@
 using System;
 using Skybound.Cairo;
-using Skybound.Drawing;
 
 namespace Skybound.XApp.Cairo
 {

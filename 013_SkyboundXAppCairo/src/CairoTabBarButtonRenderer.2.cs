@@ -253,7 +253,7 @@ namespace Skybound.XApp.Cairo
 					//Pre-render the image on a low resolution display.
 					if (Platform.OS == PlatformOS.MacOSX && e.Context().Target.GetPixelScale() == 1)
 					{
-						using (var source = new ImageSurface(PixelFormat.ARGB32, image.Size.Width, image.Size.Height))
+						using (var source = new ImageSurface(PixelFormat.Argb32, image.Size.Width, image.Size.Height))
 						{
 							using (var dc = new DrawingContext(source))
 								image.Draw(dc, new RectD(0, 0, image.Size.Width, image.Size.Height), 256, flags);

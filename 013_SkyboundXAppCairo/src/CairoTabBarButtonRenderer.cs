@@ -15,7 +15,7 @@ namespace Skybound.XApp.Cairo
 			var size = alphaMask.GetSizeOrEmpty();
 
 			ImageSurface imageActive =
-				new ImageSurface(PixelFormat.ARGB32, size.Width, size.Height).SetPixelScale(alphaMask.GetPixelScale());
+				new ImageSurface(PixelFormat.Argb32, size.Width, size.Height).SetPixelScale(alphaMask.GetPixelScale());
 			using(DrawingContext cairo = new DrawingContext(imageActive)) {
 				// The active image is the mask filled with a gray gradient and no shadow.
 				cairo.SetSource(Brush.MakeGradient(Brush.FromGray(0.5 * 256), Brush.FromGray(108.0)), new RectD(0, 0, size.Width, size.Height));
@@ -23,7 +23,7 @@ namespace Skybound.XApp.Cairo
 			}
 
 			ImageSurface imageNormal =
-				new ImageSurface(PixelFormat.ARGB32, size.Width, size.Height).SetPixelScale(alphaMask.GetPixelScale());
+				new ImageSurface(PixelFormat.Argb32, size.Width, size.Height).SetPixelScale(alphaMask.GetPixelScale());
 			using(DrawingContext cairo = new DrawingContext(imageNormal)) {
 				cairo.SetSource(Brush.FromGray(0, 32), new RectD(0, 0, size.Width, size.Height));
 				// The shadow is black at alpha 32, drawn 2 units lower before the lighter fill, so

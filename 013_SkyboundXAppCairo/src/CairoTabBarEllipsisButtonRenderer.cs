@@ -1,7 +1,6 @@
 using Skybound;
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Responsive.Effects;
 using Skybound.Responsive.Layout;
 using Skybound.TextRendering;
 

@@ -234,7 +234,7 @@ namespace Skybound.XApp.Cairo
 
 
 							using (Surface offScreenBuffer = Surface.CreatePlatformSpecific(offsetBounds.Width, offsetBounds.Height, SurfaceContent.ColorAlpha))
-							using (ImageSurface shadowSurface = new ImageSurface(PixelFormat.Format32, inflatedOffsetBounds.Width, inflatedOffsetBounds.Height))
+							using (ImageSurface shadowSurface = new ImageSurface(PixelFormat.Argb32, inflatedOffsetBounds.Width, inflatedOffsetBounds.Height))
 							{
 								using (DrawingContext shadowContext = new DrawingContext(offScreenBuffer))
 								{

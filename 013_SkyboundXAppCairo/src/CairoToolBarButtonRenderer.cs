@@ -3,12 +3,9 @@ using System.Linq;
 
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Responsive.Extensions;
 using Skybound.Responsive.Layout;
-using Skybound.Responsive.Services;
 using Skybound.Selective;
 using Skybound.Selective.Hierarchy;
-using Skybound.Selective.Extensions;
 
 namespace Skybound.XApp.Cairo
 {
@@ -241,7 +238,7 @@ namespace Skybound.XApp.Cairo
 			
 			// The surface matches the mask's size and pixel scale so it can replace the mask
 			// directly.
-			var surface = new ImageSurface(PixelFormat.Cairo_Format_ARGB32, maskSize.Width, maskSize.Height).SetPixelScale(alphaMask.GetPixelScale());
+			var surface = new ImageSurface(PixelFormat.Argb32, maskSize.Width, maskSize.Height).SetPixelScale(alphaMask.GetPixelScale());
 			
 			using (var context = new DrawingContext(surface))
 			{
@@ -252,7 +249,7 @@ namespace Skybound.XApp.Cairo
 				
 				// Masks with colour keep their colour parts: a copy with black colour erased is
 				// painted over the tint.
-				if (alphaMask.Content == Content.Cairo_Content_Color_Alpha)
+				if (alphaMask.Content == SurfaceContent.ColorAlpha)
 				{
 					using (var alphaMaskGrayscale = EraseRgbEffect.EraseIfEqual(0).ApplyCopy(alphaMask))
 					{

@@ -3,9 +3,7 @@ using System.Linq;
 
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Responsive.Extensions;
 using Skybound.Responsive.Layout;
-using Skybound.Responsive.Services;
 using Skybound.Selective.Hierarchy;
 
 namespace Skybound.XApp.Cairo

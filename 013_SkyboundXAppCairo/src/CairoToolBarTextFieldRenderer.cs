@@ -2,7 +2,6 @@ using System;
 
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Responsive.Services;
 using Skybound.Selective;
 
 namespace Skybound.XApp.Cairo

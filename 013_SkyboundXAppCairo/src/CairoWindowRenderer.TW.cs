@@ -2,8 +2,6 @@ using System;
 
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Responsive.Extensions;
-using Skybound.Responsive.Services;
 
 namespace Skybound.XApp.Cairo
 {

@@ -238,10 +238,15 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 						il.Emit(OpCodes.Ldarg, j + 1); // ldarg.x = argument pushed onto CLR stack
 					}
 					il.EmitCall(OpCodes.Callvirt, method, null);
+					if (isPreserveSig && !returnsVoid)
+					{
+						// The preserved result becomes the thunk's return value.
+						il.Emit(OpCodes.Stloc, localReturnVariable);
+					}
 					if (!isPreserveSig && method.ReturnType != typeof(void))
 					{
-						// Stores the result through the out pointer as an object reference.
-						il.Emit(OpCodes.Stind_Ref);
+						// Stores the result through the out pointer; stobj takes value types and references alike.
+						il.Emit(OpCodes.Stobj, method.ReturnType);
 						il.Emit(OpCodes.Ldc_I4_0);
 						il.Emit(OpCodes.Stloc, localReturnVariable);
 						il.Emit(OpCodes.Br, endOfMethod);

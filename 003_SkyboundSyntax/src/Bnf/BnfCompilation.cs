@@ -6,25 +6,6 @@ using System.Reflection;
 
 namespace Skybound.Syntax.Bnf
 {
-    #region Delegates
-
-    /// <summary>
-    /// Represents a compiled, publicly-accessible BNF production rule.
-    /// </summary>
-    /// <param name="reader">A <see cref="TokenReader"/> from which characters are read.</param>
-    /// <returns>A <see cref="BnfResult"/> representing the result of the rule.</returns>
-    internal delegate BnfResult BnfCompiledFunction(TokenReader reader);
-
-    /// <summary>
-    /// Represents a compiled, private BNF production rule.
-    /// </summary>
-    /// <param name="reader">A <see cref="TokenReader"/> from which characters are read.</param>
-    /// <param name="result">The current <see cref="BnfResult"/> representing the capture from the current scope.</param>
-    /// <returns><c>true</c> if the match was successful; otherwise <c>false</c>.</returns>
-    internal delegate bool BnfLibraryFunction(TokenReader reader, BnfResult result);
-
-    #endregion
-
     internal class BnfCompilation
     {
         public static Expression<BnfCompiledFunction> CompilePublicFunction(BnfLibrary library, BnfExpression expression)

@@ -84,7 +84,7 @@ namespace Skybound.Syntax.Bnf
 			{
 				switch (lookAheadOperator)
 				{
-					case BnfLookAheadOperator.Predicate:
+					case BnfLookAheadOperator.Not:
 						return "!";
 					case BnfLookAheadOperator.Peek:
 						return "~";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using Skybound.Syntax.Reflection;
 using LinqExpression = System.Linq.Expressions.Expression;
 
 namespace Skybound.Syntax.Bnf

@@ -299,7 +299,7 @@ namespace Skybound.Syntax.Bnf
 
                 //  Wrap it in a look-ahead expression.
                 if (lookAheadMarker != null)
-                    result = new BnfLookAheadExpression(lookAheadMarker == "~" ? BnfLookAheadOperator.Positive : BnfLookAheadOperator.Negative, result);
+                    result = new BnfLookAheadExpression(lookAheadMarker == "~" ? BnfLookAheadOperator.Peek : BnfLookAheadOperator.Not, result);
             }
 
             return result;
@@ -413,7 +413,7 @@ namespace Skybound.Syntax.Bnf
             {
                 if (reader.ReadMinor().Value == "(")
                 {
-                    var value = reader.ReadUntil(")", skip: true, require: true);
+                    var value = reader.ReadUntil(")", true, true);
                     if (!reader.Read(")"))
                     {
                         ParseErrors.Expected.AddTo(errorLog, reader, ")", reader.PeekPosition, 1);

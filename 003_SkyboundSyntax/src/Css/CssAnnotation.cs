@@ -48,7 +48,7 @@ namespace Skybound.Syntax.Css {
             // children gets None, a node that can hold children gets Code, and anything else gets
             // Content. SupportsChildNodes is a virtual call made from the constructor, so the
             // derived class's constructor body has not run yet.
-            _Terminator = terminator.HasValue ? terminator.Value : (Tokens.All(t => t.Class == TokenClass.WhiteSpace) && !SupportsChildNodes ? SyntaxTerminator.None : (SupportsChildNodes ? SyntaxTerminator.Code : SyntaxTerminator.Content));
+            _Terminator = terminator.HasValue ? terminator.Value : (Tokens.All(t => t.Class == TokenClass.WhiteSpace) && !SupportsChildNodes ? SyntaxTerminator.None : (SupportsChildNodes ? SyntaxTerminator.CurlyBraces : SyntaxTerminator.Semicolon));
         }
         public SyntaxTerminator Terminator { get { return _Terminator; } }
 

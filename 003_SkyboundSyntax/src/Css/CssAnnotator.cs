@@ -602,7 +602,7 @@ namespace Skybound.Syntax.Css
 			// throw KeyNotFoundException.
 			var scope = PropertyScopeTable[parentAnnotation.GetType()];
 			// The last argument is false only inside a keyframe block.
-			var declAnn = CssStyleDeclaration.CreateDeclaration(tokens, scope, !(parentAnnotation is CssKeyframeBlock));
+			CssNodeAnnotation declAnn = CssStyleDeclaration.CreateDeclaration(tokens, scope, !(parentAnnotation is CssKeyframeBlock));
 
 			if (declAnn == null)
 			{

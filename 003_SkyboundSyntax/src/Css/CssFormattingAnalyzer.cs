@@ -410,8 +410,7 @@ namespace Skybound.Syntax.Css {
 
           if (wrappingState == 1) {
             switch (Tokens[n].Class) {
-              case TokenClass.WhiteSpace:
-              case TokenClass.Comment:
+              case var c when c == TokenClass.WhiteSpace || c == TokenClass.Comment:
                 break;
               default:
                 wrappingState = 2;
@@ -422,7 +421,7 @@ namespace Skybound.Syntax.Css {
 
           // Don't count the characters in comments when considering line length
           switch (Tokens[n].Class) {
-            case TokenClass.Comment:
+            case var c when c == TokenClass.Comment:
               break;
             default:
               // Whitespace and commas are included in the length too; only comments are excluded.

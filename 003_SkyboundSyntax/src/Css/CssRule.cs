@@ -407,7 +407,7 @@ namespace Skybound.Syntax.Css {
     /// The terminator follows the child-node flag: a rule with a block ends at child nodes, one
     /// without ends at the next stylesheet node.
     /// </summary>
-    public CssUnknownRule(Boolean supportsChildNodes, IReadOnlyList<Token> tokens, IReadOnlyList<ParseError> errors) : base(tokens, errors, supportsChildNodes ? SyntaxTerminator.ChildNodes : SyntaxTerminator.StylesheetNodes) {
+    public CssUnknownRule(Boolean supportsChildNodes, IReadOnlyList<Token> tokens, IReadOnlyList<ParseError> errors) : base(tokens, errors, supportsChildNodes ? SyntaxTerminator.CurlyBraces : SyntaxTerminator.Semicolon) {
       _SupportsChildNodes = supportsChildNodes;
     }
 

@@ -163,7 +163,7 @@ namespace Skybound.Syntax.Css
 						if (position<lastToken-1 && tokens[position+1].Class==SyntaxTokenClass.Ident)
 						{
 							reader.Position=position+1;
-							parts.Add(new CssSelectorPart(current.Value+tokens[position+1].Value, current.Value=="." ? CssSelectorPartType.Class : CssSelectorPartType.PseudoElement, null, position, 2));
+							parts.Add(new CssSelectorPart(current.Value+tokens[position+1].Value, current.Value=="." ? CssSelectorPartType.ClassName : CssSelectorPartType.PseudoElement, null, position, 2));
 							break;
 						}
 						goto default;
@@ -247,7 +247,7 @@ namespace Skybound.Syntax.Css
 								goto default;//Fallback to Unknown
 							}
 
-							parts.Add(new CssSelectorPart(initialString+functionName, initialString.Length==1 ? CssSelectorPartType.PseudoClassFunction : CssSelectorPartType.PseudoElementFunction, selList._Selectors, position, closeParenIndex-position+1));
+							parts.Add(new CssSelectorPart(initialString+functionName, initialString.Length==1 ? CssSelectorPartType.PseudoClass : CssSelectorPartType.PseudoElement, selList._Selectors, position, closeParenIndex-position+1));
 							break;
 						}
 						goto default;

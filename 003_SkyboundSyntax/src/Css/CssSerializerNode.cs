@@ -45,7 +45,7 @@ namespace Skybound.Syntax.Css {
       var syntaxAnnotation = getAnnotation(syntaxNode);
 
 
-      var children = syntaxNode.ChildNodes;
+      IEnumerable<SyntaxNode> children = syntaxNode.ChildNodes;
 
       // Remove all comment annotations syntax nodes if this is a preview
       if (mode == CssSerializerMode.Preview) {

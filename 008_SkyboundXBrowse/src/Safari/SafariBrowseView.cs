@@ -550,7 +550,7 @@ namespace Skybound.XBrowse.Safari
 					return _CanGoForward;
 
 				case "IsBusy":
-					return _IsBusy;
+					return _IsLoading;
 
 				case "Progress":
 					return 100;

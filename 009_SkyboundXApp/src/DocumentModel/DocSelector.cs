@@ -26,8 +26,8 @@ namespace Skybound.XApp.DocumentModel
 						if (e.Action == DocCollectionAction.Remove) collection.RemoveAt(e.RemovedAt);
 						// The plain if means a Remove event never reaches the Reorder branch; Add
 						// and Reorder exclude each other.
-						if (e.Action == DocCollectionAction.Add) collection.Insert(e.InsertedAt, e.Item);
-						else if (e.Action == DocCollectionAction.Reorder) collection.ReorderRange(e.RemovedAt, e.InsertedAt, 1);
+						if (e.Action == DocCollectionAction.Insert) collection.Insert(e.InsertedAt, e.Item);
+						else if (e.Action == DocCollectionAction.Move) collection.ReorderRange(e.RemovedAt, e.InsertedAt, 1);
 					};
 					// The handler is attached after the copy is made, so changes before
 					// subscription are covered by the initial contents.

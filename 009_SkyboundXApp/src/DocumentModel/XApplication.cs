@@ -439,7 +439,7 @@ namespace Skybound.XApp.DocumentModel
 
 			// An unrecognized alert message shows nothing and leaves DialogResult unchanged.
 			if (template != null)
-				e.DialogResult = await XAlert.Show(parentView, template);
+				e.DialogResult = (DocDialogResult)await XAlert.Show(parentView, template);
 		}
 
 		//------------------------------------------
@@ -566,7 +566,7 @@ namespace Skybound.XApp.DocumentModel
 				}
 			};
 
-			e.DialogResult = await XAlert.Show(parentDialog, template);
+			e.DialogResult = (DocDialogResult)await XAlert.Show(parentDialog, template);
 		}
 
 		Task IDocWorkspaceHandler.OnShowSaveDialog(object sender, DocSaveDialogEventArgs e)

@@ -161,7 +161,7 @@ namespace Skybound.XApp.DocumentModel
 					ButtonText = new[] { "Continue", "Cancel" },
 					FieldLabels = new[] { "User Name:", "Password:" },
 					FieldText = new[] { UserName, Password },
-					FieldTypes = new[] { UserNameReadOnly ? XAlertFieldType.None : XAlertFieldType.Default, XAlertFieldType.Password },
+					FieldTypes = new[] { UserNameReadOnly ? XAlertFieldType.ReadOnly : XAlertFieldType.Text, XAlertFieldType.Password },
 					Icon = XAlertIcon.SecurityPrompt,
 					CheckBoxText = ShowRememberCheckBox ? "Remember this password securely" : null,
 					CheckBoxChecked = RememberChecked,

@@ -63,7 +63,7 @@ namespace Skybound.XApp.DocumentModel
 							else if (task.Result == XDialogResult.No)
 								await Source.Close();
 							else if (task.Result == XDialogResult.Cancel)
-								await Source.RevertAsync(new byte[0]);
+								await Source.RevertAsync(new byte[0], false, System.Threading.CancellationToken.None);
 						}, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
 
 						return (() => alertView.CloseFirstModalAncestor());

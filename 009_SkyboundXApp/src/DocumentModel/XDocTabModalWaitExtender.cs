@@ -62,7 +62,7 @@ namespace Skybound.XApp.DocumentModel
 								modalWaitView.Close();
 								modalWaitView = null;
 							}
-						});
+						}, null);
 
 					return () =>
 						{

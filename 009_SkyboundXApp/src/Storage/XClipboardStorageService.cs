@@ -31,7 +31,7 @@ namespace Skybound.XApp.Storage
 
         public override StoragePathFormat PathFormat
         {
-            get { return StoragePathFormat.None; }
+            get { return StoragePathFormat.NotSupported; }
         }
 
         public override bool Supports(string storageOperation)

@@ -1,8 +1,6 @@
 using System;
 using Skybound.Responsive;
-using Skybound.Responsive.Selection;
 using Skybound.Responsive.Layout;
-using Skybound.Responsive.Graphics;
 
 namespace Skybound.XApp.Storage
 {

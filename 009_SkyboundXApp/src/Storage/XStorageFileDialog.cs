@@ -371,7 +371,7 @@ namespace Skybound.XApp.Storage
 				{
 					showingPorts = false;
 				}
-				else if (buttonsToUpdate.Select(btn => GetUri(btn).GetPortOrDefault()).Distinct().Count() == buttonsToUpdate.Length)
+				else if (buttonsToUpdate.Select(btn => StorageService.GetPortOrDefault(GetUri(btn))).Distinct().Count() == buttonsToUpdate.Length)
 				{
 					showingUsernames = false;
 				}
@@ -384,7 +384,7 @@ namespace Skybound.XApp.Storage
 					
 					if (showingPorts)
 					{
-						text += ":" + uriOfButton.GetPortOrDefault();
+						text += ":" + StorageService.GetPortOrDefault(uriOfButton);
 					}
 					
 					if (showingUsernames)
@@ -515,7 +515,7 @@ namespace Skybound.XApp.Storage
 						uri,
 						(s, e) =>
 						{
-							tabButton.HasCloseButton = e.State != StorageConnectionState.NotConnected;
+							tabButton.HasCloseButton = e.State != StorageState.Disconnected;
 						},
 						null,
 						null,

@@ -339,10 +339,10 @@ namespace Skybound.XApp.Storage {
                     XButton ftpsImplicitSSLButton = protocolView.Subviews[1] as XButton;
                     XButton ftpsExplicitSSLButton = protocolView.Subviews[2] as XButton;
                     XButton sftpButton = protocolView.Subviews[3] as XButton;
-                    ftpButton.SetProperty("Scheme", "ftp");
-                    ftpsImplicitSSLButton.SetProperty("Scheme", "ftp+ssl");
-                    ftpsExplicitSSLButton.SetProperty("Scheme", "ftps");
-                    sftpButton.SetProperty("Scheme", "sftp");
+                    ftpButton.SetProperty("Scheme", "ftp", null);
+                    ftpsImplicitSSLButton.SetProperty("Scheme", "ftp+ssl", null);
+                    ftpsExplicitSSLButton.SetProperty("Scheme", "ftps", null);
+                    sftpButton.SetProperty("Scheme", "sftp", null);
 
                     // Only the newly checked button updates the cue, so the port hint always shows
                     // the selected scheme's default port.

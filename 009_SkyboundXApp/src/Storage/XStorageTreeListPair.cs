@@ -2,7 +2,6 @@ using Skybound.ApplicationServices;
 using Skybound.Responsive;
 using Skybound.Responsive.DocumentModel;
 using Skybound.Responsive.Layout;
-using Skybound.Responsive.Runtime;
 using Skybound.Responsive.Storage;
 using Skybound.Selective;
 using Skybound.XApp.DocumentModel;
@@ -157,7 +156,7 @@ namespace Skybound.XApp.Storage
                     StorageItem[] items = null;
                     try
                     {
-                        items = await item.Connection.GetItems(item.Path, null, StorageCacheMode.None, cancellationToken);
+                        items = await item.Connection.GetItems(item.Path, null, StorageCacheMode.Bypass, cancellationToken);
                     }
                     catch (Exception ex)
                     {
@@ -268,7 +267,7 @@ namespace Skybound.XApp.Storage
                     // Resets the connection view to a closed state with no error before the
                     // observer starts reporting.
                     this.OnConnectionErrorChanged(service, new StorageConnectionErrorEventArgs(null, value));
-                    this.OnConnectionStateChanged(service, new StorageConnectionStateEventArgs(StorageState.Closed, value, null));
+                    this.OnConnectionStateChanged(service, new StorageConnectionStateEventArgs(StorageState.Disconnected, value, null));
 
                     var
                         credentialPrompt = new XCredentialPrompt()
@@ -277,10 +276,10 @@ namespace Skybound.XApp.Storage
                             CredentialStorage = this.CredentialStorage
                         };
                     var observer = new StorageObserver(value,
-                        onConnectionStateChanged: this.OnConnectionStateChanged,
-                        onConnectionErrorChanged: this.OnConnectionErrorChanged,
-                        onCredentialRequired: credentialPrompt.CredentialRequired,
-                        onCredentialValidated: credentialPrompt.CredentialValidated);
+                        connectionStateChanged: this.OnConnectionStateChanged,
+                        connectionErrorChanged: this.OnConnectionErrorChanged,
+                        credentialRequired: credentialPrompt.CredentialRequired,
+                        credentialValidated: credentialPrompt.CredentialValidated);
 
                     // StartConnection awaits this channel's value for services that require a
                     // connection, so it cannot proceed until the subscription is in place.
@@ -321,7 +320,7 @@ namespace Skybound.XApp.Storage
             // Closed-connection and certificate errors are not shown in the error label; any other
             // error shows its message, and a null error hides the label.
             var exception = ((e.Error as StorageException) != null) &&
-                ((e.Error as StorageException).Status == StorageExceptionStatus.ConnectionClosed ||
+                ((e.Error as StorageException).Status == StorageExceptionStatus.NotConnected ||
                 (e.Error as StorageException).Status == StorageExceptionStatus.CertificateError) ? null : e.Error;
 
             this.ConnectionView.ErrorLabel.Hidden = exception == null;
@@ -334,7 +333,7 @@ namespace Skybound.XApp.Storage
         {
             var layoutSuspension = this.SuspendLayout();
 
-            if (e.State == StorageState.Opened)
+            if (e.State == StorageState.Ready)
             {
                 // An Opened state reported by the observer starts the connection here unless
                 // StartConnection is already running, which would otherwise be entered twice.
@@ -349,13 +348,13 @@ namespace Skybound.XApp.Storage
             else
             {
                 this.ConnectionView.UriLabel.Text = GetLabelText(this.OriginUri);
-                this.ConnectionView.InProgress = e.State == StorageState.Opening;
+                this.ConnectionView.InProgress = e.State == StorageState.Connecting;
             }
 
             // The connection view and the file list are shown exclusively: the list only when the
             // state is Opened.
-            this.ConnectionView.Hidden = e.State == StorageState.Opened;
-            this.FileScrollView.Hidden = !(e.State == StorageState.Opened);
+            this.ConnectionView.Hidden = e.State == StorageState.Ready;
+            this.FileScrollView.Hidden = !(e.State == StorageState.Ready);
 
             layoutSuspension.Invoke();
         }

@@ -79,7 +79,7 @@ namespace Skybound.XApp.Storage
 
 			try
 			{
-				var items = await connection.GetItems(firstDirectory, cacheMode: StorageCacheMode.Default,
+				var items = await connection.GetItems(firstDirectory, null, cacheMode: StorageCacheMode.AutomaticRefresh,
 					cancellationToken: cancellationToken);
 
 				// The await may finish after the view has closed or the connection has changed;
@@ -144,9 +144,9 @@ namespace Skybound.XApp.Storage
 			// Shell special folders and a path equal to the root already receive their top-level
 			// nodes from a listing, so existing nodes are opened. Otherwise a chain of ancestor
 			// nodes is built from scratch.
-			var updateAncestors = IsShellConnectionForFolder(connection, StorageSpecialFolder.MyComputer) ||
+			var updateAncestors = IsShellConnectionForFolder(connection, StorageSpecialFolder.Computer) ||
 				IsShellConnectionForFolder(connection, StorageSpecialFolder.Desktop) || 
-				IsShellConnectionForFolder(connection, StorageSpecialFolder.MyDocuments) || storagePath == connection.RootDirectory;
+				IsShellConnectionForFolder(connection, StorageSpecialFolder.Documents) || storagePath == connection.RootDirectory;
 
 			IXTreeNodeContainer grid = this;
 			foreach (var parentDirectory in connection.PathEnumDirectories(storagePath))
@@ -167,7 +167,7 @@ namespace Skybound.XApp.Storage
 					}
 
 					var nodes = grid.Nodes;
-					var items = await connection.GetItems(parentDirectory, cacheMode: StorageCacheMode.Default);
+					var items = await connection.GetItems(parentDirectory, null, cacheMode: StorageCacheMode.AutomaticRefresh);
 					UpdateNodeCollection(nodes, items, connection.InitialDirectory);
 				}
 				else
@@ -177,13 +177,13 @@ namespace Skybound.XApp.Storage
 					var trimmedParentDirectory = parentDirectory.Length == 1 ? parentDirectory : parentDirectory.TrimEnd(connection.Service.PathSeparatorChar);
 					var storageItem = parentDirectory == connection.RootDirectory ? connection.RootDirectoryItem : new StorageItem(connection,
 						connection.Service.PathGetFileName(trimmedParentDirectory), trimmedParentDirectory,
-						StorageItemKind.Container, "");
+						StorageItemKind.Folder, "");
 					var node = CreateNodeForItem(storageItem);
 
 					grid.Nodes.Insert(GetSortedInsertIndex(grid, storageItem), node);
 					// Built ancestors hold only one child, so they are flagged to reload their
 					// full listing the first time they become the primary node.
-					node.SetProperty(RefreshOnClickProperty, true);
+					node.SetProperty(RefreshOnClickProperty, true, false);
 					node.DisclosureTriangle.IsOpen = true;
 
 					grid = node;
@@ -209,7 +209,7 @@ namespace Skybound.XApp.Storage
 					{
 						return i;
 					}
-					if (compareItem.Kind == StorageItemKind.File && item.Kind == StorageItemKind.Container)
+					if (compareItem.Kind == StorageItemKind.File && item.Kind == StorageItemKind.Folder)
 					{
 						return i;
 					}
@@ -335,10 +335,10 @@ namespace Skybound.XApp.Storage
 
 			try
 			{
-				// An explicit refresh uses NewOnly to bypass cached listings, while expanding a
-				// node uses Default.
-				var cacheMode = forceRefresh ? StorageCacheMode.NewOnly : StorageCacheMode.Default;
-				items = await storageItem.Connection.GetItems(storageItem.Path, cacheMode: cacheMode);
+				// An explicit refresh uses AlwaysRefresh to bypass cached listings, while expanding
+				// a node uses AutomaticRefresh.
+				var cacheMode = forceRefresh ? StorageCacheMode.AlwaysRefresh : StorageCacheMode.AutomaticRefresh;
+				items = await storageItem.Connection.GetItems(storageItem.Path, null, cacheMode: cacheMode);
 			}
 			catch (Exception e)
 			{
@@ -383,9 +383,9 @@ namespace Skybound.XApp.Storage
 			var itemsConnection = items[0].Connection;
 			// At the top level the root item is prepended, so the tree shows the root as its
 			// single entry unless the listing comes from My Computer.
-			if (nodes == Nodes && !IsShellConnectionForFolder(itemsConnection, StorageSpecialFolder.MyComputer))
+			if (nodes == Nodes && !IsShellConnectionForFolder(itemsConnection, StorageSpecialFolder.Computer))
 			{
-				if (!IsShellConnectionForFolder(itemsConnection, StorageSpecialFolder.MyDocuments) || items.Length == 0 ||
+				if (!IsShellConnectionForFolder(itemsConnection, StorageSpecialFolder.Documents) || items.Length == 0 ||
 					(items.Length == 1 && items[0].FileName == "..")) // Special case for Windows Special folder Documents which does not return a first item ".."
 				{
 					var list = items.ToList();
@@ -507,7 +507,7 @@ namespace Skybound.XApp.Storage
 			var item = node.DataItem as StorageItem;
 			if (string.IsNullOrEmpty(connectionInitialDirectory)) return false;
 			if (item.Connection.RootDirectoryItem == null || item.Connection.RootDirectoryItem.Media != "FTP") return false;
-			if (item.Kind != StorageItemKind.Container) return false;
+			if (item.Kind != StorageItemKind.Folder) return false;
 
 			// This is a plain prefix test on the path strings, with culture-sensitive comparison.
 			return connectionInitialDirectory.StartsWith(item.Path);
@@ -576,7 +576,7 @@ namespace Skybound.XApp.Storage
 				(e.KeyModifiers == KeyModifiers.Control && e.Key == Key.R))
 			{
 				var item = PrimaryNode.IfNotNull(node => node.DataItem as StorageItem);
-				if (item != null && item.Kind == StorageItemKind.Container)
+				if (item != null && item.Kind == StorageItemKind.Folder)
 				{
 					await RefreshChildNodes(PrimaryNode, item, false, true);
 				}

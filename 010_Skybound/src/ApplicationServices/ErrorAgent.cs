@@ -10,7 +10,7 @@ namespace Skybound.ApplicationServices
     /// Centralized logic for capturing and handling crashes and recoverable exceptions.
     /// </summary>
     public static class ErrorAgent {
-        private static IErrorReportHandler _ReportHandler;
+        private static IErrorReportHandler _ReportHandler = new ErrorReportHandler();
         private static IErrorReportDefaultsProvider _DefaultsProvider;
 
         /// <summary>

@@ -1104,7 +1104,7 @@ namespace Skybound.Selective.Hierarchy
 				if (revision.Index > 0) { setNext(source[revision.Index - 1], revision.Index >= source.Count ? default(T) : source[revision.Index]); }
 				if (revision.Index < source.Count) { setPrevious(source[revision.Index], revision.Index <= 0 ? default(T) : source[revision.Index - 1]); }
 			}
-			else if (revision.Operation == RevisionOperation.Add)
+			else if (revision.Operation == RevisionOperation.Insert)
 			{
 				// For Add, source already contains the item at Index. Inserting b at 1 into [a, c]
 				// gives [a, b, c]: b.next = c, b.prev = a, a.next = b, c.prev = b. Other

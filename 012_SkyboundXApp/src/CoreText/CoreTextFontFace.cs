@@ -4,7 +4,6 @@ using System.Linq;
 
 using AppKit;
 
-using CoreFoundation;
 using CoreGraphics;
 using CoreText;
 

@@ -320,7 +320,7 @@ namespace Skybound.XApp.CoreText
 
                 if (span.Value.ShouldSerializeUnderlineStyle() || span.Value.ShouldSerializeUnderlineThickness())
                 {
-                    if (span.Value.UnderlineStyle == TextLineStyle.DotDotDash) AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Double), range);
+                    if (span.Value.UnderlineStyle == TextLineStyle.Double) AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Double), range);
                     else AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Single), range);
                 }
 

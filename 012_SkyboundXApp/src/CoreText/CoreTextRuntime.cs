@@ -42,7 +42,7 @@ namespace Skybound.XApp.CoreText
 			context.ClipSave(clipRegion);
 			// The Source operator replaces the pixels under the layout instead of blending with
 			// them.
-			context.FillRect(Brush.FromGray(gray: 127, alpha: 1), new RectD(topLeftOrigin, layoutSize), CompositingOperator.Source);
+			context.FillRect(Brush.FromGray(gray256: 127, alpha256: 256), new RectD(topLeftOrigin, layoutSize), CompositingOperator.Source);
 			context.Restore();
 
 			//get a CGContext
@@ -67,7 +67,7 @@ namespace Skybound.XApp.CoreText
 					cgContext.Clip();
 				}
 
-				if ((flags & DrawTextFlags.Aliased) == DrawTextFlags.Aliased) cgContext.SetShouldSmoothFonts(false);
+				if ((flags & DrawTextFlags.NoAntialiasing) == DrawTextFlags.NoAntialiasing) cgContext.SetShouldSmoothFonts(false);
 				// The previous AppKit context is put back after drawing, since the string draws
 				// into whatever context is current.
 				previousContext = NSGraphicsContext.CurrentContext;

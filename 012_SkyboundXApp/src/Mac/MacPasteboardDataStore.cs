@@ -5,7 +5,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 
 using AppKit;
 
-using CoreFoundation;
 using CoreGraphics;
 using CoreText;
 
@@ -46,12 +45,12 @@ namespace Skybound.XApp.Mac
                 var arrayOfStringObjects = Pasteboard.GetPropertyListForType(NSPasteboard.NSFilenamesType);
                 if (arrayOfStringObjects != null && arrayOfStringObjects.Handle != IntPtr.Zero)
                 {
-                    var arrayOfStringValues = CFArrayRef.op_Implicit(arrayOfStringObjects.Handle);
+                    var arrayOfStringValues = (CFArrayRef)arrayOfStringObjects.Handle;
                     int count = arrayOfStringValues.Count;
                     var result = new string[count];
                     for (int i = 0; i < count; ++i)
                     {
-                        var stringValueRef = CFStringRef.op_Implicit(arrayOfStringValues.GetValueAtIndex(i));
+                        var stringValueRef = (CFStringRef)arrayOfStringValues.GetValueAtIndex(i);
                         result[i] = stringValueRef.ToString();
                     }
                     return result;

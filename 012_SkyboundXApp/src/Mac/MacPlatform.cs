@@ -4,7 +4,6 @@ using Foundation;
 using Skybound.ApplicationServices;
 using Skybound.Cairo;
 using Skybound.MacLibrary;
-using Skybound.MacLibrary.CoreFoundation;
 using Skybound.MacLibrary.CoreServices;
 using Skybound.MacLibrary.Quartz;
 using Skybound.Responsive;
@@ -131,7 +130,7 @@ namespace Skybound.XApp.Mac
 			}
 
 			// Generate icon
-			string iconPath = Path.Combine(AppSettings.SettingsFolder, e.Critical ? ".critical-error-icon.png" : ".recoverable-error-icon.png");
+			string iconPath = Path.Combine(AppInstance.DataFolder, e.Critical ? ".critical-error-icon.png" : ".recoverable-error-icon.png");
 			// The icon is rendered once per kind and cached as a hidden file in the settings
 			// folder, because the alert takes its icon from a file URL.
 			if (!File.Exists(iconPath))
@@ -475,11 +474,11 @@ namespace Skybound.XApp.Mac
 			this.CheckForClipboardChanges();
 
 			// On reactivation with no dialogs, a new empty window is opened. If every dialog is
-			// hidden, the last one is restored.
+			// minimized, the last one is restored.
 			XDialog[] dialogs = XWindow.TopLevelWindows.OfType<XDialog>().ToArray();
 			if (dialogs.Length == 0 && DocWorkspace.Instance != null)
 				await DocWorkspace.Instance.NewEmptyWindow();
-			else if (dialogs.All(w => w.WindowState == XWindowState.Hidden))
+			else if (dialogs.All(w => w.WindowState == XWindowState.Minimized))
 				dialogs.LastOrDefault().Restore();
 		}
 
@@ -792,63 +791,61 @@ namespace Skybound.XApp.Mac
 			NSCursor nsCursor = null;
 			switch (cursorId)
 			{
-				case XCursorID.None:
-				case XCursorID.BusyClick:
-				case XCursorID.BusyStill:
+				case XCursorID.Custom:
+				case XCursorID.WaitPointer:
+				case XCursorID.Wait:
+				case XCursorID.DragCopyPointer:
+				case XCursorID.NoDrop:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
-				case XCursorID.Arrow:
+				case XCursorID.Pointer:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
-				case XCursorID.Help:
-					nsCursor = NSCursor.ArrowCursor;
-					break;
-				case XCursorID.Busy:
+				case XCursorID.HelpPointer:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
 				case XCursorID.IBeam:
 					nsCursor = NSCursor.IBeamCursor;
 					break;
-				case XCursorID.Crosshair:
+				case XCursorID.Cross:
 					nsCursor = NSCursor.CrosshairCursor;
 					break;
-				case XCursorID.ResizeLeft:
+				case XCursorID.SizeLeft:
 					nsCursor = NSCursor.ResizeLeftCursor;
 					break;
-				case XCursorID.ResizeUp:
+				case XCursorID.SizeTop:
 					nsCursor = NSCursor.ResizeUpCursor;
 					break;
-				case XCursorID.ResizeRight:
+				case XCursorID.SizeRight:
 					nsCursor = NSCursor.ResizeRightCursor;
 					break;
-				case XCursorID.ResizeDown:
+				case XCursorID.SizeBottom:
 					nsCursor = NSCursor.ResizeDownCursor;
 					break;
-				case XCursorID.ResizeDiagonalRight:
+				case XCursorID.SizeTopRight:
+				case XCursorID.SizeBottomLeft:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
-				case XCursorID.ResizeDiagonalLeft:
+				case XCursorID.SizeTopLeft:
+				case XCursorID.SizeBottomRight:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
-				case XCursorID.ResizeXOr:
+				case XCursorID.SizeAll:
 					nsCursor = NSCursor.ArrowCursor;
 					break;
-				case XCursorID.ResizeOmnidirectional:
-					nsCursor = NSCursor.ArrowCursor;
-					break;
-				case XCursorID.ResizeVertical:
+				case XCursorID.SplitUpDown:
 					nsCursor = NSCursor.ResizeUpDownCursor;
 					break;
-				case XCursorID.ResizeHorizontal:
+				case XCursorID.SplitLeftRight:
 					nsCursor = NSCursor.ResizeLeftRightCursor;
 					break;
-				case XCursorID.MoveHand:
+				case XCursorID.DragMovePointer:
 					nsCursor = NSCursor.ClosedHandCursor;
 					break;
 				case XCursorID.Hand:
 					nsCursor = NSCursor.PointingHandCursor;
 					break;
-				case XCursorID.Image:
+				case XCursorID.Invisible:
 					// An image cursor with no focal point gets its hot spot at (16, 16), the
 					// centre of the 32×32 image.
 					nsCursor = MacPlatform.CreateInvisibleCursor((focalPoint ?? new Point32(16, 16)));
@@ -1278,7 +1275,7 @@ namespace Skybound.XApp.Mac
 				.Where(m => m.HiddenChannel().Not())
 				.SubscribeRevisions(rev =>
 					{
-						if (rev.IsRemove)
+						if (rev.IsRemove())
 						{
 							// The dictionary entry is looked up through the native item, so it
 							// must be disposed before the item is removed from the menu and the
@@ -1318,7 +1315,7 @@ namespace Skybound.XApp.Mac
 				.SubscribeRevisions(rev =>
 					{
 						NSMenu submenu = getSubmenu();
-						if (rev.IsRemove)
+						if (rev.IsRemove())
 						{
 							itemDisposableMap.RemoveAndDisposeValue(submenu.ItemAt(rev.Index));
 							submenu.RemoveItemAt(rev.Index);

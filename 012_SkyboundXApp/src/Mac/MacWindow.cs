@@ -191,7 +191,7 @@ namespace Skybound.XApp.Mac
                 {
                     base.MouseDown(e);
 
-                    var xWindow = (this.Window as MacWindow).NullSafe(w => w.XWindow);
+                    var xWindow = (this.Window as MacWindow).IfNotNull(w => w.XWindow);
                     if (xWindow == null)
                     {
                         return;
@@ -211,7 +211,7 @@ namespace Skybound.XApp.Mac
                 {
                     base.MouseUp(e);
 
-                    if (this.LastMouseHitTest == XMouseHitTest.TitleBar)
+                    if (this.LastMouseHitTest == XMouseHitTest.Caption)
                     {
                         if (e.ClickCount == 2)
                         {
@@ -228,7 +228,7 @@ namespace Skybound.XApp.Mac
                 {
                     base.MouseDragged(e);
 
-                    if (this.LastMouseHitTest == XMouseHitTest.TitleBar)
+                    if (this.LastMouseHitTest == XMouseHitTest.Caption)
                     {
                         bool isFullScreen = (this.Window as MacWindow).IsFullScreen();
 
@@ -337,7 +337,7 @@ namespace Skybound.XApp.Mac
                 {
                     // The screen point is flipped to top-down before it goes to the toolkit as
                     // source feedback.
-                    this.Window.Interface.ProcessDragSourceFeedbackEvent(screenPoint.FlipY().ToPoint32(), NSEvent.CurrentModifierFlags.ToKeyModifiers(), false, XDragAction.None);
+                    this.Window.Interface.ProcessDragSourceFeedbackEvent(screenPoint.FlipY().ToPoint32(), NSEvent.CurrentModifierFlags.ToKeyModifiers(), false, XDragAction.Continue);
                 });
             }
 
@@ -414,7 +414,7 @@ namespace Skybound.XApp.Mac
             }
             else
             {
-                if ((window.Decorations & XWindowDecorations.Border) == XWindowDecorations.Border)
+                if ((window.Decorations & XWindowDecorations.Caption) == XWindowDecorations.Caption)
                 {
                     styleMasks |= NSWindowStyle.Titled | (NSWindowStyle)StyleMaskTexturedBackground;
                 }
@@ -429,7 +429,7 @@ namespace Skybound.XApp.Mac
                     styleMasks |= NSWindowStyle.Miniaturizable;
                 }
 
-                if ((window.Decorations & XWindowDecorations.Resize) == XWindowDecorations.Resize)
+                if ((window.Decorations & XWindowDecorations.Resizeable) == XWindowDecorations.Resizeable)
                 {
                     styleMasks |= NSWindowStyle.Resizable;
                 }
@@ -475,7 +475,7 @@ namespace Skybound.XApp.Mac
                 this.IsOpaque = false;
                 this.BackgroundColor = NSColor.Clear;
                 this.Level = GetWindowLevel(window);
-                if (window.InputKind == XWindowInputKind.Display)
+                if (window.InputKind == XWindowInputKind.None)
                 {
                     // A display-only overlay lets clicks pass through to windows beneath.
                     this.IgnoresMouseEvents = true;
@@ -526,7 +526,7 @@ namespace Skybound.XApp.Mac
                 this.NotifyBoundsChanged();
             });
 
-            if ((window.Decorations & XWindowDecorations.FullScreen) == XWindowDecorations.FullScreen)
+            if ((window.Decorations & XWindowDecorations.FullScreenCapable) == XWindowDecorations.FullScreenCapable)
             {
                 this.CollectionBehavior |= NSWindowCollectionBehavior.FullScreenPrimary;
             }
@@ -558,7 +558,7 @@ namespace Skybound.XApp.Mac
                 return NSWindowLevel.ScreenSaver;
             }
 
-            return (NSWindowLevel)(PopupMenuWindowLevel + ((window.InputKind == XWindowInputKind.Display) ? 1 : 0));
+            return (NSWindowLevel)(PopupMenuWindowLevel + ((window.InputKind == XWindowInputKind.None) ? 1 : 0));
         }
 
         static MacWindow()
@@ -597,7 +597,7 @@ namespace Skybound.XApp.Mac
         private static void DrawTitleStringIn(IntPtr view, IntPtr sel, CGRect rect, IntPtr color)
         {
             var nativeView = Runtime.GetNSObject<NSView>(view);
-            var window = nativeView.NullSafe(v => v.Window) as MacWindow;
+            var window = nativeView.IfNotNull(v => v.Window) as MacWindow;
 
             if (window == null)
             {
@@ -618,7 +618,7 @@ namespace Skybound.XApp.Mac
 
             var nativeView = Runtime.GetNSObject<NSView>(view);
 
-            var window = nativeView.NullSafe(v => v.Window) as MacWindow;
+            var window = nativeView.IfNotNull(v => v.Window) as MacWindow;
 
             if (window == null)
                 return;
@@ -734,7 +734,7 @@ namespace Skybound.XApp.Mac
 
             // A one-point separator under the title bar is drawn only when the content area is not
             // marked transparent.
-            int titleLine2 = this.XWindow.NullSafe(d => (d.Decorations & XWindowDecorations.TransparentContentArea) == 0) ? 1 : 0;
+            int titleLine2 = this.XWindow.IfNotNull(d => (d.Decorations & XWindowDecorations.TransparentContentArea) == 0) ? 1 : 0;
             if (titleLine2 > 0)
             {
                 titleLine2Color.Set();
@@ -1019,7 +1019,7 @@ namespace Skybound.XApp.Mac
 
             if (modalParent == null)
             {
-                if ((this.XWindow as XDialog).NullSafe(d => d.DocWindow) != null && this.RespondsToSelector(new Selector("setAnimationBehavior:")))
+                if ((this.XWindow as XDialog).IfNotNull(d => d.DocWindow) != null && this.RespondsToSelector(new Selector("setAnimationBehavior:")))
                 {
                     this.AnimationBehavior = NSWindowAnimationBehavior.DocumentWindow;
                 }
@@ -1069,7 +1069,7 @@ namespace Skybound.XApp.Mac
             }
             else
             {
-                if ((modalWindow.XWindow as XDialog).NullSafe(d => d.Subviews.FirstOrDefault() is XAlertView) && modalWindow.RespondsToSelector(new Selector("setAnimationBehavior:")))
+                if ((modalWindow.XWindow as XDialog).IfNotNull(d => d.Subviews.FirstOrDefault() is XAlertView) && modalWindow.RespondsToSelector(new Selector("setAnimationBehavior:")))
                 {
                     modalWindow.AnimationBehavior = NSWindowAnimationBehavior.AlertPanel;
                 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Skybound.Responsive.Storage;
-using Skybound.Responsive.XmlDatabase;
 
 namespace Skybound.Responsive.DocumentModel
 {

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using JetBrains.Annotations;
 
 #pragma warning disable 0419
 // ReSharper disable CSharpWarnings::CS1574

@@ -39,11 +39,11 @@ namespace Skybound.Responsive.Layout {
             var siblingRequest = sizeInput.GetBoundsRequest(sizeInput.LayoutCell);
             if (siblingRequest.FollowingSiblingState.IsEmpty) {
                 var sizeRequest = base.GetSizeRequest(sizeInput);
-                var state = sizeRequest.State.SetValueCopy(
+                var sizeState = sizeRequest.State.SetValueCopy(
                     TotalSize,
                     sizeInput.FollowingSiblingState.GetValue(TotalSize) + sizeRequest.Size
                 );
-                return new LayoutSizeRequest(sizeRequest.Size, state);
+                return new LayoutSizeRequest(sizeRequest.Size, sizeState);
             }
             var req = sizeInput.GetSizeRequest(sizeInput.LayoutCell);
 

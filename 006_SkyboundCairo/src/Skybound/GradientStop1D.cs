@@ -1,0 +1,22 @@
+using System;
+
+namespace Skybound
+{
+	/// <summary>
+	/// The value of one channel (in 256ths) at an offset (0 to 1) along a one-dimensional gradient.
+	/// </summary>
+	[Serializable]
+	public struct GradientStop1D
+	{
+		public GradientStop1D(double offset, double value)
+			: this()
+		{
+			this.Offset = offset;
+			this.Value = value;
+		}
+
+		public double Offset { get; set; }
+
+		public double Value { get; set; }
+	}
+}

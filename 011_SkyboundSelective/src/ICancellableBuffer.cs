@@ -1,0 +1,6 @@
+namespace Skybound.Selective
+{
+    public interface ICancellableBuffer<out T> : ISelectableBuffer<T>, ICancellable
+    {
+    }
+}

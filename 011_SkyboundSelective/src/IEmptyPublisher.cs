@@ -1,0 +1,6 @@
+namespace Skybound.Selective
+{
+    public interface IEmptyPublisher<out T> : IInvariantPublisher<T>, IChannel<T>
+    {
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Skybound.XBrowse;
+using Skybound.XBrowse.Mozilla;
+using Skybound.XBrowse.Mozilla.XpcomInterop;
+using Xunit;
+
+namespace Skybound.Tests.XBrowseMozilla
+{
+	[ComImport, Guid("6f0b1c2e-1111-4a2b-9c3d-0123456789ab"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+	public interface ITitleSink
+	{
+		void SetTitle(nsAString title);
+	}
+
+	public class TitleSink : ITitleSink
+	{
+		public string Title;
+
+		public void SetTitle(nsAString title)
+		{
+			Title = title.ToString();
+		}
+	}
+
+	public class MozillaTests
+	{
+		[Fact]
+		public void PreferencesFileLoadsValuesByType()
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "# prefs\nuser_pref(\"t.bool\", true);\nuser_pref(\"t.int\", -42); // note\n/* user_pref(\"t.off\", 1); */\nuser_pref('t.str', \"a \\\"b\\\" \\u00e9\");\n");
+			MozPreferences.Load(path);
+
+			Assert.Equal(true, MozPreferences.User["t.bool"]);
+			Assert.Equal(-42, MozPreferences.User["t.int"]);
+			Assert.Equal("a \"b\" \u00e9", MozPreferences.User["t.str"]);
+			Assert.Null(MozPreferences.User["t.off"]);
+		}
+
+		[Fact]
+		public void ManualMarshalerRoundTripsStringThroughEngineString()
+		{
+			var sink = new TitleSink();
+			IntPtr pInterface = Xpcom.QueryNativeInterface(sink, typeof(ITitleSink).GUID);
+			IntPtr setTitle = Marshal.ReadIntPtr(Marshal.ReadIntPtr(pInterface), 3 * IntPtr.Size);
+
+			// Calls the vtable slot as the engine would: a native call with a pointer to the string.
+			var call = new DynamicMethod("CallSlot", typeof(int), new[] { typeof(IntPtr), typeof(IntPtr), typeof(IntPtr) }, typeof(MozillaTests).Module);
+			var il = call.GetILGenerator();
+			il.Emit(OpCodes.Ldarg_0);
+			il.Emit(OpCodes.Ldarg_1);
+			il.Emit(OpCodes.Ldarg_2);
+			il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, typeof(int), new[] { typeof(IntPtr), typeof(IntPtr) });
+			il.Emit(OpCodes.Ret);
+
+			using (var title = new nsAString("Grüße, \u2713"))
+			{
+				var handle = GCHandle.Alloc(title, GCHandleType.Pinned);
+				try
+				{
+					Assert.Equal(0, (int)call.Invoke(null, new object[] { pInterface, handle.AddrOfPinnedObject(), setTitle }));
+				}
+				finally
+				{
+					handle.Free();
+				}
+			}
+			Assert.Equal("Grüße, \u2713", sink.Title);
+		}
+
+		[Fact]
+		public async Task CreatingBrowseViewWithoutEngineFailsWithOwnError()
+		{
+			Xpcom.BinDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			XBrowsePlatform.Current = new LocalPlatform();
+			if (!XBrowseFactory.IsInitialized)
+				XBrowseFactory.Initialize(new[] { Xpcom.BrowserFactoryIdentity }, new[] { typeof(MozBrowseView) });
+
+			XBrowseFactory factory = null;
+			using (XBrowseFactory.ObserveRegisteredFactories(f => { if (f.Identity == Xpcom.BrowserFactoryIdentity) factory = f; }))
+				Assert.NotNull(factory);
+
+			var error = await Assert.ThrowsAsync<TargetInvocationException>(() => factory.CreateView(new XBrowseViewCreateParams { Identity = Xpcom.BrowserFactoryIdentity, Width = 10, Height = 10 }));
+			Assert.Equal("XUL", Assert.IsType<DllNotFoundException>(error.InnerException).Message);
+		}
+
+		/// <summary>
+		/// A platform whose engines need no archive.
+		/// </summary>
+		class LocalPlatform : XBrowsePlatform
+		{
+			public override string GetFactoryArchivePath(string identity) { return null; }
+			public override IXBrowseControl CreateBrowseControl() { throw new NotSupportedException(); }
+			public override long GetFactoryFileSize(string identity) { return 0; }
+			public override byte[] GetFactoryMD5(string identity) { return new byte[0]; }
+			public override int ShowConfirmDialog(XBrowseConfirmArgs args) { throw new NotSupportedException(); }
+			public override bool ShowPromptDialog(XBrowsePromptArgs args) { throw new NotSupportedException(); }
+			public override bool ShowAuthenticationDialog(XBrowseAuthenticationArgs args) { throw new NotSupportedException(); }
+		}
+	}
+}
