@@ -477,6 +477,11 @@ namespace Skybound.Cairo
 			cairo_close_path(this);
 		}
 
+		public void AddRoundRect(RoundRectD roundRect)
+		{
+			AddRoundRect(roundRect.Rect, roundRect.Radius);
+		}
+
 		static SizeD ClampRadius(SizeD radius, RectD rect)
 		{
 			return new SizeD(Math.Max(0, Math.Min(radius.Width, rect.Width / 2)), Math.Max(0, Math.Min(radius.Height, rect.Height / 2)));

@@ -332,6 +332,7 @@ namespace Skybound.XApp {
         FullScreenCapable  = 1 << 6,
         FullScreenAuxiliary= 1 << 7,
         UnifiedTitleBar    = 1 << 8,
+        TransparentContentArea = 1 << 9,
     }
 
     /// <summary>
@@ -363,6 +364,7 @@ namespace Skybound.XApp {
         /// Value 3 is skipped, so code must not treat these values as contiguous.
         /// </summary>
         CenterParent = 4,
+        Fullscreen = 5,
     }
 
     public enum XWindowState {

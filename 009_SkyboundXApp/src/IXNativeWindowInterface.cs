@@ -15,8 +15,9 @@ namespace Skybound.XApp {
         void NotifyIsActivatedChanged(bool activated);
         void NotifyClosed();
         /// <summary>
-        /// The return value decides whether the close goes ahead; a false answer is expected to
-        /// cancel it.
+        /// A true answer means the toolkit takes the close over (its closing handlers may still
+        /// cancel it, and it hides the window itself), so the native close must not go ahead; a
+        /// false answer lets the native close go ahead.
         /// </summary>
         bool NotifyClosing();
         void NotifyNativeGuestFocused(object nativeGuest);

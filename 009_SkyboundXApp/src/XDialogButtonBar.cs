@@ -41,14 +41,14 @@ namespace Skybound.XApp
             // them whenever the buttons, the default result or AssignDialogViewButtons change.
             DialogViewChannel().ApplyPatch(dv => AssignDialogViewButtonsChannel()
                                                         .ApplyPatchWhenTrue(() => Channel.Zip(ButtonsChannel().DefaultIfEmpty(), DefaultResultChannel(), (buttons, defaultResult) => new { buttons, defaultResult })
-                                                                                         .ApplyPatch(opt =>
+                                                                                         .SubscribeLatest(opt =>
                                                                                          {
                                                                                              // With no value yet, the combined option is null, so
                                                                                              // this would throw. It depends on DefaultIfEmpty
                                                                                              // having supplied a value.
                                                                                              dv.AcceptButton = GetButtonForResult(opt.GetValueOrDefault(null).defaultResult);
                                                                                              dv.CancelButton = GetButtonForResult(XDialogResult.Cancel);
-                                                                                         }))
+                                                                                         }).Cancel)
                        );
         }
 

@@ -1096,6 +1096,16 @@ namespace Skybound.XApp
 			get { return NativeGuest != null; }
 		}
 
+		public bool FocusFirstChild()
+		{
+			return FocusFirstChild(null);
+		}
+
+		public bool FocusLastChild()
+		{
+			return FocusLastChild(null);
+		}
+
 		public bool FocusFirstChild(XView after)
 		{
 			if (HasChildViews || ModalChildContainer != null)

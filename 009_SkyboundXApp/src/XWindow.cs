@@ -77,6 +77,7 @@ namespace Skybound.XApp
 		private static readonly List<XWindow> _TopLevelWindows = new List<XWindow>();
 		private readonly List<XWindow> _OwnedWindows = new List<XWindow>();
 		private bool _IsShown;
+		private bool _WasClosed;
 
 		/// <summary>
 		/// The shown windows that have no parent window, in the order they were shown.
@@ -168,6 +169,7 @@ namespace Skybound.XApp
 				return;
 
 			window._IsShown = true;
+			window._WasClosed = false;
 			WindowList(window.ParentWindow).Add(window);
 			window.OnIsShownChanged(EventArgs.Empty);
 		}
@@ -223,13 +225,14 @@ namespace Skybound.XApp
 		public bool IsResizing { get; private set; }
 
 		/// <summary>
-		/// Bounds set by the application are passed on to the native window; bounds the native
-		/// window reports come in through NotifyBoundsChanged and are not sent back. A new size
-		/// lays the window's views out again, unless the size came from that layout.
+		/// Bounds set by the application are passed on to the native window, unless it was
+		/// closed; bounds the native window reports come in through NotifyBoundsChanged and are
+		/// not sent back. A new size lays the window's views out again, unless the size came from
+		/// that layout.
 		/// </summary>
 		protected override void OnOffsetBoundsChanged(XBoundsChangedEventArgs e)
 		{
-			if (e.Source == XBoundsChangedSource.Application)
+			if (e.Source == XBoundsChangedSource.Application && !_WasClosed)
 				NativeWindow.SetBounds(OffsetBounds);
 
 			if (e.OldBounds.Size != Size && !IsApplyingLayoutSize)
@@ -926,6 +929,7 @@ namespace Skybound.XApp
 				return;
 
 			_IsShown = false;
+			_WasClosed = true;
 			WindowList(ParentWindow).Remove(this);
 
 			ReleaseMouseCapture();

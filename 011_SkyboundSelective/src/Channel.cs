@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 #endregion
 
@@ -889,6 +890,33 @@ namespace Skybound.Selective {
 				var value = enumerator.GetLatest(out hasValue);
 				onNext(new Optional<T>(value, hasValue));
 			});
+		}
+
+		/// <summary>
+		/// Returns a task that completes with the first value the channel produces; the subscription
+		/// ends once the value has arrived.
+		/// </summary>
+		/// <typeparam name="T">The type of the elements of source.</typeparam>
+		/// <param name="source">The source channel.</param>
+		/// <returns>A task whose result is the channel's first value.</returns>
+		public static Task<T> ValueTask<T> (this IChannel<T> source) {
+			if (source == null) {
+				throw new ArgumentNullException("source");
+			}
+			var completion = new TaskCompletionSource<T>();
+			ICancellable subscription = null;
+			subscription = source.Subscribe(enumerator => {
+				bool hasValue;
+				var value = enumerator.GetLatest(out hasValue);
+				if (hasValue && completion.TrySetResult(value) && subscription != null) {
+					subscription.Cancel();
+				}
+			});
+			// A value that arrived during Subscribe completed the task before the handle existed.
+			if (completion.Task.IsCompleted) {
+				subscription.Cancel();
+			}
+			return completion.Task;
 		}
 
 		/// <summary>

@@ -475,6 +475,20 @@ namespace Skybound.Selective {
 		}
 
 		/// <summary>
+		/// Produces the first item of the selector, or no value while it is empty.
+		/// </summary>
+		public static IChannel<T> First<T> (this ISelector<T> source) {
+			return Evaluate(source, items => items.Count > 0 ? Optional.Value(items[0]) : Optional<T>.Empty);
+		}
+
+		/// <summary>
+		/// Produces the last item of the selector, or no value while it is empty.
+		/// </summary>
+		public static IChannel<T> Last<T> (this ISelector<T> source) {
+			return Evaluate(source, items => items.Count > 0 ? Optional.Value(items[items.Count - 1]) : Optional<T>.Empty);
+		}
+
+		/// <summary>
 		/// Produces the result of applying an accumulator over the items of the selector, in order,
 		/// starting from the seed.
 		/// </summary>
@@ -609,6 +623,76 @@ namespace Skybound.Selective {
 					}
 				}
 			};
+		}
+
+		/// <summary>
+		/// Returns a patch that keeps a list's items in step with the items of the selector: an inserted
+		/// item takes the list item whose source equals it, or a new one from <paramref name="create"/>,
+		/// and a removed item leaves the list. The action the patch returns ends the subscription and
+		/// removes the items the patch put in.
+		/// </summary>
+		public static Func<IList<TTarget>, Action> ApplyPatchConversion<TSource, TTarget> (ISelector<TSource> source, Func<TTarget, TSource> getSource, Func<TSource, TTarget> create, Func<TSource, TSource, bool> equals) {
+			if (source == null) {
+				throw new ArgumentNullException("source");
+			}
+			if (getSource == null) {
+				throw new ArgumentNullException("getSource");
+			}
+			if (create == null) {
+				throw new ArgumentNullException("create");
+			}
+			if (equals == null) {
+				throw new ArgumentNullException("equals");
+			}
+			return list => {
+				var placed = new List<TTarget>();
+				var subscription = source.SubscribeRevisions(revision => {
+					if (revision.Operation == RevisionOperation.Insert) {
+						int existing = IndexOf(list, item => !placed.Contains(item) && equals(getSource(item), revision.Item));
+						TTarget target;
+						if (existing >= 0) {
+							target = list[existing];
+							list.RemoveAt(existing);
+						} else {
+							target = create(revision.Item);
+						}
+						list.Insert(revision.Index, target);
+						placed.Add(target);
+					} else {
+						placed.Remove(list[revision.Index]);
+						list.RemoveAt(revision.Index);
+					}
+				});
+				return () => {
+					subscription.Cancel();
+					foreach (var target in placed) {
+						list.Remove(target);
+					}
+					placed.Clear();
+				};
+			};
+		}
+
+		private static int IndexOf<T> (IList<T> list, Func<T, bool> match) {
+			for (int i = 0; i < list.Count; i++) {
+				if (match(list[i])) {
+					return i;
+				}
+			}
+			return -1;
+		}
+
+		/// <summary>
+		/// Applies a patch to a list and returns the action that undoes it.
+		/// </summary>
+		public static Action Apply<T> (this IList<T> list, Func<IList<T>, Action> patch) {
+			if (list == null) {
+				throw new ArgumentNullException("list");
+			}
+			if (patch == null) {
+				throw new ArgumentNullException("patch");
+			}
+			return patch(list);
 		}
 
 		/// <summary>

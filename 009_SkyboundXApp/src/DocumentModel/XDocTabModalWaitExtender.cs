@@ -26,7 +26,7 @@ namespace Skybound.XApp.DocumentModel
 
 							modalWaitView = new XModalWaitView()
 							{
-								Position = Layout.StackPosition.Fill,
+								Position = Responsive.Layout.StackPosition.Fill,
 								BoundsRequestNoResize = true,
 								BoundsRequestAlignment = RectAlignment.Center,
 								SizeRequestMinimum = new Size32(32, 32)

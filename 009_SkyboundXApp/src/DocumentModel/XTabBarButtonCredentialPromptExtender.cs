@@ -21,13 +21,13 @@ namespace Skybound.XApp.DocumentModel
 		{
 			// The prompt's modal parent follows the tab's child view; credential events are hooked
 			// only while the tab is a DocTab.
-			return Channel.Create(
+			var detachChildView = Channel.Create(
 				() => Source.ChildView,
 				handler => Source.ChildViewChanged += handler,
 				handler => Source.ChildViewChanged -= handler
-			).ApplyPatch(childView => CredentialPrompt.ModalParent = childView.GetValueOrDefault(null)).Chain(
-			   base.OnAttachAction(),
-			   Source.UITab.If<DocTab>().ApplyPatch(tab =>
+			).SubscribeLatest(childView => CredentialPrompt.ModalParent = childView.GetValueOrDefault(null));
+			var detachBase = base.OnAttachAction();
+			var detachTab = Source.DocTabChannel().ApplyPatch(tab =>
 			   {
 			   	tab.CredentialRequired += CredentialPrompt.CredentialRequired;
 			   	tab.CredentialValidated += CredentialPrompt.CredentialValidated;
@@ -36,8 +36,8 @@ namespace Skybound.XApp.DocumentModel
 			   			tab.CredentialRequired -= CredentialPrompt.CredentialRequired;
 			   			tab.CredentialValidated -= CredentialPrompt.CredentialValidated;
 			   		};
-			   })
-			);
+			   });
+			return () => { detachTab(); if (detachBase != null) detachBase(); detachChildView.Cancel(); };
 		}
 
 		[EventHandler]

@@ -21,18 +21,18 @@ namespace Skybound.XApp.DocumentModel
 		{
 			// The certificate prompt's modal parent follows the tab's child view, and its handler
 			// is attached only while the tab is a DocTab.
-			return Channel.Create(
+			var detachChildView = Channel.Create(
 				() => Source.ChildView,
 				handler => Source.ChildViewChanged += handler,
 				handler => Source.ChildViewChanged -= handler
-			).ApplyPatch(childView => UntrustedCertificatePrompt.ModalParent = childView.GetValueOrDefault(null)).Chain(
-				base.OnAttachAction(),
-				Source.UITab.If<DocTab>().ApplyPatch(tab =>
+			).SubscribeLatest(childView => UntrustedCertificatePrompt.ModalParent = childView.GetValueOrDefault(null));
+			var detachBase = base.OnAttachAction();
+			var detachTab = Source.DocTabChannel().ApplyPatch(tab =>
 				{
 					tab.CertificateUntrusted += UntrustedCertificatePrompt.CertificateUntrusted;
 					return () => tab.CertificateUntrusted -= UntrustedCertificatePrompt.CertificateUntrusted;
-				})
-			);
+				});
+			return () => { detachTab(); if (detachBase != null) detachBase(); detachChildView.Cancel(); };
 		}
 
 		[EventHandler]

@@ -258,7 +258,7 @@ namespace Skybound.XApp.Storage
 			// time the shown state turns true.
 			Channel.ApplyPatchWhenTrue(dialogIsShownChannel, delegate
 			{
-				return this.OriginTabBar.Buttons.Apply(Selector.ApplyPatchConversion(selector, GetUri, CreateOriginTabBarButton, ObjectExtensions.ReferenceEquals));
+				return this.OriginTabBar.Buttons.Apply(Selector.ApplyPatchConversion(selector, GetUri, CreateOriginTabBarButton, object.ReferenceEquals));
 			});
 
 			// Picks the origin button matching InitialUri and opens its connection. The network
