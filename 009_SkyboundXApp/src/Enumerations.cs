@@ -21,6 +21,7 @@ namespace Skybound.XApp {
         Question,
         SecurityPrompt,
         Download,
+        Application,
     }
 
     // keep in sync with FlashWindowService
@@ -284,6 +285,8 @@ namespace Skybound.XApp {
         AcceptButton  = 1 << 14,
         WindowInactive = 1 << 15,
         DarkBackground = 1 << 16,
+        Active         = 1 << 17,
+        PrimarySelection = 1 << 18,
         MouseFlags    = Hot | Pressed | DropDownButtonHot | DropDownButtonPressed,
     }
 

@@ -6,6 +6,11 @@ namespace Skybound.XApp
 	/// </summary>
 	public static class XThemeFlagsExtensions
 	{
+		public static XThemeFlags Without(this XThemeFlags flags, XThemeFlags remove)
+		{
+			return flags & ~remove;
+		}
+
 		/// <summary>
 		/// True when Hot is set in flags.
 		/// </summary>

@@ -38,7 +38,7 @@ namespace Skybound
 		/// <summary>
 		/// Returns true when the sequence is null or has no elements.
 		/// </summary>
-		public static bool IsNullOrEmpty<T>(IEnumerable<T> sequence)
+		public static bool IsNullOrEmpty<T>(this IEnumerable<T> sequence)
 		{
 			return sequence == null || !sequence.Any();
 		}

@@ -106,7 +106,7 @@ namespace Skybound.XApp.Cairo
         {
             if (Source.IconImage != null)
             {
-                Source.IconImage.Draw(e, e.Bounds, 256, XThemeFlags.Default);
+                Source.IconImage.Draw(e, e.Bounds, 256, XThemeFlags.None);
             }
             else
             {
@@ -125,7 +125,7 @@ namespace Skybound.XApp.Cairo
                     default: return;
                 }
 
-                image.Draw(e.Context(), e.Bounds, 256, XThemeFlags.Default);
+                image.Draw(e.Context(), e.Bounds, 256, XThemeFlags.None);
             }
         }
 
@@ -145,7 +145,7 @@ namespace Skybound.XApp.Cairo
             {
                 // A text field is at least 150 wide, or 80 for a password field, and never
                 // narrower than its own request.
-                return Size32.Max((new Size32((view.GetProperty<XAlertFieldType>(typeof(XAlertFieldType)) == XAlertFieldType.Password) ? 80 : 150, 0)).ScaleCopy(), proceed(view, sizeInput));
+                return Size32.Max((new Size32((view.GetProperty<XAlertFieldType>(typeof(XAlertFieldType), XAlertFieldType.Text) == XAlertFieldType.Password) ? 80 : 150, 0)).ScaleCopy(), proceed(view, sizeInput));
             }
             else
             {

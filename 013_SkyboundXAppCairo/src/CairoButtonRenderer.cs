@@ -488,7 +488,7 @@ public class CairoButtonRenderer<TButton> : XButtonRenderer<TButton>, ICairoButt
 		// The mark is also shown while pressed, as a preview of the checked state.
 		if (flags.IsChecked() || flags.IsPressed())
 		{
-			addGlyphShape(e.Context(), bounds.ToRect32().AlignCopy(glyphSize));
+			addGlyphShape(e.Context(), bounds.ToRect32().AlignCopy(glyphSize, RectAlignment.Center));
 			e.Context().Fill(GetGlyphContentBrush(flags));
 		}
 	}
@@ -656,7 +656,7 @@ public class CairoButtonRenderer<TButton> : XButtonRenderer<TButton>, ICairoButt
 					me.ShadowBrush = Brush.FromGray(0, 48);
 				}
 			}
-			else if (Source.Kind == XButtonKind.TextButton)
+			else if (Source.Kind == XButtonKind.HyperLink)
 			{
 				// Text buttons draw as accent-coloured links, underlined except while hot, with a
 				// translucent highlight when focused.

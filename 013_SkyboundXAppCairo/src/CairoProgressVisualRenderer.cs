@@ -53,8 +53,8 @@ namespace Skybound.XApp.Cairo
 		protected virtual void DrawBackground (object sender, XDrawEventArgs e)
 		{
 			var progressVisual = e.Target as XProgressVisual;
-			if (progressVisual.Appearance == XProgressAppearance.ProgressBarHorizontal ||
-				progressVisual.Appearance == XProgressAppearance.ProgressBarVertical)
+			if (progressVisual.Appearance == XProgressAppearance.Horizontal ||
+				progressVisual.Appearance == XProgressAppearance.Vertical)
 			{
 				var c = e.Context ();
 				// The frame is inset for a 1-pixel stroke, and the fill is deflated by 2 to sit
@@ -62,7 +62,7 @@ namespace Skybound.XApp.Cairo
 				c.StrokeRect (CairoTheme.Dark ? Brush.FromGray (24) : Brush.FromGray (192), e.Bounds.AdjustForStroke (1));
 				c.FillRect (Brush.FromHsl (152, 192, 128), GetFilledRect (e, e.Bounds.DeflateCopy (2)));
 			}
-			else if (progressVisual.Appearance == XProgressAppearance.Indeterminate)
+			else if (progressVisual.Appearance == XProgressAppearance.Elliptical)
 			{
 				// The spinner phase is driven by the animation's elapsed time.
 				SpinningProgress.Draw (e.Context (), e.Bounds, (int) progressVisual.CurrentAnimationDuration);
@@ -87,9 +87,9 @@ namespace Skybound.XApp.Cairo
 				// Clips the block to the bar so it never draws outside it at either end.
 				filledRect.Intersect (barBounds);
 			}
-			else if (progressVisual.Appearance == XProgressAppearance.ProgressBarHorizontal)
+			else if (progressVisual.Appearance == XProgressAppearance.Horizontal)
 				filledRect.Width *= progressVisual.Progress;
-			else if (progressVisual.Appearance == XProgressAppearance.ProgressBarVertical)
+			else if (progressVisual.Appearance == XProgressAppearance.Vertical)
 				filledRect.Top += filledRect.Height * (1 - progressVisual.Progress);
 			return filledRect;
 		}

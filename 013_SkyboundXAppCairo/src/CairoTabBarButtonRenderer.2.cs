@@ -80,7 +80,7 @@ namespace Skybound.XApp.Cairo
 		{
 			// Follows the dialog font's height but is never smaller than 15 pixels, so small fonts
 			// still leave a clickable button.
-			return Math.Max(15, (int)(XPlatform.Current.DialogFont.Get().GetFontFace().Metrics.HeightWithoutLineGap + 1.ScaleY()));
+			return Math.Max(15, (int)(XPlatform.Current.DialogFont.GetFontFace().Metrics.HeightWithoutLineGap + 1.ScaleY()));
 		}
 
 		public override XThemeFlags ThemeFlags

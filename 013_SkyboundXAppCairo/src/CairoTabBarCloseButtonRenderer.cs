@@ -33,7 +33,7 @@ namespace Skybound.XApp.Cairo
 				);
 			}
 
-			if (NullSafe.IfNotNull(Source.ParentVisual as XTabBarButton, tabBarButton => tabBarButton.CloseButtonIcon == XTabBarCloseButtonIcon.Power))
+			if (NullSafe.IfNotNull(Source.ParentVisual as XTabBarButton, tabBarButton => tabBarButton.CloseButtonIcon == XTabBarCloseButtonIcon.PowerSymbol))
 			{
 				// The power icon is drawn in a rectangle 2 scaled pixels larger, aligned left and
 				// centred.

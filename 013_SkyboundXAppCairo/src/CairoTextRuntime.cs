@@ -366,13 +366,13 @@ namespace Skybound.XApp.Cairo
 
 						TextRowFrame rowFrame = layout.GetRowFrames().ElementAtOrDefault(clusterFrame.RowIndex);
 
-						// The row baseline is added to the cluster top. Single, double and dashed
+						// The row baseline is added to the cluster top. Solid, double and dashed
 						// lines all start one thickness below the baseline.
 						int top = (int)(clusterBounds.Y + rowFrame.Baseline);
 
 						switch (span.Value.UnderlineStyle)
 						{
-							case TextLineStyle.Single:
+							case TextLineStyle.Solid:
 								context.FillRect(brush, new RectD(clusterBounds.X, top + thickness, clusterBounds.Width, thickness));
 								break;
 
@@ -384,13 +384,12 @@ namespace Skybound.XApp.Cairo
 								context.Fill(brush);
 								break;
 
-							case TextLineStyle.SingleDashed:
-							case TextLineStyle.DoubleDashed:
-								// Dashes are 4:2 times the thickness for DoubleDashed and 1:1 for
-								// SingleDashed. Despite the name, DoubleDashed draws only one
-								// line.
-								int dashLength = span.Value.UnderlineStyle == TextLineStyle.DoubleDashed ? 4 : 1;
-								int gapLength = span.Value.UnderlineStyle == TextLineStyle.DoubleDashed ? 2 : 1;
+							case TextLineStyle.Dotted:
+							case TextLineStyle.Dashed:
+								// Dashes are 4:2 times the thickness for Dashed and 1:1 for
+								// Dotted.
+								int dashLength = span.Value.UnderlineStyle == TextLineStyle.Dashed ? 4 : 1;
+								int gapLength = span.Value.UnderlineStyle == TextLineStyle.Dashed ? 2 : 1;
 								// A stroke is centred on its path, so half a thickness is added to
 								// fill the same band as the Single style.
 								double origin = top + thickness + thickness / 2d;

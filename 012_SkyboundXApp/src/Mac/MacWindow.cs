@@ -846,7 +846,7 @@ namespace Skybound.XApp.Mac
         {
             if (this.XWindow != null && (XWindow.PressedMouseButtons & XMouseButtons.Left) == XMouseButtons.Left)
             {
-                MacPlatform.SafeSendMouseEvent(XVisual.MouseUpEvent, this.XWindow.MousePosition, XMouseButtons.Left, Point32.Empty);
+                MacPlatform.SafeSendMouseEvent(XVisual.MouseUpEvent, this.XWindow.Translate(XTranslation.WindowToScreen, this.XWindow.MousePosition), XMouseButtons.Left, Point32.Empty);
             }
         }
 

@@ -3,6 +3,6 @@ namespace Skybound.Responsive.Storage {
 		/// <summary>
 		/// Internal is 0, so an unset status reads as Internal.
 		/// </summary>
-		Internal, NotConnected, CredentialRequired, InvalidFileName, InvalidPath, InvalidPattern, ChangeDirectoryFailed
+		Internal, NotConnected, CredentialRequired, InvalidFileName, InvalidPath, InvalidPattern, ChangeDirectoryFailed, AccessDenied, CertificateError
 	}
 }
