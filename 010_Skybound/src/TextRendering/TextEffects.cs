@@ -388,9 +388,9 @@ namespace Skybound.TextRendering
             set
             {
                 Flags &= ~UNDERLINE_MASK;
-                // The style is masked to two bits before the bias is added, so only styles 0-3
-                // survive and the stored value stays within 1-4.
-                Flags |= ((int)value & 3) + 1;
+                // The style is masked to three bits before the bias is added; styles 0-4 (Solid to
+                // None) are stored as 1-5.
+                Flags |= ((int)value & 7) + 1;
             }
         }
 

@@ -3,6 +3,10 @@ namespace Skybound.TextRendering {
 		/// <summary>
 		/// Solid is 0 and so is the default.
 		/// </summary>
-		Solid, Dotted, Dashed, Double
+		Solid, Dotted, Dashed, Double,
+		/// <summary>
+		/// No line is drawn.
+		/// </summary>
+		None
 	}
 }

@@ -42,7 +42,7 @@ namespace Skybound.XApp.CoreText
 			context.ClipSave(clipRegion);
 			// The Source operator replaces the pixels under the layout instead of blending with
 			// them.
-			context.FillRect(Brush.FromGray(gray256: 127, alpha256: 256), new RectD(topLeftOrigin, layoutSize), CompositingOperator.Source);
+			context.FillRect(Brush.FromGray(gray256: 127, alpha256: 1), new RectD(topLeftOrigin, layoutSize), CompositingOperator.Source);
 			context.Restore();
 
 			//get a CGContext

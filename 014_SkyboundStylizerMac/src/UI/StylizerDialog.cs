@@ -1,0 +1,57 @@
+namespace Skybound.Stylizer.UI
+{
+	using System.Collections.Generic;
+	using ApplicationServices;
+	using Responsive.DocumentModel;
+	using Responsive.Layout;
+	using Selective;
+	using XApp;
+	using XApp.DocumentModel;
+
+	/// <summary>
+	/// A document window: a tab bar with one tab for each open style sheet.
+	/// </summary>
+	public class StylizerDialog : XDialog
+	{
+		public readonly XTabBar TabBar = new XTabBar { Position = StackPosition.Top };
+
+		public StylizerDialog()
+		{
+			Title = AppInfo.ProductName;
+			Subviews.Add(TabBar);
+		}
+
+		protected override IDocUITab CreateDocUITab(DocFileType fileType)
+		{
+			var editor = new StyleSheetEditorView { Position = StackPosition.Fill };
+			var button = new XTabBarButton { HasCloseButton = true, ChildView = editor };
+			button.FileTypes.Add(fileType);
+
+			// The tab asks for passwords and about untrusted certificates, shows its load errors
+			// and waits modally while it loads.
+			new XTabBarButtonCredentialPromptExtender { Source = button };
+			new XTabBarButtonUntrustedCertificatePromptExtender { Source = button };
+			button.DocTabChannel().ApplyPatch(tab =>
+			{
+				var loadError = new XDocTabLoadErrorExtender { Source = tab };
+				var modalWait = new XDocTabModalWaitExtender { Source = tab };
+				var detachEditor = editor.ShowDocTab(tab);
+				return () =>
+				{
+					detachEditor();
+					modalWait.Source = null;
+					loadError.Source = null;
+				};
+			});
+
+			Subviews.Add(editor);
+			TabBar.Buttons.Add(button);
+			return button;
+		}
+
+		protected override IList<IDocUITab> DocUITabs
+		{
+			get { return TabBar.UITabs; }
+		}
+	}
+}
