@@ -1,7 +1,6 @@
 namespace Skybound.Stylizer.UI
 {
 	using System.Collections.Generic;
-	using ApplicationServices;
 	using Responsive.DocumentModel;
 	using Responsive.Layout;
 	using Selective;
@@ -17,7 +16,6 @@ namespace Skybound.Stylizer.UI
 
 		public StylizerDialog()
 		{
-			Title = AppInfo.ProductName;
 			Subviews.Add(TabBar);
 		}
 
