@@ -321,7 +321,7 @@ namespace Skybound.XApp.CoreText
                 if (span.Value.ShouldSerializeUnderlineStyle() || span.Value.ShouldSerializeUnderlineThickness())
                 {
                     if (span.Value.UnderlineStyle == TextLineStyle.Double) AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Double), range);
-                    else AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Single), range);
+                    else if (span.Value.UnderlineStyle != TextLineStyle.None) AttributedString.AddAttribute(NSStringAttributeKey.UnderlineStyle, NSNumber.FromObject(NSUnderlineStyle.Single), range);
                 }
 
                 runPos += span.Length;
