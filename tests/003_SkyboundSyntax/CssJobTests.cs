@@ -33,6 +33,7 @@ namespace Skybound.Tests.Syntax
 			Assert.Equal(new[] { "font-style", "font-variant", "font-weight", "font-size", "line-height", "font-family" }, font.SubPropertyDeclarations.Select(d => d.CssProperty.DisplayName));
 			Assert.Equal("bold", font.SubPropertyDeclarations[2].SpanSequence.ToString());
 			Assert.Equal("1.5", font.SubPropertyDeclarations[4].SpanSequence.ToString());
+			Assert.Equal("Arial, serif", font.SubPropertyDeclarations[5].SpanSequence.ToString());
 
 			var query = ((CssMediaRule)rules[1]).MediaQueryList.MediaQueries.Single();
 			Assert.Equal("screen", query.MediaType);
