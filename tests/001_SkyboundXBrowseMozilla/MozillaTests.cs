@@ -27,6 +27,7 @@ namespace Skybound.Tests.XBrowseMozilla
 		}
 	}
 
+	[Collection("XBrowsePlatform")]
 	public class MozillaTests
 	{
 		[Fact]
