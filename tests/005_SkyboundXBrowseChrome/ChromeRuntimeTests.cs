@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Skybound.XBrowse;
 using Skybound.XBrowse.Chrome;
+using Skybound.XBrowse.Mozilla;
 using Xunit;
 
 namespace Skybound.Tests.XBrowse.Chrome
@@ -32,6 +34,19 @@ namespace Skybound.Tests.XBrowse.Chrome
 			finally
 			{
 				osField.SetValue(null, os);
+			}
+		}
+
+		[Fact]
+		public void MacPlatformKnowsTheEngineArchivesOfTheBuiltLibraries()
+		{
+			// Shares the collection with the test above, which fakes a Windows OSVersion for a while.
+			Assert.True(IntPtr.Size == 8 && Environment.OSVersion.Platform != PlatformID.Win32NT);
+			var platform = new MacBrowsePlatform();
+			foreach (var identity in new[] { ChromeRuntime.BrowserFactoryIdentity, Xpcom.BrowserFactoryIdentity })
+			{
+				Assert.NotEqual(0, platform.GetFactoryFileSize(identity));
+				Assert.NotEmpty(platform.GetFactoryMD5(identity));
 			}
 		}
 	}
