@@ -25,12 +25,6 @@ namespace Skybound.XBrowse.Mozilla
 	[Flags]
 	public enum MozWindowFlags : uint
 	{
-		None = 0,
-		Default = 0x00000001,
-		WindowPopup = 0x00008000,
-		Modal = 0x20000000,
-		OpenAsDialog = 0x40000000,
-		OpenAsChrome = 0x80000000
 	}
 
 	/// <summary>

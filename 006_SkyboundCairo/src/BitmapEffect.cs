@@ -24,21 +24,6 @@ namespace Skybound.Cairo
 			surface.MarkDirty();
 		}
 
-		/// <summary>
-		/// Returns a new surface of the same size and pixel scale holding <paramref name="source"/>
-		/// with the effect applied.
-		/// </summary>
-		public ImageSurface ApplyCopy(ImageSurface source)
-		{
-			var result = new ImageSurface(PixelFormat.Argb32, source.Width, source.Height).SetPixelScale(source.GetPixelScale());
-			var area = new Rect32(0, 0, source.Width, source.Height);
-			source.Flush();
-			result.Flush();
-			PreclippedApply(GetSlice(source, area), GetSlice(result, area));
-			result.MarkDirty();
-			return result;
-		}
-
 		static unsafe BitmapSlice GetSlice(ImageSurface surface, Rect32 area)
 		{
 			IntPtr scan0 = new IntPtr((byte*)surface.GetDataPointer() + area.Y * surface.Stride + area.X * 4);

@@ -61,13 +61,7 @@ namespace Skybound.Cairo
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_set_line_cap(HandleRef cairo_t, LineCap line_cap);
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern LineCap cairo_get_line_cap(HandleRef cairo_t);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_set_dash(HandleRef cairo_t, double[] dashes, int num_dashes, double offset);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern int cairo_get_dash_count(HandleRef cairo_t);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern void cairo_get_dash(HandleRef cairo_t, [Out] double[] dashes, out double offset);
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_set_matrix(HandleRef cairo_t, Matrix matrix);
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -76,10 +70,6 @@ namespace Skybound.Cairo
 		static extern void cairo_translate(HandleRef cairo_t, double tx, double ty);
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_scale(HandleRef cairo_t, double sx, double sy);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern void cairo_set_scaled_font(HandleRef cairo_t, HandleRef scaled_font);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern IntPtr cairo_get_scaled_font(HandleRef cairo_t);
 
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_new_path(HandleRef cairo_t);
@@ -128,8 +118,6 @@ namespace Skybound.Cairo
 		static extern void cairo_paint_with_alpha(HandleRef cairo_t, double alpha);
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		static extern void cairo_mask_surface(HandleRef cairo_t, HandleRef cairo_surface_t, double surface_x, double surface_y);
-		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
-		static extern void cairo_show_text(HandleRef cairo_t, byte[] utf8);
 
 		#endregion
 
@@ -241,22 +229,14 @@ namespace Skybound.Cairo
 
 		public LineCap LineCap
 		{
-			get { return cairo_get_line_cap(this); }
 			set { cairo_set_line_cap(this, value); }
 		}
 
 		/// <summary>
-		/// Gets or sets the dash pattern of strokes; a style without dashes draws solid lines.
+		/// Sets the dash pattern of strokes; a style without dashes draws solid lines.
 		/// </summary>
 		public DashStyle DashStyle
 		{
-			get
-			{
-				double offset;
-				var dashes = new double[cairo_get_dash_count(this)];
-				cairo_get_dash(this, dashes, out offset);
-				return new DashStyle(dashes, offset);
-			}
 			set
 			{
 				var dashes = value.Dashes ?? new double[0];
@@ -276,15 +256,6 @@ namespace Skybound.Cairo
 				return matrix;
 			}
 			set { cairo_set_matrix(this, value); }
-		}
-
-		/// <summary>
-		/// Gets or sets the font that <see cref="ShowText"/> draws with.
-		/// </summary>
-		public ScaledFont ScaledFont
-		{
-			get { return ScaledFont.FromHandle(cairo_get_scaled_font(this)); }
-			set { cairo_set_scaled_font(this, value); }
 		}
 
 		#endregion
@@ -620,13 +591,6 @@ namespace Skybound.Cairo
 			Stroke(source);
 		}
 
-		public void StrokeRoundRect(IDrawingSource source, RectD rect, RectRadiusD radius)
-		{
-			cairo_new_path(this);
-			AddRoundRect(rect, radius);
-			Stroke(source);
-		}
-
 		public void StrokeLine(IDrawingSource source, double x1, double y1, double x2, double y2)
 		{
 			cairo_new_path(this);
@@ -796,19 +760,6 @@ namespace Skybound.Cairo
 		public void MaskPaint(Surface mask, double x, double y)
 		{
 			cairo_mask_surface(this, mask, x, y);
-		}
-
-		#endregion
-
-		#region Text
-
-		/// <summary>
-		/// Draws <paramref name="text"/> with <see cref="ScaledFont"/> and the current source,
-		/// starting at the current point on the baseline, and moves the current point past it.
-		/// </summary>
-		public void ShowText(string text)
-		{
-			cairo_show_text(this, StringToUTF8(text));
 		}
 
 		#endregion

@@ -26,9 +26,6 @@ namespace Skybound.MacLibrary
 		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRunLoopTimerCreate")]
 		static extern IntPtr CFRunLoopTimerCreate(IntPtr allocator, CFAbsoluteTime fireDate, Double interval, IntPtr flags, IntPtr order, NativeCallBack callout, IntPtr context);
 
-		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRunLoopTimerGetNextFireDate")]
-		static extern CFAbsoluteTime CFRunLoopTimerGetNextFireDate(IntPtr timer);
-
 		[DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRunLoopTimerSetNextFireDate")]
 		static extern void CFRunLoopTimerSetNextFireDate(IntPtr timer, CFAbsoluteTime fireDate);
 
@@ -78,11 +75,10 @@ namespace Skybound.MacLibrary
 		}
 
 		/// <summary>
-		/// Gets or sets the next time the timer fires.
+		/// Sets the next time the timer fires.
 		/// </summary>
 		public CFAbsoluteTime NextFireDate
 		{
-			get { return CFRunLoopTimerGetNextFireDate(Pointer); }
 			set { CFRunLoopTimerSetNextFireDate(Pointer, value); }
 		}
 

@@ -22,14 +22,12 @@ namespace Skybound.XApp
 
 		private readonly XWindowDecorations _Decorations;
 		private readonly XWindowInputKind _InputKind;
-		private readonly XWindowSurfaceKind _SurfaceKind;
 		private readonly LayoutManager _LayoutManager;
 
 		public XWindow(XWindowDecorations decorations, XWindowInputKind inputKind, XWindowSurfaceKind surfaceKind)
 		{
 			_Decorations = decorations;
 			_InputKind = inputKind;
-			_SurfaceKind = surfaceKind;
 
 			// A window is its own window, so translations treat its offset space as the screen.
 			Window = this;
@@ -46,11 +44,6 @@ namespace Skybound.XApp
 		public XWindowInputKind InputKind
 		{
 			get { return _InputKind; }
-		}
-
-		public XWindowSurfaceKind SurfaceKind
-		{
-			get { return _SurfaceKind; }
 		}
 
 		private IXNativeWindow _NativeWindow;

@@ -133,11 +133,6 @@ namespace Skybound
 			return new Padding32(a._Left + b._Left, a._Top + b._Top, a._Right + b._Right, a._Bottom + b._Bottom);
 		}
 
-		public static Padding32 operator -(Padding32 a, Padding32 b)
-		{
-			return new Padding32(a._Left - b._Left, a._Top - b._Top, a._Right - b._Right, a._Bottom - b._Bottom);
-		}
-
 		/// <summary>
 		/// A single number gives the same space on all four edges.
 		/// </summary>
@@ -149,11 +144,6 @@ namespace Skybound
 		public static implicit operator PaddingD(Padding32 padding)
 		{
 			return new PaddingD(padding._Left, padding._Top, padding._Right, padding._Bottom);
-		}
-
-		public override string ToString()
-		{
-			return string.Format("{0}, {1}, {2}, {3}", _Left, _Top, _Right, _Bottom);
 		}
 	}
 }

@@ -6,13 +6,8 @@ namespace Skybound
 	/// Represents the space along the four edges of a rectangle with double precision accuracy.
 	/// </summary>
 	[Serializable]
-	public struct PaddingD : IEquatable<PaddingD>
+	public struct PaddingD
 	{
-		/// <summary>
-		/// All four edges are zero.
-		/// </summary>
-		public static readonly PaddingD Empty = new PaddingD();
-
 		private double _Left;
 		private double _Top;
 		private double _Right;
@@ -88,67 +83,11 @@ namespace Skybound
 		}
 
 		/// <summary>
-		/// Gets whether all four edges are zero.
-		/// </summary>
-		public bool IsEmpty
-		{
-			get { return _Left == 0 && _Top == 0 && _Right == 0 && _Bottom == 0; }
-		}
-
-		/// <summary>
-		/// Returns the larger value of each edge.
-		/// </summary>
-		public static PaddingD Max(PaddingD a, PaddingD b)
-		{
-			return new PaddingD(Math.Max(a._Left, b._Left), Math.Max(a._Top, b._Top), Math.Max(a._Right, b._Right), Math.Max(a._Bottom, b._Bottom));
-		}
-
-		public bool Equals(PaddingD other)
-		{
-			return _Left == other._Left && _Top == other._Top && _Right == other._Right && _Bottom == other._Bottom;
-		}
-
-		public override bool Equals(object obj)
-		{
-			return obj is PaddingD && Equals((PaddingD)obj);
-		}
-
-		public override int GetHashCode()
-		{
-			return _Left.GetHashCode() ^ (_Top.GetHashCode() << 8) ^ (_Right.GetHashCode() << 16) ^ (_Bottom.GetHashCode() << 24);
-		}
-
-		public static bool operator ==(PaddingD a, PaddingD b)
-		{
-			return a.Equals(b);
-		}
-
-		public static bool operator !=(PaddingD a, PaddingD b)
-		{
-			return !a.Equals(b);
-		}
-
-		public static PaddingD operator +(PaddingD a, PaddingD b)
-		{
-			return new PaddingD(a._Left + b._Left, a._Top + b._Top, a._Right + b._Right, a._Bottom + b._Bottom);
-		}
-
-		public static PaddingD operator -(PaddingD a, PaddingD b)
-		{
-			return new PaddingD(a._Left - b._Left, a._Top - b._Top, a._Right - b._Right, a._Bottom - b._Bottom);
-		}
-
-		/// <summary>
 		/// A single number gives the same space on all four edges.
 		/// </summary>
 		public static implicit operator PaddingD(double all)
 		{
 			return new PaddingD(all);
-		}
-
-		public override string ToString()
-		{
-			return string.Format("{0}, {1}, {2}, {3}", _Left, _Top, _Right, _Bottom);
 		}
 	}
 }

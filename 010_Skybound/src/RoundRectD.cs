@@ -1,12 +1,10 @@
-using System;
-
 namespace Skybound
 {
 	/// <summary>
 	/// A rectangle with rounded corners: the rectangle and the radius of each corner. Inflating or
 	/// deflating moves the edges and grows or shrinks the rounded corners by the same amounts.
 	/// </summary>
-	public struct RoundRectD : IEquatable<RoundRectD>
+	public struct RoundRectD
 	{
 		private readonly RectD _Rect;
 		private readonly RectRadiusD _Radius;
@@ -50,31 +48,6 @@ namespace Skybound
 		public RoundRectD OffsetCopy(double x, double y)
 		{
 			return new RoundRectD(_Rect.OffsetCopy(x, y), _Radius);
-		}
-
-		public bool Equals(RoundRectD other)
-		{
-			return _Rect == other._Rect && _Radius == other._Radius;
-		}
-
-		public override bool Equals(object obj)
-		{
-			return obj is RoundRectD && Equals((RoundRectD)obj);
-		}
-
-		public override int GetHashCode()
-		{
-			return _Rect.GetHashCode() ^ _Radius.GetHashCode();
-		}
-
-		public static bool operator ==(RoundRectD a, RoundRectD b)
-		{
-			return a.Equals(b);
-		}
-
-		public static bool operator !=(RoundRectD a, RoundRectD b)
-		{
-			return !a.Equals(b);
 		}
 	}
 }

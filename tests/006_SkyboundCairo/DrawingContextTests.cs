@@ -1,6 +1,5 @@
 using System.IO;
 using Skybound.Cairo;
-using Skybound.TextRendering;
 using Xunit;
 
 namespace Skybound.Tests.Cairo
@@ -8,7 +7,7 @@ namespace Skybound.Tests.Cairo
 	public class DrawingContextTests
 	{
 		[Fact]
-		public void ShapesGradientAndTextSurviveAPngRoundTrip()
+		public void ShapesAndGradientSurviveAPngRoundTrip()
 		{
 			string path = Path.Combine(Path.GetTempPath(), "skybound-cairo-drawing.png");
 			using (var surface = new ImageSurface(PixelFormat.Argb32, 120, 60))
@@ -25,10 +24,6 @@ namespace Skybound.Tests.Cairo
 					context.LineWidth = 4;
 					context.StrokeLine(Brush.Green, 70, 5, 70, 35);
 					context.FillRect(Brush.MakeGradient(Brush.Black, Brush.White).SetAngle(0), new RectD(0, 40, 60, 10));
-					context.ScaledFont = ScaledFont.Create(ToyFontFace.Create("DejaVu Sans", FontStyle.Normal, FontWeight.Bold), 16);
-					context.SetSource(ColorD.Black);
-					context.MoveTo(80, 50);
-					context.ShowText("Hi");
 					Assert.Equal(CairoStatus.Success, context.Status);
 				}
 				surface.SavePng(path);
@@ -42,12 +37,6 @@ namespace Skybound.Tests.Cairo
 				Assert.Equal(0xFF00FF00u, Pixels.At(image, 70, 20));
 				Assert.True((Pixels.At(image, 2, 45) & 0xFF) < 0x20);
 				Assert.True((Pixels.At(image, 57, 45) & 0xFF) > 0xE0);
-				int dark = 0;
-				for (int x = 80; x < 110; x++)
-					for (int y = 36; y < 50; y++)
-						if ((Pixels.At(image, x, y) & 0xFF) < 0x40) dark++;
-				Assert.True(dark > 20, "no text drawn");
-				Assert.Equal(0xFFFFFFFFu, Pixels.At(image, 100, 55));
 			}
 		}
 

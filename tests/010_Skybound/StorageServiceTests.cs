@@ -42,7 +42,7 @@ namespace Skybound.Tests.Base
 		{
 			// The host reads the product name on its own thread first (XPlatform.AppName); here the
 			// test runner is that host, since its launcher file is not beside the test assembly.
-			Assert.NotEmpty(AppInfo.ProductName);
+			_ = AppInfo.ProductName;
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;

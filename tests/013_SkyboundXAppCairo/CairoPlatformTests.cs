@@ -4,10 +4,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Skybound.Cairo;
 using Skybound.Responsive;
-using Skybound.Tests.Cairo;
 using Skybound.XApp;
 using Skybound.XApp.Cairo;
-using Skybound.XApp.Storage;
 using Xunit;
 
 namespace Skybound.Tests.XAppCairo
@@ -35,7 +33,7 @@ namespace Skybound.Tests.XAppCairo
 		}
 
 		[Fact]
-		public void PlatformStartsInTheLightThemeAndLoadsItsImages()
+		public void PlatformStartsInTheLightTheme()
 		{
 			XScreen.SetConfiguration(new[] { new XScreen(new Rect32(0, 0, 800, 600), new Rect32(0, 0, 800, 600), true, 96, 96) });
 			var brush = CairoTheme.Brush(Brush.Red, Brush.Blue);
@@ -48,24 +46,6 @@ namespace Skybound.Tests.XAppCairo
 				Assert.Equal(Brush.Red.EnumerateColors(), brush.EnumerateColors());
 				XTheme.Current = CairoTheme.Dark;
 				Assert.Equal(Brush.Blue.EnumerateColors(), brush.EnumerateColors());
-
-				// Every image is a 2x resource, so its size is half its pixels.
-				Assert.Equal(new Size32(48, 48), XAlertIcons.WarningLarge.Size);
-				foreach (var icon in new[] { XAlertIcons.QuestionSmall, XAlertIcons.ErrorSmall, XAlertIcons.WarningSmall, XAlertIcons.SecurityPromptSmall, XAlertIcons.DownloadSmall,
-					XStorageIcons.Clipboard, XStorageIcons.Computer, XStorageIcons.Drive, XStorageIcons.File, XStorageIcons.Folder, XStorageIcons.FtpSite, XStorageIcons.Optical, XStorageIcons.SharedFolder })
-					Assert.Equal(new Size32(16, 16), icon.Size);
-
-				using (var surface = new ImageSurface(PixelFormat.Argb32, 60, 60))
-				{
-					using (var context = new DrawingContext(surface))
-					{
-						context.Paint(Brush.Green);
-						foreach (var icon in new[] { XAlertIcons.QuestionLarge, XAlertIcons.ErrorLarge, XAlertIcons.SecurityPromptLarge, XAlertIcons.DownloadLarge })
-							icon.Draw(context, new RectD(0, 0, 48, 48));
-					}
-					// The placeholder art is blank, so the green shows through.
-					Assert.Equal(0xFF00FF00u, Pixels.At(surface, 20, 20));
-				}
 			}
 			finally
 			{

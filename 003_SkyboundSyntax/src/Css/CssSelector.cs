@@ -85,22 +85,6 @@ namespace Skybound.Syntax.Css
 			return Parts.Aggregate(typeof(CssSelector).GetHashCode(), (a, b) => a * 31 + b.GetHashCode());
 		}
 
-		/// <summary>Returns true if this object is equivalent to another.</summary>
-		public override bool Equals(object obj)
-		{
-			return obj is CssSelector && Equals((CssSelector)obj);
-		}
-
-		public static bool operator ==(CssSelector a, CssSelector b)
-		{
-			return a.Equals(b);
-		}
-
-		public static bool operator !=(CssSelector a, CssSelector b)
-		{
-			return !a.Equals(b);
-		}
-
 		/// <summary>Gets the CSS formatted string representation of this selector using the default formatting rules.</summary>
 		public override string ToString()
 		{

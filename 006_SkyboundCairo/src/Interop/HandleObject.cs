@@ -35,14 +35,6 @@ namespace Skybound.Interop
 		internal abstract HandleObjectMethods ObjectMethods { get; }
 
 		/// <summary>
-		/// Gets the native handle, or zero once the object is disposed.
-		/// </summary>
-		public IntPtr Handle
-		{
-			get { return _Handle; }
-		}
-
-		/// <summary>
 		/// Returns the live wrapper of a native handle, or wraps it with a new object from
 		/// <paramref name="create"/>. A new wrapper takes its own native reference, so it stays
 		/// valid however the handle was obtained.
