@@ -13,7 +13,7 @@ namespace Skybound.Tests.XAppCairo
 	{
 		// Stand-in for the host's text engine (CoreText on the Mac): each character is a 10x20 cell
 		// with its baseline at 15, and a word moves to the next row when it would pass the width.
-		class CellLayout : TextLayout
+		internal class CellLayout : TextLayout
 		{
 			string Text = "";
 			public override void ReplaceText(int startIndex, int count, string text) { Text = Text.Remove(startIndex, count).Insert(startIndex, text); }
@@ -21,7 +21,7 @@ namespace Skybound.Tests.XAppCairo
 			public override int TextLength { get { return Text.Length; } }
 			public override int GetClusterFrameIndex(int charIndex) { return charIndex; }
 			public override RectD[] GetDrawingRects(int charIndex, int count) { return GetClusterFrames().Skip(charIndex).Take(count).Select(f => f.Bounds).ToArray(); }
-			public override Size32 GetSize() { return new Size32((int)GetRowFrames().Max(r => r.Bounds.Right), GetRowFrames().Count * 20); }
+			public override Size32 GetSize() { return new Size32((int)GetRowFrames().Select(r => r.Bounds.Right).DefaultIfEmpty().Max(), GetRowFrames().Count * 20); }
 
 			public override IReadOnlyList<TextFrame> GetClusterFrames()
 			{
@@ -43,7 +43,7 @@ namespace Skybound.Tests.XAppCairo
 		}
 
 		// Draws each character other than a space as a block inset 2 pixels into its cell.
-		class CellRuntime : CairoTextRuntime
+		internal class CellRuntime : CairoTextRuntime
 		{
 			public override IFontFace CreateFontFace(FontAttributes attributes, IDictionary customAttributes) { return null; }
 			public override TextLayout CreateTextLayout() { return new CellLayout(); }

@@ -1,10 +1,12 @@
 using System;
 using System.IO;
-using System.Threading;
+using System.Linq;
 using System.Threading.Tasks;
+using Skybound.Responsive;
 using Skybound.Responsive.DocumentModel;
 using Skybound.Stylizer.UI;
 using Skybound.Syntax;
+using Skybound.Tests.XAppCairo;
 using Skybound.XApp;
 using Xunit;
 
@@ -17,48 +19,61 @@ namespace Skybound.Tests.Stylizer
 		{
 		}
 
-		static async Task<DocTab> Open(string path)
+		// Opens the style sheets as the program does at its start: a StylizerDialog with a tab and
+		// an editor for each.
+		internal static async Task<StylizerDialog> Open(params string[] paths)
 		{
-			// The tab as StylizerDialog makes it, without its editor view: the editor's scroll
-			// view and showing the window need the Mac platform.
-			var button = new XTabBarButton();
-			button.FileTypes.Add(StylizerApplication.StyleSheetFileType);
-			var tab = new DocTab { UITab = button };
-			((IDocUITab)button).DocTab = tab;
-			await tab.OpenAsync(StylizerApplication.StyleSheetFileType, new Uri(path), null, true, CancellationToken.None);
-			return tab;
+			// The workspace takes one handler for the life of the process.
+			if (DocWorkspace.Handler == null)
+				DocWorkspace.SetHandler(new Application());
+			Assert.True(await DocWorkspace.Instance.OpenTabsOrNew(paths));
+			return (StylizerDialog)DocWorkspace.Instance.Windows.Last().UIWindow;
+		}
+
+		internal static StyleSheetEditorView Editor(DocTab tab)
+		{
+			return (StyleSheetEditorView)((XTabBarButton)tab.UITab).ChildView;
 		}
 
 		[Fact]
-		public async Task StyleSheetOpensEditsSavesAndAsksToSaveOnClose()
+		public void StyleSheetOpensInTheWindowIsTypedIntoSavesAndAsksToSaveOnClose()
 		{
+			HostPlatform.Run(async () =>
+			{
 			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 			var path = Path.Combine(folder, "site.css");
 			File.WriteAllText(path, "p { color: red }");
-			DocWorkspace.SetHandler(new Application());
 
-			var tab = await Open(path);
-			var state = (StyleSheetState)tab.Document.VersionedState;
-			Assert.Equal("p { color: red }", state.Text);
+			var dialog = await Open(path);
+			var tab = dialog.DocWindow.Tabs.Single();
+			Assert.Single(dialog.TabBar.Buttons);
 			Assert.Equal("site.css", tab.Title);
+			Assert.Equal("site.css", ((HostPlatform.Window)dialog.NativeWindow).Title);
+			Assert.Equal(new Size32(800, 600), dialog.Size);
 
-			state.SetText("em { color: red }");
-			Assert.True(tab.Document.HasUnsavedChanges);
+			var editor = Editor(tab);
+			Assert.Equal("p { color: red }", editor.TextView.Text);
+			Assert.True(editor.TextView.Focus());
+			foreach (var c in "em ")
+				XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
+			Assert.Equal("em p { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
 			Assert.Equal("site.css*", tab.Title);
+			Assert.Equal("site.css*", dialog.Title);
 			Assert.Single(((SyntaxNode)tab.Document.VersionedState.State).ChildNodes);
 
 			Assert.True(await tab.Save());
-			Assert.Equal("em { color: red }", File.ReadAllText(path));
-			Assert.False(tab.Document.HasUnsavedChanges);
+			Assert.Equal("em p { color: red }", File.ReadAllText(path));
+			Assert.Equal("site.css", dialog.Title);
 
 			DocAlertMessage? alert = null;
 			tab.ShowAlert += (sender, e) => { alert = e.AlertMessage; e.DialogResult = DocDialogResult.Cancel; return Task.FromResult(0); };
-			state.SetText("a, em { color: red }");
+			XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, 'a', true);
 			Assert.False(await tab.Close());
 			Assert.Equal(DocAlertMessage.AskSaveChanges, alert);
 
-			var missing = await Open(Path.Combine(folder, "missing.css"));
+			var missing = (await Open(Path.Combine(folder, "missing.css"))).DocWindow.Tabs.Single();
 			Assert.True(missing.LoadError.IsNotFoundError);
+			});
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Skybound.Stylizer.UI
 	/// </summary>
 	public class StyleSheetEditorView : XView
 	{
-		public readonly XTextView TextView = new XTextView { MultiLine = true };
+		public readonly XTextField TextView = new XTextField { MultiLine = true };
 
 		public readonly XView PreviewView = new XView { Position = StackPosition.Right, Width = 400 };
 

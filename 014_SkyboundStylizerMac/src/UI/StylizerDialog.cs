@@ -17,6 +17,11 @@ namespace Skybound.Stylizer.UI
 		public StylizerDialog()
 		{
 			Subviews.Add(TabBar);
+			// Sized as XAlert sizes its window: by its size request.
+			Position = StackPosition.Top;
+			BoundsRequestNoResize = true;
+			SizeRequestMinimum = new Size32(800, 600);
+			TabBar.WindowTitleChannel(false).ApplyPatch(title => Title = title, title => { });
 		}
 
 		protected override IDocUITab CreateDocUITab(DocFileType fileType)
@@ -42,8 +47,8 @@ namespace Skybound.Stylizer.UI
 				};
 			});
 
+			// DocWindow inserts the tab into DocUITabs.
 			Subviews.Add(editor);
-			TabBar.Buttons.Add(button);
 			return button;
 		}
 
