@@ -600,7 +600,7 @@ namespace Skybound.XApp
 				{
 					_CommandView = new CommandView();
 					_CommandView.CommandChanged += (a, b) => UpdateDisplayProperties();
-					_CommandView.CommandResponder = CommandResponder;
+					_CommandView.CommandResponder = XWindow.FocusedViewResponder;
 					// The view is suspended while the item has no parent view, unless it belongs
 					// to the desktop menu bar, which stays live without one.
 					_CommandView.Suspended = ParentView == null && MenuBar != XMenuBar.DesktopMenuBar;

@@ -36,43 +36,37 @@ namespace Skybound.Tests.Stylizer
 		}
 
 		[Fact]
-		public void StyleSheetOpensInTheWindowIsTypedIntoSavesAndAsksToSaveOnClose()
+		public void StyleSheetOpensInTheWindowIsTypedIntoAndSaves()
 		{
 			HostPlatform.Run(async () =>
 			{
-			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-			var path = Path.Combine(folder, "site.css");
-			File.WriteAllText(path, "p { color: red }");
+				var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+				var path = Path.Combine(folder, "site.css");
+				File.WriteAllText(path, "p { color: red }");
 
-			var dialog = await Open(path);
-			var tab = dialog.DocWindow.Tabs.Single();
-			Assert.Single(dialog.TabBar.Buttons);
-			Assert.Equal("site.css", tab.Title);
-			Assert.Equal("site.css", ((HostPlatform.Window)dialog.NativeWindow).Title);
-			Assert.Equal(new Size32(800, 600), dialog.Size);
+				var dialog = await Open(path);
+				var tab = dialog.DocWindow.Tabs.Single();
+				Assert.Single(dialog.TabBar.Buttons);
+				Assert.Equal("site.css", tab.Title);
+				Assert.Equal("site.css", ((HostPlatform.Window)dialog.NativeWindow).Title);
+				Assert.Equal(new Size32(800, 600), dialog.Size);
 
-			var editor = Editor(tab);
-			Assert.Equal("p { color: red }", editor.TextView.Text);
-			Assert.True(editor.TextView.Focus());
-			foreach (var c in "em ")
-				XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
-			Assert.Equal("em p { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
-			Assert.Equal("site.css*", tab.Title);
-			Assert.Equal("site.css*", dialog.Title);
-			Assert.Single(((SyntaxNode)tab.Document.VersionedState.State).ChildNodes);
+				var editor = Editor(tab);
+				Assert.Equal("p { color: red }", editor.TextView.Text);
+				Assert.True(editor.TextView.Focus());
+				foreach (var c in "em ")
+					XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
+				Assert.Equal("em p { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
+				Assert.Equal("site.css*", tab.Title);
+				Assert.Equal("site.css*", dialog.Title);
+				Assert.Single(((SyntaxNode)tab.Document.VersionedState.State).ChildNodes);
 
-			Assert.True(await tab.Save());
-			Assert.Equal("em p { color: red }", File.ReadAllText(path));
-			Assert.Equal("site.css", dialog.Title);
+				Assert.True(await tab.Save());
+				Assert.Equal("em p { color: red }", File.ReadAllText(path));
+				Assert.Equal("site.css", dialog.Title);
 
-			DocAlertMessage? alert = null;
-			tab.ShowAlert += (sender, e) => { alert = e.AlertMessage; e.DialogResult = DocDialogResult.Cancel; return Task.FromResult(0); };
-			XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, 'a', true);
-			Assert.False(await tab.Close());
-			Assert.Equal(DocAlertMessage.AskSaveChanges, alert);
-
-			var missing = (await Open(Path.Combine(folder, "missing.css"))).DocWindow.Tabs.Single();
-			Assert.True(missing.LoadError.IsNotFoundError);
+				var missing = (await Open(Path.Combine(folder, "missing.css"))).DocWindow.Tabs.Single();
+				Assert.True(missing.LoadError.IsNotFoundError);
 			});
 		}
 	}

@@ -3,6 +3,8 @@ namespace Skybound.Stylizer.UI
 	using System;
 	using System.Diagnostics;
 	using System.Threading.Tasks;
+	using ApplicationServices;
+	using Responsive;
 	using Responsive.DocumentModel;
 	using XApp;
 	using XApp.DocumentModel;
@@ -40,6 +42,79 @@ namespace Skybound.Stylizer.UI
 			// Only style sheets are known; any other type can't be opened.
 			return Task.FromResult(fileType == StyleSheetFileType ? (IDocVersionedState)new StyleSheetState(data.DecodeToString()) : null);
 		}
+
+		#region Menus
+
+		/// <summary>
+		/// Fills the menu bar with the document, editing and window commands: each item's command goes
+		/// to the active document window (or the workspace while none is open), to the checked tab of
+		/// the active document dialog, to the focused view, or to the application.
+		/// </summary>
+		protected override void BuildMenuBar(XMenuBar menuBar, XDialog forDialog)
+		{
+			var window = XDialog.ActiveDocWindowOrWorkspaceResponder;
+			var tab = Responder.Create(s => new Delegate[0], () => (XDialog.ActiveDocumentDialog as StylizerDialog)?.TabBar.CheckedButtonDocTabResponder);
+			var application = Responder.Reflect(this);
+
+			menuBar.MenuItems.Add(new XMenuItem("&File")
+			{
+				MenuItems =
+				{
+					new XMenuItem("&New", new KeyEquivalent(KeyModifiers.Command, Key.N)) { CommandName = "NewTab", CommandResponder = window },
+					new XMenuItem("&Open...", new KeyEquivalent(KeyModifiers.Command, Key.O)) { CommandName = "OpenTab", CommandResponder = window },
+					new XOpenRecentMenuItem { Text = "Open &Recent" },
+					new XMenuItem { IsSeparator = true },
+					new XMenuItem("&Close", new KeyEquivalent(KeyModifiers.Command, Key.W)) { CommandName = "Close", CommandResponder = tab },
+					new XMenuItem("&Save", new KeyEquivalent(KeyModifiers.Command, Key.S)) { CommandName = "Save", CommandResponder = tab },
+					new XMenuItem("Save &As...", new KeyEquivalent(KeyModifiers.Command | KeyModifiers.Shift, Key.S)) { CommandName = "SaveAs", CommandResponder = tab },
+					new XMenuItem("Re&vert") { CommandName = "Revert", CommandResponder = tab },
+					new XMenuItem { IsSeparator = true },
+					new XMenuItem("Show in &Finder") { CommandName = "ShowInFileBrowser", CommandResponder = tab }
+				}
+			});
+
+			// Without a responder, an item's command goes to the focused view.
+			menuBar.MenuItems.Add(new XMenuItem("&Edit")
+			{
+				MenuItems =
+				{
+					new XMenuItem("&Undo", new KeyEquivalent(KeyModifiers.Command, Key.Z)) { CommandName = "Undo" },
+					new XMenuItem("&Redo", new KeyEquivalent(KeyModifiers.Command | KeyModifiers.Shift, Key.Z)) { CommandName = "Redo" },
+					new XMenuItem { IsSeparator = true },
+					new XMenuItem("Cu&t", new KeyEquivalent(KeyModifiers.Command, Key.X)) { CommandName = "Cut" },
+					new XMenuItem("&Copy", new KeyEquivalent(KeyModifiers.Command, Key.C)) { CommandName = "Copy" },
+					new XMenuItem("&Paste", new KeyEquivalent(KeyModifiers.Command, Key.V)) { CommandName = "Paste" },
+					new XMenuItem("Select &All", new KeyEquivalent(KeyModifiers.Command, Key.A)) { CommandName = "SelectAll" }
+				}
+			});
+
+			menuBar.MenuItems.Add(new XMenuItem("&Window")
+			{
+				MenuItems =
+				{
+					new XMenuItem("&Minimize", new KeyEquivalent(KeyModifiers.Command, Key.M)) { CommandName = "MinimizeAll", CommandResponder = application },
+					new XMenuItem("&Zoom") { CommandName = "ZoomAll", CommandResponder = application },
+					new XMenuItem { IsSeparator = true },
+					new XMenuItem("&Bring All to Front") { CommandName = "BringAllToFront", CommandResponder = application }
+				}
+			});
+		}
+
+		public override bool CanShowAbout()
+		{
+			return true;
+		}
+
+		/// <summary>
+		/// Shows the product's name and version.
+		/// </summary>
+		public override bool ShowAbout()
+		{
+			XPlatform.Current.Message(AppInfo.ProductName + " " + AppInfo.ProductVersion, "About " + AppInfo.ProductName);
+			return true;
+		}
+
+		#endregion
 
 		/// <summary>
 		/// Starts a check for updates; returns false when no updater is available.
