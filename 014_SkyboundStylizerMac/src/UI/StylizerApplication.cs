@@ -2,7 +2,9 @@ namespace Skybound.Stylizer.UI
 {
 	using System;
 	using System.Diagnostics;
+	using System.IO;
 	using System.Threading.Tasks;
+	using ApplicationServices;
 	using Responsive.DocumentModel;
 	using XApp;
 	using XApp.DocumentModel;
@@ -20,6 +22,7 @@ namespace Skybound.Stylizer.UI
 		protected StylizerApplication()
 		{
 			AddFileType(StyleSheetFileType);
+			ErrorAgent.FillErrorReport += ErrorAgent_FillErrorReport;
 		}
 
 		/// <summary>
@@ -94,6 +97,31 @@ namespace Skybound.Stylizer.UI
 			var feedUrl = GetOverrideableSetting("AppcastFeedUrl", null);
 			if (!string.IsNullOrEmpty(feedUrl))
 				SetAppcastFeedUrl(new Uri(feedUrl));
+		}
+
+		#endregion
+
+		#region Error Reports
+
+		/// <summary>
+		/// Attaches each open style sheet's current text to the report and, on a critical error, saves it to the recovery folder too.
+		/// </summary>
+		private void ErrorAgent_FillErrorReport(object sender, ErrorAgentEventArgs e)
+		{
+			foreach (var window in DocWorkspace.Instance.Windows)
+				foreach (var tab in window.Tabs)
+				{
+					// A tab whose document failed to load has nothing to keep.
+					var state = tab.Document?.VersionedState as StyleSheetState;
+					if (state == null)
+						continue;
+
+					var fileName = e.Report.GenerateUniqueFileName(tab.Title, ".css");
+					var data = state.ToByteArray(StyleSheetFileType);
+					e.Report.AddAttachedFile(fileName, data);
+					if (e.PathToRecoveryFiles != null)
+						File.WriteAllBytes(Path.Combine(e.PathToRecoveryFiles, fileName), data);
+				}
 		}
 
 		#endregion
