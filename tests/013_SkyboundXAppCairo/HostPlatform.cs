@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
+using Skybound.ApplicationServices;
 using Skybound.Cairo;
 using Skybound.Responsive;
 using Skybound.TextRendering;
@@ -22,7 +23,14 @@ namespace Skybound.Tests.XAppCairo
 		public static void Register()
 		{
 			if (Instance == null)
+			{
+				// AppInfo takes the program from the first frame of the stack that first reads it: on
+				// the Mac that is MacProgram.Main, here a thread that starts in this assembly.
+				var thread = new Thread(() => AppInfo.ProductNameAndMajorVersion.ToString());
+				thread.Start();
+				thread.Join();
 				Instance = new HostPlatform();
+			}
 			XPlatform.Current = Instance;
 			TextRuntime.Default = new CellRuntime();
 			XScreen.SetConfiguration(new[] { new XScreen(new Rect32(0, 0, 1280, 800), new Rect32(0, 0, 1280, 800), true, 72, 72) });
