@@ -34,9 +34,9 @@ namespace Skybound.Cairo
 
 		private static unsafe IntPtr GetDataPointer(ImageSurface surface, int x, int y)
 		{
-			// Argb32 uses 4 bytes per pixel and Rgb24 3; any other format is treated as 1 byte per
+			// Argb32 and Rgb24 both use 4 bytes per pixel; any other format is treated as 1 byte per
 			// pixel.
-			int bytesPerPixel = (surface.Format == Cairo.PixelFormat.Argb32) ? 4 : ((surface.Format == PixelFormat.Rgb24) ? 3 : 1);
+			int bytesPerPixel = (surface.Format == Cairo.PixelFormat.Argb32 || surface.Format == PixelFormat.Rgb24) ? 4 : 1;
 			return new IntPtr((byte*)surface.GetDataPointer() + y * surface.Stride + x * bytesPerPixel);
 		}
 

@@ -69,6 +69,22 @@ namespace Skybound.Tests.Syntax
 		}
 
 		[Fact]
+		public void ShorthandsSplitAndPageMarginBoxesHoldContent()
+		{
+			var root = CssAnnotator.ParseAndAnnotate(
+				"p { background: url(a.png), url(b.png) red; font: caption }\n" +
+				"@page :first { @top-center { content: \"Title\" } }");
+
+			var background = (CssStyleDeclaration)Ann(root.ChildNodes[0].ChildNodes[0]);
+			Assert.Equal("background-image: url(a.png), url(b.png);background-color: red;", background.SerializeSubProperties(Unix));
+			Assert.False(((CssStyleDeclaration)Ann(root.ChildNodes[0].ChildNodes[1])).CanSerializeSubProperties());
+
+			var content = (CssStyleDeclaration)Ann(root.ChildNodes[1].ChildNodes[0].ChildNodes[0]);
+			Assert.Equal("content", content.CssProperty.PropertyName);
+			Assert.Empty(content.Errors);
+		}
+
+		[Fact]
 		public void FormattingSettingsChangeOutput()
 		{
 			var root = CssAnnotator.ParseAndAnnotate("DIV > p, A { color: #ABCDEF }");

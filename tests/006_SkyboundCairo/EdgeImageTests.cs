@@ -9,11 +9,13 @@ namespace Skybound.Tests.Cairo
 	{
 		const uint Red = 0xFFFF0000, Green = 0xFF00FF00, Blue = 0xFF0000FF;
 
-		[Fact]
-		public void EdgeImageStretchesItsMiddleAndKeepsItsCorners()
+		[Theory]
+		[InlineData(PixelFormat.Argb32)]
+		[InlineData(PixelFormat.Rgb24)]
+		public void EdgeImageStretchesItsMiddleAndKeepsItsCorners(PixelFormat format)
 		{
 			// A 3x3 image: red corners, green edges, a blue center.
-			var source = new ImageSurface(PixelFormat.Argb32, 3, 3);
+			var source = new ImageSurface(format, 3, 3);
 			using (var context = new DrawingContext(source))
 			{
 				context.Paint(ColorD.Rgb(0, 256, 0));

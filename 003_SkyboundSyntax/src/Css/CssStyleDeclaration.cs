@@ -715,7 +715,7 @@ namespace Skybound.Syntax.Css
 
 		public bool CanSerializeSubProperties()
 		{
-			return SubPropertyDeclarations.Count > 0 &&
+			return SubPropertyDeclarations.Any(sub => sub.SpanSequenceNoInitialValues.Count > 0) &&	// some sub-property must hold a value to write
 				!Errors.Any() &&	// must be no errors in the declaration
 				CssProperty.PropertyScope.Find(SubPropertyDeclarations[0].CssProperty.DisplayName) is var property &&
 				property != null &&	// there must be a shorthand property available in the property scope to serialize to
