@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Skybound.ApplicationServices;
 using Skybound.Responsive.Storage;
 using Xunit;
 
@@ -40,9 +39,6 @@ namespace Skybound.Tests.Base
 		[Fact]
 		public async Task HttpServiceAsksForCredentialOn401AndReadsFile()
 		{
-			// The host reads the product name on its own thread first (XPlatform.AppName); here the
-			// test runner is that host, since its launcher file is not beside the test assembly.
-			_ = AppInfo.ProductName;
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			var port = ((IPEndPoint)listener.LocalEndpoint).Port;

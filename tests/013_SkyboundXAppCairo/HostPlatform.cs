@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Skybound.ApplicationServices;
@@ -11,6 +12,13 @@ using Skybound.XApp;
 using Skybound.XApp.Cairo;
 using Skybound.XBrowse;
 
+namespace System.Runtime.CompilerServices
+{
+	// The compiler's marker for a module initializer, which .NET Framework's libraries lack.
+	[AttributeUsage(AttributeTargets.Method)]
+	sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace Skybound.Tests.XAppCairo
 {
 	// Stands in for the host's part of the Cairo platform (MacPlatform, MacWindow, the run loop and
@@ -18,19 +26,22 @@ namespace Skybound.Tests.XAppCairo
 	// its title and is activated when shown, and text is laid out in cells.
 	class HostPlatform : CairoPlatform
 	{
+		// AppInfo takes the program from the first frame of the stack that first reads it: on the Mac
+		// that is MacProgram.Main, here a thread that starts in this assembly, before any test runs.
+		[ModuleInitializer]
+		internal static void ReadAppInfo()
+		{
+			var thread = new Thread(() => AppInfo.ProductNameAndMajorVersion.ToString());
+			thread.Start();
+			thread.Join();
+		}
+
 		static HostPlatform Instance;
 
 		public static void Register()
 		{
 			if (Instance == null)
-			{
-				// AppInfo takes the program from the first frame of the stack that first reads it: on
-				// the Mac that is MacProgram.Main, here a thread that starts in this assembly.
-				var thread = new Thread(() => AppInfo.ProductNameAndMajorVersion.ToString());
-				thread.Start();
-				thread.Join();
 				Instance = new HostPlatform();
-			}
 			XPlatform.Current = Instance;
 			TextRuntime.Default = new CellRuntime();
 			XScreen.SetConfiguration(new[] { new XScreen(new Rect32(0, 0, 1280, 800), new Rect32(0, 0, 1280, 800), true, 72, 72) });
@@ -135,6 +146,9 @@ namespace Skybound.Tests.XAppCairo
 			public void ToggleFullScreen() { }
 		}
 
+		// The last message the platform showed, as "title: message".
+		public static string LastMessage;
+		public override void Message(string message, string title) { LastMessage = title + ": " + message; }
 		// The caret doesn't blink, so it needs no timer.
 		public override int CaretBlinkTime { get { return 0; } }
 		public override IXNativeWindow CreateNativeWindow(XWindow window) { return new Window(window); }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Skybound.Responsive;
 using Skybound.Responsive.DocumentModel;
 using Skybound.Selective.Hierarchy;
+using Skybound.Stylizer.UI;
 using Skybound.Tests.XAppCairo;
 using Skybound.XApp;
 using Xunit;
@@ -46,6 +47,10 @@ namespace Skybound.Tests.Stylizer
 				Assert.Same(alert.Task, await Task.WhenAny(alert.Task, Task.Delay(1000)));
 				Assert.Equal(DocAlertMessage.AskSaveChanges, alert.Task.Result);
 				Assert.Same(tab, dialog.DocWindow.Tabs.Single());
+
+				// About, from the application menu, shows the product and its version.
+				Assert.True(((StylizerApplication)DocWorkspace.Handler).ShowAbout());
+				Assert.Equal("About Stylizer: Stylizer 7.0.0", HostPlatform.LastMessage);
 			});
 		}
 	}
