@@ -59,17 +59,21 @@ namespace Skybound.Tests.XBrowseMozilla
 			il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, typeof(int), new[] { typeof(IntPtr), typeof(IntPtr) });
 			il.Emit(OpCodes.Ret);
 
-			using (var title = new nsAString("Grüße, \u2713"))
+			// The string as the engine lays it out: its data, its length, and no flags (the engine doesn't own the data).
+			var text = "Grüße, \u2713";
+			IntPtr data = Marshal.StringToHGlobalUni(text);
+			IntPtr title = Marshal.AllocHGlobal(IntPtr.Size + 8);
+			Marshal.WriteIntPtr(title, data);
+			Marshal.WriteInt32(title, IntPtr.Size, text.Length);
+			Marshal.WriteInt32(title, IntPtr.Size + 4, 0);
+			try
 			{
-				var handle = GCHandle.Alloc(title, GCHandleType.Pinned);
-				try
-				{
-					Assert.Equal(0, (int)call.Invoke(null, new object[] { pInterface, handle.AddrOfPinnedObject(), setTitle }));
-				}
-				finally
-				{
-					handle.Free();
-				}
+				Assert.Equal(0, (int)call.Invoke(null, new object[] { pInterface, title, setTitle }));
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(title);
+				Marshal.FreeHGlobal(data);
 			}
 			Assert.Equal("Grüße, \u2713", sink.Title);
 		}

@@ -60,10 +60,10 @@ namespace Skybound.Tests.Cairo
 		class RedRamp : IGradient1D
 		{
 			public ColorModel ColorModel { get { return ColorModel.Rgb; } }
-			public IEnumerable<GradientStop1D> GetAlphaStops() { return new[] { new GradientStop1D(0, 256) }; }
+			public IEnumerable<GradientStop1D> GetAlphaStops() { return new[] { new GradientStop1D { Offset = 0, Value = 256 } }; }
 			public IEnumerable<GradientStop1D> GetChannelStops(ColorChannel channel)
 			{
-				return channel == ColorChannel.Red ? new[] { new GradientStop1D(0, 0), new GradientStop1D(1, 256) } : Enumerable.Empty<GradientStop1D>();
+				return channel == ColorChannel.Red ? new[] { new GradientStop1D { Offset = 0, Value = 0 }, new GradientStop1D { Offset = 1, Value = 256 } } : Enumerable.Empty<GradientStop1D>();
 			}
 		}
 

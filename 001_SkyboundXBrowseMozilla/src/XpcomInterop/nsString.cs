@@ -26,15 +26,6 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
             nsStringBuffers.InitEmpty(out mData, out mLength, out mDataFlags, out mClassFlags);
         }
 
-        public nsAString(string value) : this()
-        {
-            if (!string.IsNullOrEmpty(value))
-            {
-                mData = nsStringBuffers.Allocate(Encoding.Unicode.GetBytes(value), 2);
-                mLength = (uint)value.Length;
-            }
-        }
-
         public override string ToString()
         {
             return mData == IntPtr.Zero || mLength == 0 ? "" : Marshal.PtrToStringUni(mData, (int)mLength);

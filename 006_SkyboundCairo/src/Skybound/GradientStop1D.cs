@@ -8,13 +8,6 @@ namespace Skybound
 	[Serializable]
 	public struct GradientStop1D
 	{
-		public GradientStop1D(double offset, double value)
-			: this()
-		{
-			this.Offset = offset;
-			this.Value = value;
-		}
-
 		public double Offset { get; set; }
 
 		public double Value { get; set; }
