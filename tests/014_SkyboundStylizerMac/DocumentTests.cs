@@ -35,6 +35,14 @@ namespace Skybound.Tests.Stylizer
 			return (StyleSheetEditorView)((XTabBarButton)tab.UITab).ChildView;
 		}
 
+		// Focuses the tab's editor and types the text through the window's key events.
+		internal static void Type(DocTab tab, string text)
+		{
+			Assert.True(Editor(tab).TextView.Focus());
+			foreach (var c in text)
+				XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
+		}
+
 		[Fact]
 		public void StyleSheetOpensInTheWindowIsTypedIntoAndSaves()
 		{
@@ -53,9 +61,7 @@ namespace Skybound.Tests.Stylizer
 
 				var editor = Editor(tab);
 				Assert.Equal("p { color: red }", editor.TextView.Text);
-				Assert.True(editor.TextView.Focus());
-				foreach (var c in "em ")
-					XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
+				Type(tab, "em ");
 				Assert.Equal("em p { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
 				Assert.Equal("site.css*", tab.Title);
 				Assert.Equal("site.css*", dialog.Title);

@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Skybound.ApplicationServices;
-using Skybound.Responsive;
 using Skybound.Tests.XAppCairo;
-using Skybound.XApp;
 using Xunit;
 
 namespace Skybound.Tests.Stylizer
@@ -25,10 +23,7 @@ namespace Skybound.Tests.Stylizer
 				File.WriteAllText(edited, "ul { padding: 1em }");
 
 				var dialog = await DocumentTests.Open(saved, edited);
-				var editor = DocumentTests.Editor(dialog.DocWindow.Tabs.Single(t => t.Title == "edited.css"));
-				Assert.True(editor.TextView.Focus());
-				foreach (var c in "ol, ")
-					XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, c, true);
+				DocumentTests.Type(dialog.DocWindow.Tabs.Single(t => t.Title == "edited.css"), "ol, ");
 
 				ErrorReport report = null;
 				ErrorReportSendEventHandler send = (sender, e) => report = e.Report;

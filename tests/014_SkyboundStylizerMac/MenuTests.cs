@@ -29,8 +29,7 @@ namespace Skybound.Tests.Stylizer
 				File.WriteAllText(path, "p { color: red }");
 				var dialog = await DocumentTests.Open(path);
 				var tab = dialog.DocWindow.Tabs.Single();
-				Assert.True(DocumentTests.Editor(tab).TextView.Focus());
-				XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, 'a', true);
+				DocumentTests.Type(tab, "a");
 
 				Item(dialog, KeyModifiers.Command, Key.S).SendCommand();
 				for (int i = 0; i < 100 && tab.Document.HasUnsavedChanges; i++)
@@ -41,7 +40,7 @@ namespace Skybound.Tests.Stylizer
 				tab.ShowAlert += (sender, e) => { alert.TrySetResult(e.AlertMessage); e.DialogResult = DocDialogResult.Cancel; return Task.FromResult(0); };
 				// Select All has no responder of its own, so it goes to the focused editor.
 				Item(dialog, KeyModifiers.Command, Key.A).SendCommand();
-				XWindow.SendKeyDownEvent(Key.None, KeyModifiers.None, 'b', true);
+				DocumentTests.Type(tab, "b");
 				Assert.Equal("b", DocumentTests.Editor(tab).TextView.Text);
 				Item(dialog, KeyModifiers.Command, Key.W).SendCommand();
 				Assert.Same(alert.Task, await Task.WhenAny(alert.Task, Task.Delay(1000)));

@@ -21,7 +21,7 @@ namespace Skybound.Stylizer.UI
 			Position = StackPosition.Top;
 			BoundsRequestNoResize = true;
 			SizeRequestMinimum = new Size32(800, 600);
-			TabBar.WindowTitleChannel(false).ApplyPatch(title => Title = title, title => { });
+			TabBar.WindowTitleChannel(false).SubscribeLatest(title => Title = title.GetValueOrDefault());
 		}
 
 		protected override IDocUITab CreateDocUITab(DocFileType fileType)
