@@ -38,9 +38,9 @@ namespace Skybound.Tests.Stylizer
 					dialog.DocWindow.CloseWithoutSaveChangesAlert();
 				}
 
-				var texts = report.AttachedFiles.Where(f => f.FileName.EndsWith(".css")).Select(f => Encoding.UTF8.GetString(f.Data)).ToList();
-				Assert.Contains("h1 { margin: 0 }", texts);
-				Assert.Contains("ol, ul { padding: 1em }", texts);
+				var texts = report.AttachedFiles.Where(f => f.FileName.EndsWith(".css")).ToDictionary(f => f.FileName, f => Encoding.UTF8.GetString(f.Data));
+				Assert.Equal("h1 { margin: 0 }", texts["saved.css"]);
+				Assert.Equal("ol, ul { padding: 1em }", texts["edited.css"]);
 			});
 		}
 	}

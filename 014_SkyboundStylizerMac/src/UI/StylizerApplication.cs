@@ -190,7 +190,7 @@ namespace Skybound.Stylizer.UI
 					if (state == null)
 						continue;
 
-					var fileName = e.Report.GenerateUniqueFileName(tab.Title, ".css");
+					var fileName = e.Report.GenerateUniqueFileName(tab.GetFileNameOrUntitled(), ".css");
 					var data = state.ToByteArray(StyleSheetFileType);
 					e.Report.AddAttachedFile(fileName, data);
 					if (e.PathToRecoveryFiles != null)
