@@ -385,9 +385,6 @@ namespace Skybound.XApp
 		{
 			base.OnTextEdited(e);
 
-			// The undo state is saved after the base has applied the edit, so it captures the new
-			// text.
-			SaveUndoState();
 			EnforceMaximumScrollOffset();
 		}
 

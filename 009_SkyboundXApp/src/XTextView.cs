@@ -738,6 +738,9 @@ namespace Skybound.XApp
 				// Run text changes.
 				if (!cancel)
 				{
+					// The undo snapshot holds the text and selection from before this edit.
+					if (raiseTextEdited) SaveUndoState();
+
 					// Cache the original text.
 					string removed = StringPublisher.ToString(selectionStart, selectionEnd - selectionStart);
 

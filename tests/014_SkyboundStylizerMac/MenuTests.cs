@@ -21,7 +21,7 @@ namespace Skybound.Tests.Stylizer
 		}
 
 		[Fact]
-		public void SaveSelectAllAndCloseItemsReachTheTabAndTheFocusedEditor()
+		public void UndoRedoSaveSelectAllAndCloseItemsReachTheTabAndTheFocusedEditor()
 		{
 			HostPlatform.Run(async () =>
 			{
@@ -30,6 +30,13 @@ namespace Skybound.Tests.Stylizer
 				var dialog = await DocumentTests.Open(path);
 				var tab = dialog.DocWindow.Tabs.Single();
 				DocumentTests.Type(tab, "a");
+
+				// Undo brings back the text from before the last edit; Redo, the edited text.
+				Item(dialog, KeyModifiers.Command, Key.Z).SendCommand();
+				Assert.Equal("p { color: red }", DocumentTests.Editor(tab).TextView.Text);
+				Assert.Equal("p { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
+				Item(dialog, KeyModifiers.Command | KeyModifiers.Shift, Key.Z).SendCommand();
+				Assert.Equal("ap { color: red }", ((StyleSheetState)tab.Document.VersionedState).Text);
 
 				Item(dialog, KeyModifiers.Command, Key.S).SendCommand();
 				for (int i = 0; i < 100 && tab.Document.HasUnsavedChanges; i++)
