@@ -1693,22 +1693,13 @@ namespace Skybound.XApp
 		{
 			if (CanUndo())
 			{
-				// Save the next restore point.
-				var nextUndoState = new UndoState()
-				{
-					SelectionStart = this.SelectionStart,
-					SelectionEnd = this.SelectionEnd,
-					Text = this.Text
-				};
-
 				// Perform the undo and replay state from previous edit.
 				var restore = this.CurrentUndoState;
-				// The whole text is replaced with the snapshot through the filtered edit path. A
-				// filter that cancels leaves both the text and the snapshot unchanged.
+				// The whole text is replaced with the snapshot through the filtered edit path,
+				// which saves the current state as the next restore point. A filter that cancels
+				// leaves both the text and the snapshot unchanged.
 				return TryEditText(0, Text.Length, restore.Text, (s, e) =>
 				{
-					// Save the new restore point.
-					this.CurrentUndoState = nextUndoState;
 					// Restore selection.
 					Select(restore.SelectionStart,
 						restore.SelectionEnd - restore.SelectionStart);
