@@ -66,7 +66,7 @@ namespace Skybound.XBrowse.Mozilla
 				// range.
 				fixed (byte* pData = &Data[Position])
 				{
-					writer(this, aClosure, new IntPtr(pData), Position, nRead, out nWritten);
+					writer(this, aClosure, new IntPtr(pData), 0, nRead, out nWritten);
 				}
 
 				// Advances only by the count the writer reports, so bytes it did not take remain
