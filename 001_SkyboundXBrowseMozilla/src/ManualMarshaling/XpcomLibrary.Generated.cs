@@ -167,6 +167,19 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 					namedValues.Add(marshalAsInfo.SizeConst);
 				}
 
+				if (marshalAsInfo.MarshalCookie != null)
+				{
+					namedArguments.Add(typeof(MarshalAsAttribute).GetField("MarshalCookie"));
+					namedValues.Add(marshalAsInfo.MarshalCookie);
+				}
+
+				if (marshalAsInfo.SizeParamIndex != 0)
+				{
+					// The callers insert the interface pointer as parameter 0, so the index moves up by one.
+					namedArguments.Add(typeof(MarshalAsAttribute).GetField("SizeParamIndex"));
+					namedValues.Add((short)(marshalAsInfo.SizeParamIndex + 1));
+				}
+
 				return new CustomAttributeBuilder(
 					typeof(MarshalAsAttribute).GetConstructor(new[] { typeof(UnmanagedType) }),
 					new object[] { marshalAsInfo.Value },
