@@ -99,6 +99,12 @@ namespace Skybound.XBrowse.Mozilla
 
 				try
 				{
+					if (MozConsoleUnsubscribe != null)
+					{
+						MozConsoleUnsubscribe();
+						MozConsoleUnsubscribe = null;
+					}
+
 					// The QueryInterface call checks that the object still answers before Stop is
 					// called on it.
 					if (Xpcom.QueryInterface<nsIWebNavigation>(WebNav) != null)
@@ -168,7 +174,7 @@ namespace Skybound.XBrowse.Mozilla
 		{
 			float scale = MozPlatform.Current.GetBoundsScaleFactor(_NativeWindow);
 			MozPlatform.Current.SetBounds(_NativeWindow, x * scale, y * scale, width * scale, height * scale);
-			BaseWindow.SetPositionAndSize(x * (int)scale, y * (int)scale, width * (int)scale, height * (int)scale, 1);
+			BaseWindow.SetPositionAndSize((int)(x * scale), (int)(y * scale), (int)(width * scale), (int)(height * scale), 1);
 			return Task.FromResult(0);
 		}
 
@@ -268,7 +274,7 @@ namespace Skybound.XBrowse.Mozilla
 				referrerUri = ioService.NewURI(new nsACString(referrer), null, null);
 			}
 
-			return (WebNav.LoadURI(url, (uint)loadFlags, referrerUri, postDataStream, headers, IntPtr.Zero) != 0);
+			return (WebNav.LoadURI(url, (uint)loadFlags, referrerUri, postDataStream, headers, IntPtr.Zero) == 0);
 		}
 
 		public override Task NavigateToHtmlStringAsync(string html)
@@ -689,7 +695,7 @@ namespace Skybound.XBrowse.Mozilla
 			if (curProgress > maxProgress)
 				curProgress = maxProgress;
 
-			_Progress = (int)((decimal)curProgress / maxProgress);
+			_Progress = (int)((decimal)curProgress * 100 / maxProgress);
 
 			NotifyPropertyHandler("Progress");
 		}
@@ -728,11 +734,11 @@ namespace Skybound.XBrowse.Mozilla
 
 			// States other than these three leave the previous value in place, but the change is
 			// still announced.
-			if (aState == nsIWebProgressListenerConsts.STATE_IS_INSECURE)
+			if (((uint)aState & (uint)nsIWebProgressListenerConsts.STATE_IS_INSECURE) != 0)
 				_SecurityState = XBrowseSecurityState.Insecure;
-			else if (aState == nsIWebProgressListenerConsts.STATE_IS_BROKEN)
+			else if (((uint)aState & (uint)nsIWebProgressListenerConsts.STATE_IS_BROKEN) != 0)
 				_SecurityState = XBrowseSecurityState.Broken;
-			else if (aState == nsIWebProgressListenerConsts.STATE_IS_SECURE)
+			else if (((uint)aState & (uint)nsIWebProgressListenerConsts.STATE_IS_SECURE) != 0)
 				_SecurityState = XBrowseSecurityState.Secure;
 
 			NotifyPropertyHandler("SecurityState");
