@@ -175,9 +175,10 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
         void SetAsyncScrollOffset([MarshalAs(UnmanagedType.Interface)] object aNode, float aX, float aY);
         void SetAsyncZoom([MarshalAs(UnmanagedType.Interface)] object aRootElement, float aValue);
         /// <summary>
-        /// This return value is left at the default four-byte marshalling, unlike the neighbouring
+        /// This return value uses one-byte marshalling, like the neighbouring
         /// boolean returns.
         /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
         bool FlushApzRepaints();
         void ZoomToFocusedInput();
         double ComputeAnimationDistance([MarshalAs(UnmanagedType.Interface)] object element, nsAString property, nsAString value1, nsAString value2);
@@ -373,7 +374,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
         /// returned as a raw pointer. persistent reports whether the engine may cache the answer
         /// for later lookups.
         /// </summary>
-        IntPtr GetFile([MarshalAs(UnmanagedType.LPStr)] string prop, out bool persistent);
+        IntPtr GetFile([MarshalAs(UnmanagedType.LPStr)] string prop, [MarshalAs(UnmanagedType.U1)] out bool persistent);
     }
 
     /// <summary>
