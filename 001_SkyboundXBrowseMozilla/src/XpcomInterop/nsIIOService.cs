@@ -57,6 +57,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
             [MarshalAs(UnmanagedType.LPStr)]string aOriginCharset,
             nsIURI aBaseURI);
 
+        [return: MarshalAs(UnmanagedType.U1)]
         bool GetOffline();
         void SetOffline(bool aOffline);
 
