@@ -17,7 +17,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
             nsIObserver anObserver,
             [MarshalAs(UnmanagedType.LPStr)] string aTopic,
             [MarshalAs(UnmanagedType.U1)] bool ownsWeak);
-        void RemoveObserver(nsIObserver anObserver, string aTopic);
+        void RemoveObserver(nsIObserver anObserver, [MarshalAs(UnmanagedType.LPStr)] string aTopic);
 
         /// <summary>
         /// aSubject is passed as a bare IUnknown pointer, so any COM object, or null, can be the
@@ -25,7 +25,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
         /// </summary>
         void NotifyObservers(
             [MarshalAs(UnmanagedType.IUnknown)] object aSubject,
-            string aTopic,
+            [MarshalAs(UnmanagedType.LPStr)] string aTopic,
             [MarshalAs(UnmanagedType.LPWStr)] string someData);
 
         object EnumerateObservers(string aTopic);
