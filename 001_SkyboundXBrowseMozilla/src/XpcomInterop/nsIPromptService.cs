@@ -33,7 +33,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
             [MarshalAs(UnmanagedType.LPWStr)] string aDialogTitle,
             [MarshalAs(UnmanagedType.LPWStr)] string aText);
 
-        [MethodImpl(MethodImplOptions.PreserveSig)][return: MarshalAs(UnmanagedType.U1)]
+        [return: MarshalAs(UnmanagedType.U1)]
         bool ConfirmCheck(
             mozIDOMWindowProxy aParent,
             [MarshalAs(UnmanagedType.LPWStr)] string aDialogTitle,
