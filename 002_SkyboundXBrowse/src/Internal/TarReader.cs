@@ -70,9 +70,14 @@ namespace Skybound.XBrowse.Internal
                 Header512 = new byte[512];
             }
 
-            // A single Read may return fewer than 512 bytes on network streams, which then ends
-            // iteration as if the header were incomplete.
-            int read = InputStream.Read(Header512, 0, 512);
+            // A single Read may return fewer than 512 bytes on network streams, so reads repeat
+            // until the block is full or the stream ends.
+            int read = 0;
+            int n;
+            while (read < 512 && (n = InputStream.Read(Header512, read, 512 - read)) > 0)
+            {
+                read += n;
+            }
             if (read <= 0)
             {
                 // end of stream (no more header blocks)
@@ -147,12 +152,12 @@ namespace Skybound.XBrowse.Internal
                 if (IsHeaderAvailable == false) return null;
 
                 // Only the ustar magic enables the 155-byte prefix field at 345, which is
-                // prepended directly to the name with no separator added.
+                // joined to the name with a '/' separator when present.
                 bool // (position 257 = TMAGIC = "ustar")
                     ustarFileNames = GetAsciiString(257, 6) == "ustar";
 
                 // compose full path
-                return (ustarFileNames ? GetAsciiString(345, 155) : "")
+                return (ustarFileNames && GetAsciiString(345, 155) != "" ? GetAsciiString(345, 155) + "/" : "")
                        + // TSTNAME = File name (ustar)
                        GetAsciiString(0, 100); // TTFILENAME = File name
             }
@@ -291,8 +296,8 @@ namespace Skybound.XBrowse.Internal
                             ExtractEntry(temp);
                             temp.Position = 0;
 
-                            // Only the gzip branch creates the parent directory; the plain branch
-                            // relies on an earlier directory entry.
+                            // The parent directory is created here, as archives may omit
+                            // directory entries.
                             Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 
                             using (var work = new System.IO.Compression.GZipStream(temp, System.IO.Compression.CompressionMode.Decompress))
@@ -311,6 +316,12 @@ namespace Skybound.XBrowse.Internal
                         }
                         else
                         {
+                            string parent = Path.GetDirectoryName(fullPath);
+                            if (!string.IsNullOrEmpty(parent))
+                            {
+                                Directory.CreateDirectory(parent);
+                            }
+
                             using (FileStream target = File.Create(fullPath))
                             {
                                 ExtractEntry(target);
@@ -413,7 +424,12 @@ namespace Skybound.XBrowse.Internal
                 {
                     // rewind to file end (pad to 512)
                     byte[] buffer = new byte[512 - EntrySize % 512];
-                    InputStream.Read(buffer, 0, buffer.Length);
+                    int done = 0;
+                    int n;
+                    while (done < buffer.Length && (n = InputStream.Read(buffer, done, buffer.Length - done)) > 0)
+                    {
+                        done += n;
+                    }
                 }
 
                 // Marks the data as already consumed, so MoveNext must not skip it again and the
