@@ -387,6 +387,9 @@ namespace Skybound.XBrowse
                     source.TrySetResult(this.State);
                 };
                 this.StateChanged += handler;
+                var currentState = this.State;
+                if (currentState == XBrowseFactoryState.Started || currentState == XBrowseFactoryState.Unavailable || currentState == XBrowseFactoryState.Stopped)
+                    source.TrySetResult(currentState);
                 try
                 {
                     var state = await source.Task;
