@@ -63,8 +63,9 @@ namespace Skybound.XBrowse
                     XBrowsePlatform.Current.InitializeFactoryAsync(Identity)
                         .ContinueWith(task =>
                         {
-                            SetState(task.Result ? XBrowseFactoryState.Started : XBrowseFactoryState.Available);
-                            return task.Result;
+                            bool started = task.Status == TaskStatus.RanToCompletion && task.Result;
+                            SetState(started ? XBrowseFactoryState.Started : XBrowseFactoryState.Available);
+                            return started;
                         }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             }
