@@ -144,12 +144,14 @@ namespace Skybound.Syntax.Bnf {
 				// ask the cache first
 				BnfExpressionAnalysis cachedResult;
 				if (AnalyzedExpressions.TryGetValue(expression, out cachedResult)) {
-					// The recomputed value is discarded and the cached one returned, so
-					// recursive-rule results stay at the first-pass hint.
+					// The recomputed value replaces the cached first-pass hint for recursive rules.
 					if (cachedResult.RecursiveRule) {
 						// have to actually compute if its a recursive rule
 						// to figure out the exact min/max captures.
-						base.Visit(expression);
+						var recomputed = base.Visit(expression);
+						recomputed.RecursiveRule = true;
+						AnalyzedExpressions[expression] = recomputed;
+						return recomputed;
 					}
 					return cachedResult;
 				}
@@ -216,10 +218,10 @@ namespace Skybound.Syntax.Bnf {
 						NeverFails = childOptions.All(opt => opt.NeverFails)
 					};
 					case BnfSequenceOperator.OneOrMoreOf:
-					// At least one child must match, so the minimum is the smallest child; all may
-					// match, so the maximum is their sum.
+					// For OneOrMoreOf at least one child must match, so the minimum is the smallest
+					// child; for AllOf every child matches, so it is their sum. The maximum is the sum.
 					case BnfSequenceOperator.AllOf: return new BnfExpressionAnalysis {
-						MinCaptures = childOptions.Min(opt => opt.MinCaptures),
+						MinCaptures = sequenceExpression.SequenceOperator == BnfSequenceOperator.AllOf ? childOptions.Sum(opt => opt.MinCaptures) : childOptions.Min(opt => opt.MinCaptures),
 						MaxCaptures = childOptions.Any(opt => opt.MaxCaptures == int.MaxValue) ? int.MaxValue : childOptions.Sum(opt => opt.MaxCaptures),
 						NeverFails = childOptions.All(opt => opt.NeverFails)
 					};
@@ -229,7 +231,7 @@ namespace Skybound.Syntax.Bnf {
 					case BnfSequenceOperator.OneOf: return new BnfExpressionAnalysis {
 						MinCaptures = childOptions.Min(opt => opt.MinCaptures),
 						MaxCaptures = childOptions.Max(opt => opt.MaxCaptures),
-						NeverFails = childOptions.All(opt => opt.NeverFails)
+						NeverFails = childOptions.Any(opt => opt.NeverFails)
 					};
 					default: throw new NotSupportedException(sequenceExpression.SequenceOperator.ToString());
 				}
@@ -272,7 +274,7 @@ namespace Skybound.Syntax.Bnf {
 					return new BnfExpressionAnalysis {
 						MinCaptures = min,
 						MaxCaptures = repeatExpression.Maximum * childOptions.MaxCaptures,
-						NeverFails = childOptions.NeverFails
+						NeverFails = childOptions.NeverFails || repeatExpression.Minimum == 0
 					};
 				}
 			}
