@@ -355,7 +355,7 @@ namespace Skybound.Syntax.Bnf
                                                         ResultParameter,
                                                         "RemoveCaptureRange",
                                                         Type.EmptyTypes,
-                                                        captureCountVariable,
+                                                        Expression.Subtract(captureCountVariable, mostCapturesVariable),
                                                         mostCapturesVariable
                                                     ),
                                                     Expression.Return(returnTarget, Expression.Constant(true))
@@ -374,7 +374,7 @@ namespace Skybound.Syntax.Bnf
                                                             ResultParameter,
                                                             "RemoveCaptureRange",
                                                             Type.EmptyTypes,
-                                                            captureCountVariable,
+                                                            Expression.Subtract(captureCountVariable, mostCapturesVariable),
                                                             mostCapturesVariable
                                                         ),
                                                         Expression.AddAssign(
