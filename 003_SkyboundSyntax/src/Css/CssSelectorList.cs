@@ -15,7 +15,7 @@ namespace Skybound.Syntax.Css
 		/// Matches the start of an nth argument: "even", "odd", a signed integer not followed by n,
 		/// or an optional signed A, then n, then an optional signed B, e.g. "2n+1" or "-n + 3".
 		/// </summary>
-		private static readonly Regex AnBRegex = new Regex(@"^even|^odd|^((?<s>[\+\-]?)(?<B>\d+(?!n)))|^((?<A>[\+\-]?\d*)?(?<N>n)(\s*(?<s>[\+\-])\s*(?<B>\d+))?)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+		private static readonly Regex AnBRegex = new Regex(@"^even|^odd|^((?<s>[\+\-]?)(?<B>\d+(?![\dn])))|^((?<A>[\+\-]?\d*)?(?<N>n)(\s*(?<s>[\+\-])\s*(?<B>\d+))?)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 
 
