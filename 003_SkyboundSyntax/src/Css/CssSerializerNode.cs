@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
@@ -13,9 +14,9 @@ namespace Skybound.Syntax.Css {
   public static class CssSerializerNode {
 
     /// <summary>
-    /// Memoization cache for immutable node types
+    /// Memoization cache for immutable node types, per serializer mode
     /// </summary>
-    static readonly ConditionalWeakTable<CssNodeAnnotation, ICssSerializerNode> SerializerNodeCache = new ConditionalWeakTable<CssNodeAnnotation, ICssSerializerNode>();
+    static readonly ConditionalWeakTable<CssNodeAnnotation, ConcurrentDictionary<CssSerializerMode, ICssSerializerNode>> SerializerNodeModeCache = new ConditionalWeakTable<CssNodeAnnotation, ConcurrentDictionary<CssSerializerMode, ICssSerializerNode>>();
 
 
     /// <summary>
@@ -66,8 +67,8 @@ namespace Skybound.Syntax.Css {
           // Check if this node is immutable and retrieve it from the cache if available
           ICssSerializerNode processedSerializerNode;
           // Only annotations without child nodes are cached, since their output cannot depend on
-          // children. The key is the annotation alone.
-          if (!syntaxAnnotation.SupportsChildNodes && SerializerNodeCache.TryGetValue(syntaxAnnotation, out processedSerializerNode)) {
+          // children. The key is the annotation together with the mode.
+          if (!syntaxAnnotation.SupportsChildNodes && SerializerNodeModeCache.GetOrCreateValue(syntaxAnnotation).TryGetValue(mode, out processedSerializerNode)) {
             return processedSerializerNode;
           }
 
@@ -76,7 +77,7 @@ namespace Skybound.Syntax.Css {
 
           // Cache this node annotation if it doesn't support child nodes
           if (!syntaxAnnotation.SupportsChildNodes && serializerNode != null) {
-            SerializerNodeCache.Add(syntaxAnnotation, serializerNode);
+            SerializerNodeModeCache.GetOrCreateValue(syntaxAnnotation)[mode] = serializerNode;
           }
         }
       }
