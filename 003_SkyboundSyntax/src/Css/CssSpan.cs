@@ -65,7 +65,7 @@ namespace Skybound.Syntax.Css
 
 		/// <summary>
 		/// This reads rgb(a)/hsl(a) parameters and range-checks them. The result is null if colours
-		/// are not wanted or the list does not parse, and the reader is not rewound in that case.
+		/// are not wanted or the list does not parse, and the reader is rewound in that case.
 		/// </summary>
 		private static ICssSpan ReadColorFunction(TokenReader reader, CssValueTypes types, CssValueFlags flags, string functionName, string unprefixedName)
 		{
@@ -79,13 +79,17 @@ namespace Skybound.Syntax.Css
 				throw new ArgumentException("functionName");
 
 			var tokenOffset = reader.PeekPosition;
+			int restorePosition = reader.Position;
 			// This consumes the function token so the parser starts at the first parameter.
 			reader.Read();
 			// Remember where we are, then validate the function parameters.
 			int paramStart = reader.PeekPosition;
 			var result = ColorFunctionParameterListParser.Invoke(reader);
 			if (!result.Success)
+			{
+				reader.Position = restorePosition;
 				return null;
+			}
 
 			// If the result was successful, we should now have a list of color components with commas as separators (delimiters).
 			var captures = result.Captures.Where(c => c.Data is ICssSpan && (c.Data as ICssSpan).ValueTypes != CssValueTypes.Delimiter).ToList();
@@ -843,8 +847,8 @@ namespace Skybound.Syntax.Css
 		public static string QuoteString(string unquoted, char quoteChar)
 		{
 			// A short path applies when every char is in the range 32 to 255 and none is the
-			// quote: the text is just wrapped in quotes.
-			if (string.IsNullOrEmpty(unquoted) || unquoted.All(q => (q >= 32 && q <= 255) && q != quoteChar))
+			// quote or a backslash: the text is just wrapped in quotes.
+			if (string.IsNullOrEmpty(unquoted) || unquoted.All(q => (q >= 32 && q <= 255) && q != quoteChar && q != '\\'))
 				return new StringBuilder().Append(quoteChar).Append(unquoted).Append(quoteChar).ToString();
 
 			StringBuilder sb = new StringBuilder().Append(quoteChar);
@@ -859,10 +863,10 @@ namespace Skybound.Syntax.Css
 					sb.Append('\\').Append(((int)c).ToString("X"));
 					lastEscape = true;
 				}
-				else if (c == quoteChar)
+				else if (c == quoteChar || c == '\\')
 				{
-					// An embedded quote is backslash-escaped and ends any pending hex escape.
-					sb.Append('\\').Append(quoteChar);
+					// An embedded quote or backslash is backslash-escaped and ends any pending hex escape.
+					sb.Append('\\').Append(c);
 					lastEscape = false;
 				}
 				else
@@ -2121,9 +2125,9 @@ namespace Skybound.Syntax.Css
 				{
 					// side-or-corner
 					var sideOrCorner = Direction;
-					// "to " is written only for the exact lowercase unprefixed name. Prefixed
+					// "to " is written only for the exact lowercase unprefixed names. Prefixed
 					// forms print the bare side.
-					if (FunctionName == "linear-gradient")
+					if (FunctionName == "linear-gradient" || FunctionName == "repeating-linear-gradient")
 						sb.Append("to ");
 					switch (Direction)
 					{
