@@ -391,7 +391,7 @@ namespace Skybound.Syntax.Css
                 }
                 else if (ruleExpression.RuleName == "NUMBER")
                 {
-                    return new BnfCssKeywordSpanExpression(null, CssValueTypes.Keyword);
+                    return new BnfCssKeywordSpanExpression(null, CssValueTypes.Number);
                 }
                 else if (ruleExpression.RuleName == "IDENT")
                 {
