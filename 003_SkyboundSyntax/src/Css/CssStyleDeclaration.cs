@@ -995,14 +995,18 @@ namespace Skybound.Syntax.Css
 							LayerList[0].Remove("background-origin");
 
 						if (leftInitialValues.ToString() != rightInitialValues.ToString())
-							rightInitialValues = CssSpanSequence.Create(rightInitialValues.Concat(leftInitialValues).ToArray());
+							rightInitialValues = CssSpanSequence.Create(leftInitialValues.Concat(rightInitialValues).ToArray());
 					}
 					else if (nameExpression.Name == "background-origin")
 					{
-						var leftInitialValues = Property.PropertyScope.Find("background-clip").InitialValueSequence;
+						CssSpanSequence leftInitialValues;
+						if (!LayerList[0].TryGetValue("background-clip", out leftInitialValues))
+							leftInitialValues = Property.PropertyScope.Find("background-clip").InitialValueSequence;
+						else
+							LayerList[0].Remove("background-clip");
 
 						if (leftInitialValues.ToString() != rightInitialValues.ToString())
-							rightInitialValues = CssSpanSequence.Create(leftInitialValues.Concat(rightInitialValues).ToArray());
+							rightInitialValues = CssSpanSequence.Create(rightInitialValues.Concat(leftInitialValues).ToArray());
 					}
 
 					LayerList[0].Remove(nameExpression.Name);
