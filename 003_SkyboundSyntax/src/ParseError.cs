@@ -235,9 +235,8 @@ namespace Skybound.Syntax
             TokenReader reader) where TResult : SyntaxAnnotation
         {
             var result = ParseUntilEndOfStream(parseMethod, reader);
-            // If parseMethod returns null, result.Errors throws NullReferenceException instead of
-            // a ParseException.
-            if (result.Errors.Count > 0)
+            // A null result from parseMethod is returned as null.
+            if (result != null && result.Errors.Count > 0)
                 throw new ParseException(result.Errors);
             return result;
         }
