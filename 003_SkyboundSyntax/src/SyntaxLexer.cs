@@ -374,6 +374,8 @@ namespace Skybound.Syntax
                     }
                 }
 
+                result.Append(reader.ReadWhileWhitespace());
+
                 // When ')' does not come next, the text read so far is still returned, with an
                 // error attached.
                 if (!reader.ReadIf(')'))
