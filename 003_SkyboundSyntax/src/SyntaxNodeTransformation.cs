@@ -54,9 +54,9 @@ namespace Skybound.Syntax {
 					var newTokens = originalTokens.Where(t => t.Class != TokenClass.Comment).ToList();
 
 					var removed = false;
-					// Nothing but whitespace remains once the comments are taken out, so the node
-					// is dropped and only the comments stay.
-					if (newTokens.All(t => t.Class == TokenClass.WhiteSpace)) {
+					// Nothing but whitespace remains once the comments are taken out and the node
+					// has no children, so the node is dropped and only the comments stay.
+					if (newTokens.All(t => t.Class == TokenClass.WhiteSpace) && childNode.ChildNodes.Count == 0) {
 						node.ChildNodes.RemoveAt(i);
 						removed = true;
 					} else {
