@@ -80,7 +80,7 @@ namespace Skybound.Syntax
                 throw new ArgumentNullException("onToken");
             if (charIndex < 0)
             {
-                // A negative index gives -1, while an index past the end gives the token count.
+                // A negative index gives -1, as does an index past the end.
                 onToken(Token.Empty, -1);
                 return;
             }
@@ -99,7 +99,7 @@ namespace Skybound.Syntax
                 index++;
             }
             // not found
-            onToken(Token.Empty, index);
+            onToken(Token.Empty, -1);
             return;
         }
 
