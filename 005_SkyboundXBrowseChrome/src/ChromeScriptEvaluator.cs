@@ -131,7 +131,7 @@ namespace Skybound.XBrowse.Chrome {
 				}
 				catch (e) {
 					if (e instanceof ReferenceError && typeof __belmevio === 'undefined') {
-						__stringResult = __belmevio.makeStringResult('ReferenceError: __belmevio is not defined');
+						__stringResult = 'exception:ReferenceError: __belmevio is not defined';
 					} else {
 						__stringResult = 'exception:' + e;
 					}
