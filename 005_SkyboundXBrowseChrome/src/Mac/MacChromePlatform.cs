@@ -67,6 +67,7 @@ namespace Skybound.XBrowse.Chrome.Mac {
 		private static extern IntPtr objc_msgSend_IntPtr(IntPtr receiver, IntPtr selector);
 
 		[DllImport("libobjc", EntryPoint = "objc_msgSend")]
+		[return: MarshalAs(UnmanagedType.I1)]
 		private static extern bool objc_msgSend_IntPtr_bool(IntPtr receiver, IntPtr selector, IntPtr a);
 
 		[DllImport("libobjc", EntryPoint = "objc_msgSend")]
