@@ -39,7 +39,7 @@ namespace Skybound.XBrowse.Chrome.Win32 {
 			}
 			else if (uMsg == WM_MOUSEWHEEL || uMsg == WM_MOUSEHWHEEL) {
 				// Forward mouse wheel messages to the window under the cursor when it belongs to this process.
-				var point = new POINT { X = (short)((int)lParam & 0xFFFF), Y = (short)((int)lParam >> 16) };
+				var point = new POINT { X = unchecked((short)((int)lParam.ToInt64() & 0xFFFF)), Y = unchecked((short)((int)lParam.ToInt64() >> 16)) };
 				var mouseOver = WindowFromPoint(point);
 				// The message is not redirected while a window holds the mouse capture or when the
 				// cursor is over this window.
