@@ -100,10 +100,10 @@ namespace Skybound.Cairo
             for (int i = 0; i < tokens.Count; i++)
             {
                 char command = tokens[i].Command;
-                // A letter token updates the remembered command; a number token repeats the
-                // previous command with implicit arguments.
+                // A letter token updates the remembered command (a move is remembered as the
+                // matching line); a number token repeats it with implicit arguments.
                 if (command != '\0')
-                    lastCommand = command;
+                    lastCommand = command == 'M' ? 'L' : command == 'm' ? 'l' : command;
                 else
                 {
                     command = lastCommand;
@@ -116,8 +116,7 @@ namespace Skybound.Cairo
                     i--;
                 }
 
-                // Letters other than M, m, L, l, C, c and Z are skipped with no effect, and
-                // lowercase 'z' is ignored too, so a path closed with 'z' loses its close.
+                // Letters other than M, m, L, l, C, c, Z and z are skipped with no effect.
                 switch (command)
                 {
                 case 'M':
@@ -157,6 +156,7 @@ namespace Skybound.Cairo
                     break;
 
                 case 'Z':
+                case 'z':
                     result.ClosePath();
                     break;
                 }
@@ -263,7 +263,7 @@ namespace Skybound.Cairo
                     int start = pos;
                     // Minus signs and dots are gathered greedily, so "1-2" or "1.5.5" form one run
                     // that fails to parse and ends the tokenizing.
-                    while (pos < svg.Length && ((svg[pos] == '-') || (svg[pos] == '.') || IsAsciiDigit(svg, pos)))
+                    while (pos < svg.Length && ((svg[pos] == '-') || (svg[pos] == '.') || IsAsciiDigit(svg, pos) || (pos > start && (svg[pos] == 'e' || svg[pos] == 'E' || svg[pos] == '+'))))
                         pos++;
 
                     double value;
@@ -419,17 +419,22 @@ namespace Skybound.Cairo
         }
 
         /// <summary>
-        /// The origin for relative commands is the last point of the final element, or (0, 0) when
-        /// the path is empty or ends with ClosePath.
+        /// The origin for relative commands is the last point of the final element, the start of
+        /// the closed sub-path when it ends with ClosePath, or (0, 0) when the path is empty.
         /// </summary>
         private PointD GetRelativeOrigin()
         {
             PointD origin = PointD.Empty;
             if (this.PathData.Count > 0)
             {
-                // After ClosePath this yields (0, 0), not the sub-path start, so a relative
-                // command after 'Z' is measured from the coordinate origin.
+                // After ClosePath the origin is the start of the sub-path that was closed.
                 DrawingPathData prev = this.PathData[this.PathData.Count - 1];
+                if (prev.DataType == DrawingPathDataType.ClosePath)
+                {
+                    for (int j = this.PathData.Count - 2; j >= 0; j--)
+                        if (this.PathData[j].DataType == DrawingPathDataType.MoveTo)
+                            return this.PathData[j].Point1;
+                }
                 if (prev.PointCount == 3)
                     origin = prev.Point3;
                 else if (prev.PointCount == 2)
