@@ -144,8 +144,7 @@ namespace Skybound.Cairo
     /// </returns>
     public override bool Equals(object obj)
     {
-      // A non-FontOptions argument becomes null here and goes on to the native comparison as a
-      // null reference.
+      // A non-FontOptions argument becomes null here, and the typed Equals returns false for it.
       return Equals(obj as FontOptions);
     }
     /// <summary>
@@ -159,7 +158,7 @@ namespace Skybound.Cairo
     {
       // Equality compares native option values, not handle identity. Two separately created
       // objects with the same settings are equal.
-      return cairo_font_options_equal(this, options);
+      return (object)options != null && cairo_font_options_equal(this, options);
     }
     /// <summary>
     /// Gets a value that indicates whether two <see cref="FontOptions"/> instances are equal.
@@ -336,7 +335,7 @@ namespace Skybound.Cairo
 
     /// <summary>
     /// Packing 4 gives a 20-byte element (4-byte index plus two 8-byte doubles) with no padding
-    /// after the index. The element stride must match the native glyph layout on non-Windows
+    /// after the index. The element stride must match the native glyph layout on 32-bit non-Windows
     /// platforms.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
@@ -392,9 +391,9 @@ namespace Skybound.Cairo
       // elements 2, 3 and 4.
       int end = startIndex + glyphsToCopy;
 
-      // Chooses the element layout: the packed 20-byte struct off Windows, the managed Glyph
-      // struct (24 bytes: long plus two doubles) on Windows.
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+      // Chooses the element layout: the packed 20-byte struct on 32-bit non-Windows, the managed
+      // Glyph struct (24 bytes: long plus two doubles) elsewhere.
+      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
       {
         // Pointer arithmetic uses the 20-byte stride, so destStartIndex 3 starts 60 bytes past the
         // base address.
@@ -434,7 +433,7 @@ namespace Skybound.Cairo
       // For example, destStartIndex 1 and glyphsToCopy 4 fill dest[1] through dest[4].
       int end = destStartIndex + glyphsToCopy;
 
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
       {
         // The native range starts at startIndex elements of 20 bytes each.
         cairo_glyph_t32* p = (cairo_glyph_t32*)cairo_glyph_t + startIndex;
@@ -449,7 +448,7 @@ namespace Skybound.Cairo
       }
       else
       {
-        // Uses the 24-byte Glyph stride on Windows.
+        // Uses the 24-byte Glyph stride elsewhere.
         Glyph* p = (Glyph*)cairo_glyph_t + startIndex;
 
         for (int i = destStartIndex; i < end; i++)
@@ -515,7 +514,7 @@ namespace Skybound.Cairo
 
         // Reads through the platform layout. On other platforms the 32-bit index widens into
         // Glyph's long.
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
         {
           cairo_glyph_t32* p = (cairo_glyph_t32*)Element0 + index;
           return new Glyph { Index = p->index, X = p->x, Y = p->y };
@@ -534,7 +533,7 @@ namespace Skybound.Cairo
           throw new ArgumentOutOfRangeException("index");
 
         // Writes must use the same stride as reads, or neighbouring elements get corrupted.
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
         {
           cairo_glyph_t32* p = (cairo_glyph_t32*)Element0 + index;
           // Narrowed to 32 bits, as in Copy.
@@ -575,9 +574,9 @@ namespace Skybound.Cairo
       if (index < 0 || index >= Length)
         throw new ArgumentOutOfRangeException("index");
 
-      // The address of an element depends on the platform stride: index times 20 bytes, or times
-      // 24 on Windows.
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+      // The address of an element depends on the platform stride: index times 20 bytes on 32-bit
+      // non-Windows, or times 24 elsewhere.
+      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
         return (IntPtr)((cairo_glyph_t32*)Element0 + index);
 
       return (IntPtr)((Glyph*)Element0 + index);
@@ -589,8 +588,8 @@ namespace Skybound.Cairo
     /// <returns>An array of <see cref="Glyph"/> values.</returns>
     public Glyph[] ToArray()
     {
-      // Checked here because Length does not throw for a disposed array of length 0.
-      if (Element0 == IntPtr.Zero)
+      // As with Length, only an array with a positive length throws when its pointer is cleared.
+      if (Element0 == IntPtr.Zero && _Length > 0)
         throw new ObjectDisposedException("GlyphArray");
 
       Glyph[] array = new Glyph[Length];
