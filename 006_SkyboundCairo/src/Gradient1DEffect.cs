@@ -51,8 +51,8 @@ namespace Skybound.Cairo
 					// Hue, lightness and saturation use different second arguments to the
 					// interpolator; keep each value paired with its channel when reordering.
 					c1 = Gradient1D.InterpolateColorValues(Gradient.GetChannelStops(ColorChannel.HslHue), 152, Falloff, length);
-					c2 = Gradient1D.InterpolateColorValues(Gradient.GetChannelStops(ColorChannel.HslLightness), 256, Falloff, length);
-					c3 = Gradient1D.InterpolateColorValues(Gradient.GetChannelStops(ColorChannel.HslSaturation), 128, Falloff, length);
+					c2 = Gradient1D.InterpolateColorValues(Gradient.GetChannelStops(ColorChannel.HslSaturation), 128, Falloff, length);
+					c3 = Gradient1D.InterpolateColorValues(Gradient.GetChannelStops(ColorChannel.HslLightness), 256, Falloff, length);
 					break;
 				case ColorModel.Hsb:
 					converter = ColorD.Hsb;
