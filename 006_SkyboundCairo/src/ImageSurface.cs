@@ -129,32 +129,45 @@ namespace Skybound.Cairo {
 			// The stream's Length and Position must be readable, so non-seekable streams can't be
 			// used.
 			return cairo_image_surface_create_from_png_stream((closure, data, length) => {
-				// Reads no more than what remains, so a short file leaves the rest of the native
-				// buffer unfilled.
+				// Reads no more than what remains, so a short file cannot fill the native buffer.
 				var buffer = new byte[Math.Min((int)(pngfile.Length-pngfile.Position), length)];
-				int readLength = pngfile.Read(buffer, 0, buffer.Length);
+				int readLength = 0, chunk;
+				while (readLength < buffer.Length && (chunk = pngfile.Read(buffer, readLength, buffer.Length-readLength)) > 0)
+					readLength += chunk;
 				Marshal.Copy(buffer, 0, data, readLength);
 
-				// Success is returned even when fewer bytes were read than requested.
+				// A read error is reported when fewer bytes were read than requested.
+				if (readLength < length) return CairoStatus.ReadError;
 				return CairoStatus.Success;
 			}, new IntPtr(5));
 		}
 #endregion
 #region Image saving
 		public void SavePng(string path) {
-			// The returned status is discarded, so a failed write goes unreported.
-			cairo_surface_write_to_png(this, path);
+			// A failed write is reported as an exception.
+			var status = cairo_surface_write_to_png(this, path);
+			if (status!=CairoStatus.Success)
+				throw new Exception("An error occured while saving \""+path+"\": "+status.ToString());
 		}
 		public void SavePng(Stream pngfile) {
 			// Each chunk cairo produces is copied to a managed buffer and written to the caller's
 			// stream, which stays open afterward.
+			Exception writeError = null;
 			cairo_surface_write_to_png_stream(this, (closure, data, length) => {
 				var buffer = new byte[length];
 				Marshal.Copy(data, buffer, 0, length);
 
-				pngfile.Write(buffer, 0, length);
+				try {
+					pngfile.Write(buffer, 0, length);
+				} catch (Exception e) {
+					// Exceptions must not cross into native code; a write error is reported instead
+					// and the exception is thrown again once cairo has returned.
+					writeError = e;
+					return CairoStatus.WriteError;
+				}
 				return CairoStatus.Success;
 			}, IntPtr.Zero);
+			if (writeError!=null) throw writeError;
 		}
 		public override void SavePng(string path, int width, int height) {
 			// width and height are ignored; the whole image is written.
