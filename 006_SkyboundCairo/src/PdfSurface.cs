@@ -14,6 +14,8 @@ namespace Skybound.Cairo {
 		[DllImport("libcairo-2.dll", CallingConvention = CallingConvention.Cdecl)]
 		private static extern void cairo_pdf_surface_set_size (HandleRef surface, double width_in_points, double height_in_points);
 
+		private cairo_write_func_t writeFunc;
+
 		internal PdfSurface() { }
 
 		public PdfSurface(String filename, double widthInPoints, double heightInPoints) {
@@ -21,9 +23,10 @@ namespace Skybound.Cairo {
 		}
 		public PdfSurface(Stream output, double widthInPoints, double heightInPoints) {
 			// OutputStream is set after the handle is created, so cairo must not call WriteData
-			// before it is assigned. The delegate has no field keeping it alive, so it must
-			// outlive the surface.
-			AssignHandle(cairo_pdf_surface_create_for_stream(new cairo_write_func_t(WriteData), IntPtr.Zero, widthInPoints, heightInPoints), true);
+			// before it is assigned. The delegate is kept alive in a field so that it
+			// outlives the surface.
+			writeFunc = new cairo_write_func_t(WriteData);
+			AssignHandle(cairo_pdf_surface_create_for_stream(writeFunc, IntPtr.Zero, widthInPoints, heightInPoints), true);
 			OutputStream = output;
 		}
 
