@@ -184,7 +184,7 @@ namespace Skybound.Cairo
             IntPtr glyphPtr;
             // The returned status is ignored; on failure the glyph count and pointer are whatever
             // the native call left in them.
-            cairo_scaled_font_text_to_glyphs(this, x, y, utf8text, utf8text.Length, out glyphPtr, ref num_glyphs, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            cairo_scaled_font_text_to_glyphs(this, x, y, utf8text, utf8text.Length - 1, out glyphPtr, ref num_glyphs, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             // GlyphArray takes the native buffer, so freeing it is left to GlyphArray.
             glyphs = new GlyphArray(glyphPtr, num_glyphs);
         }
