@@ -17,12 +17,15 @@ namespace Skybound.Cairo {
 		/// OutputStream, which must be set before cairo first writes.
 		/// </summary>
 		internal CairoStatus WriteData (IntPtr closure, IntPtr data, int length) {
-			var buffer = new byte[length];
-			System.Runtime.InteropServices.Marshal.Copy(data, buffer, 0, length);
-			OutputStream.Write(buffer, 0, buffer.Length);
+			try {
+				var buffer = new byte[length];
+				System.Runtime.InteropServices.Marshal.Copy(data, buffer, 0, length);
+				OutputStream.Write(buffer, 0, buffer.Length);
+			} catch (Exception) {
+				// Exceptions must not cross into native code; report a write error instead.
+				return CairoStatus.WriteError;
+			}
 
-			// Success is returned without checking the stream, so a write exception reaches native
-			// code instead.
 			return CairoStatus.Success;
 		}
 	}
