@@ -35,11 +35,15 @@ namespace Skybound.Cairo
 		/// These delegates must match the native callback signatures exactly, including Cdecl
 		/// calling and by-ref extents.
 		/// </summary>
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		delegate CairoStatus cairo_user_scaled_font_init_func_t(IntPtr scaled_font, IntPtr cairo_t, ref FontExtents extents);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		delegate CairoStatus cairo_user_scaled_font_render_glyph_func_t(IntPtr scaled_font, char glyph,
 			IntPtr cairo_t, ref TextExtents extents);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		delegate CairoStatus cairo_user_scaled_font_text_to_glyphs_func_t(IntPtr scaled_font, IntPtr utf8, int utf8_len,
 			ref IntPtr glyphs, ref int num_glyphs, ref IntPtr clusters, ref int num_clusters, ref TextClusterFlags flags);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		delegate CairoStatus cairo_user_scaled_font_unicode_to_glyph_func_t(IntPtr scaled_font, char unicode, out int glyph_index);
 
 		/// <summary>
@@ -128,7 +132,10 @@ namespace Skybound.Cairo
 					GlyphArray.Copy(outGlyphs, 0, glyphs, 0, outGlyphs.Length);
 				}
 				else
+				{
+					num_glyphs = outGlyphs.Length;
 					GlyphArray.Copy(outGlyphs, 0, glyphs, 0, outGlyphs.Length);
+				}
 				
 				// Clusters follow the same rule as glyphs: null gives zero, and a buffer too small
 				// is replaced by a new one of the exact size.
@@ -141,7 +148,10 @@ namespace Skybound.Cairo
 					TextClusterArray.Copy(outClusters, 0, clusters, 0, outClusters.Length);
 				}
 				else
+				{
+					num_clusters = outClusters.Length;
 					TextClusterArray.Copy(outClusters, 0, clusters, 0, outClusters.Length);
+				}
 			}
 			
 			return status;
