@@ -94,7 +94,12 @@ namespace Skybound.MacLibrary
 		{
 			// The UUID returned by the copy function is not released here.
 			var uuidPtr = FSEventsCopyUUIDForDevice(dev_t);
-			var uuid = CFUUIDGetUUIDBytes(uuidPtr);
+			// The native bytes are big-endian; the first three Guid fields are reordered to match.
+			var bytes = CFUUIDGetUUIDBytes(uuidPtr).ToByteArray();
+			Array.Reverse(bytes, 0, 4);
+			Array.Reverse(bytes, 4, 2);
+			Array.Reverse(bytes, 6, 2);
+			var uuid = new Guid(bytes);
 			return uuid;
 		}
 
