@@ -163,6 +163,7 @@ namespace Skybound.XBrowse.Safari
 			if (_WebView.MainFrame != null && e.ForFrame.Handle == _WebView.MainFrame.Handle && _IsLoading)
 			{
 				_IsLoading = false;
+				_IsBusy = false;
 				NotifyPropertyHandler("IsBusy");
 			}
 		}
@@ -323,7 +324,7 @@ namespace Skybound.XBrowse.Safari
 
 		private static void WebView_UIRunJavaScriptAlertPanelMessage(object sender, WebViewJavaScriptFrameEventArgs e)
 		{
-			using (NSAlert alert = NSAlert.WithMessage(((WebView)sender).MainFrameUrl, "OK", null, null, e.WithMessage))
+			using (NSAlert alert = NSAlert.WithMessage(((WebView)sender).MainFrameUrl, "OK", null, null, e.WithMessage.Replace("%", "%%")))
 			{
 				RunModalAlert(alert, (WebView)sender);
 			}
@@ -331,7 +332,7 @@ namespace Skybound.XBrowse.Safari
 
 		private static bool WebView_UIRunJavaScriptConfirmationPanel(WebView sender, string prompt, WebFrame initiatedByFrame)
 		{
-			using (NSAlert alert = NSAlert.WithMessage(sender.MainFrameUrl, "OK", "Cancel", null, prompt))
+			using (NSAlert alert = NSAlert.WithMessage(sender.MainFrameUrl, "OK", "Cancel", null, prompt.Replace("%", "%%")))
 			{
 				return RunModalAlert(alert, sender) == 1;
 			}
@@ -339,7 +340,7 @@ namespace Skybound.XBrowse.Safari
 
 		private static string WebView_UIRunJavaScriptTextInputPanelWithFrame(WebView sender, string prompt, string defaultText, WebFrame initiatedByFrame)
 		{
-			using (NSAlert alert = NSAlert.WithMessage(sender.MainFrameUrl, "OK", "Cancel", null, prompt))
+			using (NSAlert alert = NSAlert.WithMessage(sender.MainFrameUrl, "OK", "Cancel", null, prompt.Replace("%", "%%")))
 			{
 				NSTextField textField = new NSTextField(new CoreGraphics.CGRect(new CoreGraphics.CGPoint(0, 0), new CoreGraphics.CGSize(350, 48)))
 				{
