@@ -27,9 +27,13 @@ namespace Skybound.XApp.DocumentModel
 
 		public async Task CredentialRequired(object sender, StorageCredentialEventArgs e)
 		{
-			// The key drops the password and path so one stored credential serves every document
-			// on the same host and scheme.
-			var credentialUri = e.RequestingUri.GetDirectory().RemovePassword().RemovePath();
+			// The key is the same one CredentialValidated stores under for this kind of
+			// challenge.
+			var credentialUri = Equals(e.Status, HttpStatusCode.Unauthorized)
+				? e.RequestingUri.RemoveCredential().GetDirectory()
+				: Equals(e.Status, HttpStatusCode.ProxyAuthenticationRequired)
+					? e.RequestingUri.RemoveCredential()
+					: e.RequestingUri.RemovePassword().RemovePathAndQuery();
 
 			// Stored credentials are tried only on the first attempt; a later attempt means the
 			// server rejected them, so the user is asked again.
