@@ -184,8 +184,8 @@ namespace Skybound.XApp.LengthExpressions
                 return (Operator == BinaryLengthOperator.Min ? "min" : "max") + "(" + aText + ", " + bText + ")";
             }
 
-            // Lower-precedence subexpressions get parentheses: 2 * (3 + 4).
-            if (Right is BinaryLengthExpression && OperatorPrecendence((Right as BinaryLengthExpression).Operator) < OperatorPrecendence(Operator))
+            // Lower-precedence subexpressions get parentheses, as do equal-precedence ones on the right: 2 * (3 + 4), 5 - (3 + 1).
+            if (Right is BinaryLengthExpression && OperatorPrecendence((Right as BinaryLengthExpression).Operator) <= OperatorPrecendence(Operator))
             {
                 bText = "(" + bText + ")";
             }
