@@ -57,13 +57,18 @@ namespace Skybound.XApp.Storage
 			// Linked so that either the caller's token or the connection being disposed stops a
 			// load that is still in progress.
 			var cancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-			ConnectionDisposeSubscription = connection.SubscribeDisposed((a, b) =>
+			var disposedSubscription = connection.SubscribeDisposed((a, b) =>
 			{
 				cancellationSource.Cancel();
 
 				ClearSelection();
 				Nodes.Clear();
 			});
+			ConnectionDisposeSubscription = () =>
+			{
+				cancellationSource.Cancel();
+				disposedSubscription();
+			};
 
 			// The subscription is made before the reference is taken, so disposal during the
 			// initial load still cancels it and clears the tree.
@@ -104,8 +109,13 @@ namespace Skybound.XApp.Storage
 			}
 			catch (Exception e)
 			{
-				// Only access-denied errors climb to the parent folder; any other failure, or a
-				// denial at the root, shows an error node instead.
+				if (cancellationToken.IsCancellationRequested)
+				{
+					return;
+				}
+
+				// Only access-denied errors climb to the parent folder; any other failure of a load
+				// that still applies, or a denial at the root, shows an error node instead.
 				if (e is StorageException && (e as StorageException).Status == StorageExceptionStatus.AccessDenied)
 				{
 					Console.WriteLine(e.Message);
@@ -359,6 +369,15 @@ namespace Skybound.XApp.Storage
 
 		private void UpdateNodeCollection(IList<XTreeNode> nodes, StorageItem[] items, string connectionInitialDirectory)
 		{
+			// Error nodes carry no storage item and are replaced by the new listing.
+			for (var i = nodes.Count - 1; i >= 0; i--)
+			{
+				if (!(nodes[i].DataItem is StorageItem))
+				{
+					nodes.RemoveAt(i);
+				}
+			}
+
 			// An empty listing removes every node except FTP folders that lead to the initial
 			// directory.
 			if (items == null || items.Length == 0)
@@ -548,7 +567,10 @@ namespace Skybound.XApp.Storage
 					await RefreshChildNodes(PrimaryNode, PrimaryNode.DataItem as StorageItem, false, false);
 				}
 
-				PrimaryNode.EnsureChildNodesInitialized();
+				if (PrimaryNode != null)
+				{
+					PrimaryNode.EnsureChildNodesInitialized();
+				}
 			}
 		}
 
