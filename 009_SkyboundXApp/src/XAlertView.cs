@@ -266,15 +266,17 @@ namespace Skybound.XApp
             // Radio choices come from one '|' separated string. A null or empty value yields a
             // single button with empty text.
             var fields = (data.ElementAtOrDefault(row) ?? "").Split('|');
-            // The loop runs over the larger of the new and existing button counts. An index past
-            // the new list but inside the existing subviews reads fields[i] and throws, so a
-            // reused row only works when the choice count does not shrink.
-            for (int i = 0; i < Math.Max(fields.Length, field.Subviews.Count); i++)
+            // The loop runs over the larger of the new and existing button counts, taken once
+            // before the loop. Existing buttons past the new list are removed.
+            for (int i = 0, count = Math.Max(fields.Length, field.Subviews.Count); i < count; i++)
             {
+              // Remove extraneous fields...
+              if (i >= fields.Length)
+                field.Subviews.RemoveAt(fields.Length);
               // Replace existing fields...
-              if (i < field.Subviews.Count)
+              else if (i < field.Subviews.Count)
                 (field.Subviews[i] as XButton).Text = fields[i];
-              else if (i >= field.Subviews.Count) // Add a new field...
+              else // Add a new field...
                 field.Subviews.Add(new XButton
                 {
                   Position = StackPosition.Top,
@@ -283,8 +285,6 @@ namespace Skybound.XApp
                   Kind = XButtonKind.RadioButton,
                   Text = fields[i]
                 });
-              else // Remove extraneous fields...
-                field.Subviews.RemoveAt(i);
             }
           }
           else
@@ -395,7 +395,7 @@ namespace Skybound.XApp
             IconImage = template.IconImage;
 
             // Add the body at the bottom...
-            if (!ProtectedViews.Contains(BodyPanel)) Subviews.Add(BodyPanel);
+            if (!Subviews.Contains(BodyPanel)) Subviews.Add(BodyPanel);
 
             // In-progress display...
             InProgress = template.InProgress;
@@ -535,7 +535,7 @@ namespace Skybound.XApp
                     {
                         // Text fields become read-only rather than disabled, so their text can
                         // still be selected. Other field views are disabled instead.
-                        if (fieldView is XTextField) (fieldView as XTextField).ReadOnly = value;
+                        if (fieldView is XTextField) (fieldView as XTextField).ReadOnly = value || fieldView.GetProperty(typeof(XAlertFieldType), XAlertFieldType.Text) == XAlertFieldType.ReadOnly;
                         else fieldView.Disabled = value;
                     }
 
