@@ -151,6 +151,7 @@ namespace Skybound.XApp
 				public object AsyncState { get; set; }
 				public bool CompletedSynchronously { get; set; }
 				public bool IsCompleted { get; private set; }
+				public Exception Error { get; set; }
 
 				public System.Threading.WaitHandle AsyncWaitHandle
 				{
@@ -158,7 +159,7 @@ namespace Skybound.XApp
 					{
 						// Created lazily and already signaled if the operation has finished, so a
 						// late waiter does not block.
-						return _AsyncWaitHandle ?? (_AsyncWaitHandle = new ManualResetEvent(this.IsCompleted));
+						lock (this) return _AsyncWaitHandle ?? (_AsyncWaitHandle = new ManualResetEvent(this.IsCompleted));
 					}
 				}
 
@@ -174,8 +175,11 @@ namespace Skybound.XApp
 						_ReturnValue = value;
 						// The result is stored before the handle is set, so a waiter that wakes
 						// sees the value.
-						IsCompleted = true;
-						if (_AsyncWaitHandle != null) _AsyncWaitHandle.Set();
+						lock (this)
+						{
+							IsCompleted = true;
+							if (_AsyncWaitHandle != null) _AsyncWaitHandle.Set();
+						}
 					}
 				}
 			}
@@ -184,7 +188,11 @@ namespace Skybound.XApp
 			{
 				AsyncResult result = new AsyncResult();
 
-				XEventLoop.Current.ScheduleCallback(delegate{result.ReturnValue = method.DynamicInvoke(args);});
+				XEventLoop.Current.ScheduleCallback(delegate
+				{
+					try { result.ReturnValue = method.DynamicInvoke(args); }
+					catch (Exception e) { result.Error = e; result.ReturnValue = null; throw; }
+				});
 
 				return result;
 			}
@@ -193,6 +201,7 @@ namespace Skybound.XApp
 			{
 				if (!result.IsCompleted) result.AsyncWaitHandle.WaitOne();
                 
+				if ((result as AsyncResult).Error != null) throw (result as AsyncResult).Error;
 				return (result as AsyncResult).ReturnValue;
 			}
 
