@@ -295,11 +295,11 @@ namespace Skybound.XApp
         /// <returns></returns>
 	    public override Size32 GetCompressedSize(Skybound.Responsive.Layout.ILayoutSizeInput input)
         {
-            // Width is content plus triangle; height is at least the triangle's, using the child's
-            // height only when open. E.g. a 100x40 child with a 10x10 triangle collapsed to 13
-            // gives 110x13 plus padding.
+            // Width is the content's, as the layout padding already reserves the triangle's width;
+            // height is at least the triangle's, using the child's height only when open. E.g. a
+            // 100x40 child with a 10x10 triangle collapsed to 13 gives 100x13 plus padding.
             var childSize = input.ChildState.GetValue(Skybound.Responsive.Layout.LayoutState.SizeOfSiblings);
-            return new Size32(childSize.Width + DisclosureTriangle.Width,
+            return new Size32(childSize.Width,
                 Math.Max(DisclosureTriangle.Height, DisclosureTriangle.IsOpen ? childSize.Height : this.CollapsedHeight))
                 + LayoutPadding.Size;
         }
