@@ -76,7 +76,7 @@ namespace Skybound.XApp
                     var rc = rev.Item.RowColumn;
                     // Views whose row or column falls outside the grid are parked directly in
                     // Subviews until the grid grows to reach them.
-                    if (rc.Row < RowCount && rc.Column < ColumnCount)
+                    if (rc.Row >= 0 && rc.Column >= 0 && rc.Row < RowCount && rc.Column < ColumnCount)
                     {
                         Cells[rc.Row, rc.Column].Subviews.Add(rev.Item);
                     }
@@ -106,7 +106,7 @@ namespace Skybound.XApp
                 cellView.ParentView.Subviews.Remove(sender as XView);
             }
             var rc = cellView.RowColumn;
-            if (rc.Row < RowCount && rc.Column < ColumnCount)
+            if (rc.Row >= 0 && rc.Column >= 0 && rc.Row < RowCount && rc.Column < ColumnCount)
             {
                 Cells[rc.Row, rc.Column].Subviews.Add(cellView);
             }
@@ -334,9 +334,9 @@ namespace Skybound.XApp
 						}
 						if (newColumnCount > 0)
 						{
-							// The cell now ending the row becomes LastCell; this ignores its
-							// non-resizing flag.
-							GridPanel.ProtectedViews[i + deltaColumnCount].Position = GridPosition.LastCell;
+							// The cell now ending the row becomes a LastCell variant that follows
+							// its non-resizing flag.
+							GridPanel.ProtectedViews[i + deltaColumnCount].Position = GridPanel.GetPositionForColumn(newColumnCount - 1, newColumnCount);
 						}
 					}
 
@@ -391,7 +391,7 @@ namespace Skybound.XApp
 					// of the grid into their cell.
 					if ((deltaRowCount > 0 && rc.Row >= newRowCount - deltaRowCount
 						|| deltaColumnCount > 0 && rc.Column >= newColumnCount - deltaColumnCount)
-						&& rc.Row < newRowCount && rc.Column < newColumnCount)
+						&& rc.Row >= 0 && rc.Column >= 0 && rc.Row < newRowCount && rc.Column < newColumnCount)
 					{
 						if (cellView.ParentView != null)
 						{
