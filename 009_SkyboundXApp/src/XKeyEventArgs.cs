@@ -73,7 +73,7 @@ namespace Skybound.XApp
 							modifiers &= ~KeyModifiers.Control;
 							break;
 
-						case Key.ContextMenu:
+						case Key.Super:
 							modifiers &= ~KeyModifiers.Meta;
 							break;
 					}
