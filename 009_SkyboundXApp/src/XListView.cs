@@ -626,6 +626,8 @@ namespace Skybound.XApp
             if (this.Items.Count > 0)
             {
                 int y = this.GetIndexAtY(localPoint.Y);
+                if (y < 0 && localPoint.Y >= 0)
+                    y = this.Items.Count - 1;
                 // The row under the point is clamped into the list, so a click below the last item
                 // still selects the last selectable one.
                 index =this.GetNearestSelectableIndex(Math.Max(Math.Min(y, this.Items.Count - 1), 0), true);
