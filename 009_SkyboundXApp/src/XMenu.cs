@@ -179,13 +179,12 @@ namespace Skybound.XApp {
 
 		public void SetParentView(XView parentView) {
 			if (this._ParentView != parentView) {
-				// All descendants get the new view before any event fires, so handlers never see a
-				// half-updated tree; the list is taken first because handlers may change the tree.
+				// Descendants without their own view inherit the new one before any event fires, so
+				// handlers never see a half-updated tree; the list is taken first because handlers may
+				// change the tree.
 				var descendants = this.DescendantsAndSelf().ToList();
 
-				foreach (var descendant in descendants) {
-					descendant._ParentView = parentView;
-				}
+				this._ParentView = parentView;
 				foreach (var descendant in descendants) {
 					descendant.OnParentViewChanged(EventArgs.Empty);
 				}
