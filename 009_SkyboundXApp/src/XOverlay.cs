@@ -122,7 +122,7 @@ namespace Skybound.XApp
 			// is not raised again.
 			if (IsShown(this))
 			{
-				NativeOverlay.SetBounds(screenBounds, opacity);
+				SetBounds(screenBounds, opacity);
 			}
 			else
 			{
