@@ -224,16 +224,16 @@ namespace Skybound.XApp
 				XScreen biggestScreen = null;
 				foreach(var screen in AllScreens)
 				{
-					// Screens are ranked by the area of their union with the rectangle, not the
-					// overlap, and every screen is considered, including ones the rectangle does
-					// not touch.
-					var unionRect = screen.Bounds.UnionCopy(rect);
-					if(unionRect.HasArea)
+					// Screens are ranked by the area of their overlap with the rectangle; screens
+					// the rectangle does not touch have no overlap and are skipped.
+					var overlapWidth = Math.Min(screen.Bounds.Right, rect.Right) - Math.Max(screen.Bounds.X, rect.X);
+					var overlapHeight = Math.Min(screen.Bounds.Bottom, rect.Bottom) - Math.Max(screen.Bounds.Y, rect.Y);
+					if(overlapWidth > 0 && overlapHeight > 0)
 					{
 						//we use decimal here for the wide data type to prevent overflow in the math.  don't use doubles or
 						//floats here because it causes tests that use exact values to break due to approximations in
 						//floating-point math.
-						var area = (decimal)unionRect.Width * (decimal)unionRect.Height;
+						var area = (decimal)overlapWidth * (decimal)overlapHeight;
 						if(area > biggestArea)
 						{
 							biggestArea = area;
@@ -408,11 +408,10 @@ namespace Skybound.XApp
 		public static Rect32 FitToScreen(Rect32 fit)
 		{
 			var screen = FromRectangle(fit) ?? Primary;
-			// The size is capped at the full screen bounds, but the position is then kept inside
-			// the working area. A rectangle as tall as the screen therefore ends up with its top
-			// above the working area.
-			fit.Width = Math.Min(fit.Width, screen.Bounds.Width);
-			fit.Height = Math.Min(fit.Height, screen.Bounds.Height);
+			// The size is capped at the working area, and the position is then kept inside
+			// the working area.
+			fit.Width = Math.Min(fit.Width, screen.WorkingArea.Width);
+			fit.Height = Math.Min(fit.Height, screen.WorkingArea.Height);
 			fit.X = Math.Max(fit.X, screen.WorkingArea.Left);
 			fit.Y = Math.Max(fit.Y, screen.WorkingArea.Top);
 
