@@ -292,7 +292,7 @@ namespace Skybound.XApp
 			var valueRange = UserMaximum - Minimum;
 			// Snaps to multiples of SmallChange from Minimum. Range 90, position 0.5, SmallChange
 			// 4: 45/4 rounds to 11, giving 44. The ends return exactly Minimum or UserMaximum.
-			int newValue = Minimum + (int)Math.Round(valueRange * valuePosition / SmallChange) * SmallChange;
+			int newValue = Minimum + (int)Math.Round(valueRange * valuePosition / Math.Max(SmallChange, 1)) * Math.Max(SmallChange, 1);
 			if (newValue < Minimum) { return Minimum; }
 			else if (newValue > UserMaximum) { return UserMaximum; }
 			return newValue;
