@@ -589,9 +589,9 @@ namespace Skybound.XApp
 			if (!e.Handled)
 			{
 				++SmoothScrollingEnabled;
-				if (e.ScrollDistance.Y != 0 && VScroll.IsVisible)
+				if (e.ScrollDistance.Y != 0 && VScroll.IsVisible && ScrollableChild != null)
 					VScroll.AdjustValue(MouseScrollFactor * ScrollableChild.VScrollLineChange * -e.ScrollDistance.Y / 120, XEventOrigin.UserInteraction);
-				if (e.ScrollDistance.X != 0 && HScroll.IsVisible)
+				if (e.ScrollDistance.X != 0 && HScroll.IsVisible && ScrollableChild != null)
 					HScroll.AdjustValue(MouseScrollFactor * ScrollableChild.HScrollMediumChange * -e.ScrollDistance.X / 120, XEventOrigin.UserInteraction);
 				--SmoothScrollingEnabled;
 				e.Handled = true;
