@@ -409,7 +409,7 @@ namespace Skybound.XApp
                     }
                     Source.Visuals.Add(ResizeGrip);
                 }
-                else
+                else if (Source != null)
                 {
                     Source.Visuals.Remove(ResizeGrip);
                 }
