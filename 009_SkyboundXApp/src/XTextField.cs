@@ -406,9 +406,8 @@ namespace Skybound.XApp
                 if (GetFlag(IsPasswordFieldFlag) != value)
                 {
                     SetFlag(IsPasswordFieldFlag, value);
-                    // The caret is reset after the masking changes; with empty text, this selects
-                    // from index -1.
-                    Select(Text.Length - 1, 0);
+                    // The caret is reset to the end of the text after the masking changes.
+                    Select(Text.Length, 0);
                     RequestRepaint();
                 }
             }
