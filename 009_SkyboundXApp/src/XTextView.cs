@@ -1695,6 +1695,7 @@ namespace Skybound.XApp
 			{
 				// Perform the undo and replay state from previous edit.
 				var restore = this.CurrentUndoState;
+				if (restore.Text == null) return false;
 				// The whole text is replaced with the snapshot through the filtered edit path,
 				// which saves the current state as the next restore point. A filter that cancels
 				// leaves both the text and the snapshot unchanged.
