@@ -76,14 +76,14 @@ namespace Skybound.XApp
                 }
 
                 // With no columns left the display child is dropped; otherwise the primary column
-                // becomes whichever child currently has focus.
+                // becomes whichever child currently has focus, or the first column when none does.
                 if (displayChild.ExposedProtectedViews.Count == 0)
                 {
                     DisplayChild = null;
                 }
                 else if (isPrimaryChanged)
                 {
-                    PrimaryColumn = displayChild.FocusedChild;
+                    PrimaryColumn = displayChild.FocusedChild ?? displayChild.ExposedProtectedViews.FirstOrDefault();
                 }
             });
 
@@ -282,9 +282,10 @@ namespace Skybound.XApp
             // The collapsed height follows the display child's requested height, or 0 with no
             // display child.
             SetCollapsedHeight(DisplayChild != null ? input.GetSizeRequest(DisplayChild).Size.Height : 0, false);
-            // Width adds the triangle; height is the larger of the triangle and either the
-            // siblings' height when open or the collapsed height when closed, plus padding.
-            return new Size32(siblingsSize.Width + DisclosureTriangle.Width, Math.Max(DisclosureTriangle.Height, DisclosureTriangle.IsOpen ? siblingsSize.Height : CollapsedHeight)) + LayoutPadding.Size;
+            // Width is the siblings', as the layout padding already reserves the triangle's width;
+            // height is the larger of the triangle and either the siblings' height when open or
+            // the collapsed height when closed, plus padding.
+            return new Size32(siblingsSize.Width, Math.Max(DisclosureTriangle.Height, DisclosureTriangle.IsOpen ? siblingsSize.Height : CollapsedHeight)) + LayoutPadding.Size;
         }
 
         private static readonly Flag EditModeFlag = Flag.Create(typeof(XTreeNode));
