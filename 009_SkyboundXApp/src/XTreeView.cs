@@ -468,7 +468,7 @@ namespace Skybound.XApp
                 // Follows the last child at each level down to the deepest last node. Its
                 // ancestors are opened so it becomes laid out and can take focus.
                 var childView = EnumerableEx.CreateRecursive<IXTreeNodeContainer>(this, t => t != null, t => t.Nodes.LastOrDefault()).LastOrDefault();
-                if (childView != null)
+                if (childView is XTreeNode)
                 {
                     foreach (var ancestor in (childView as XTreeNode).Ancestors().OfType<XTreeNode>())
                     {
