@@ -1646,9 +1646,9 @@ namespace Skybound.XApp
 
 			// The native control is unregistered first and registered again below, so a move
 			// between dialogs leaves no stale link.
-			if (Window is XDialog && NativeGuest != null)
+			if (e.OldWindow is XDialog && NativeGuest != null)
 			{
-				(Window as XDialog).SetNativeControl(this, null);	// Forget NativeGuest
+				(e.OldWindow as XDialog).SetNativeControl(this, null);	// Forget NativeGuest
 			}
 			if (releaseFromOldWindow)
 				e.OldWindow.ReleaseMouseCapture();
