@@ -202,7 +202,7 @@ namespace Skybound.XApp
 					var newPaddingBounds = OffsetBounds.InflateCopy(padding);
 					// When NoRepaintOnLocationChanged is set, a pure move is left to the caller,
 					// for example a scroll blit. A resize is still repainted.
-					if (oldPaddingBounds.Location == bounds.Location || !NoRepaintOnLocationChanged)
+					if (oldPaddingBounds.Location == newPaddingBounds.Location || !NoRepaintOnLocationChanged)
 					{
 						var clipBounds = ParentVisual.LocalBounds;
 						if (clipBounds.IntersectsWith(newPaddingBounds) || clipBounds.IntersectsWith(oldPaddingBounds))
@@ -433,9 +433,9 @@ namespace Skybound.XApp
 			}
 		}
 		/// <summary>
-		/// An empty location is treated as a no-op, so this cannot move a visual to (0,0).
+		/// A location equal to the current one is treated as a no-op.
 		/// </summary>
-		public void SetLocationWithoutRepainting(Point32 offsetLocation) { if (offsetLocation.IsEmpty) return; var oldBounds = OffsetBounds; _OffsetLeft = offsetLocation.X; _OffsetTop = offsetLocation.Y; OnOffsetBoundsChanged(new XBoundsChangedEventArgs(oldBounds, XBoundsChangedSource.Application, false)); }
+		public void SetLocationWithoutRepainting(Point32 offsetLocation) { if (offsetLocation == OffsetLocation) return; var oldBounds = OffsetBounds; _OffsetLeft = offsetLocation.X; _OffsetTop = offsetLocation.Y; OnOffsetBoundsChanged(new XBoundsChangedEventArgs(oldBounds, XBoundsChangedSource.Application, false)); }
 		public void SetLocationByAnimating(Point32 offsetLocation, int duration, XAnimationCurve curve) { SetLocationByAnimating(offsetLocation, duration, curve, null, null); }
 		/// <summary>
 		/// Moves the visual by scrolling one frame at a time. It stops early if the window is gone
@@ -504,7 +504,7 @@ namespace Skybound.XApp
 				RequestRepaint();
 			return () =>
 			{
-				if (_DrawingPaddingList.Remove(padding))
+				if (_DrawingPaddingList != null && _DrawingPaddingList.Remove(padding))
 				{
 					// Clearing the captured value makes any later call to the release action a
 					// no-op.
