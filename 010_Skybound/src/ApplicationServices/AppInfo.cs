@@ -152,9 +152,12 @@ namespace Skybound.ApplicationServices {
                 // results.
                 if (_ProductNameAndMajorVersion == null) {
 
-                    // ProductVersion must parse as a System.Version; an informational version with
-                    // text such as "2.1-beta" makes this throw.
-                    var ver = new Version(ProductVersion);
+                    // Only the leading number of ProductVersion is used, so text such as "2.1-beta"
+                    // or a single component gives the major version; anything else counts as 0.
+                    int major;
+                    if (!int.TryParse(ProductVersion.Split('.', '-', '+')[0], out major))
+                        major = 0;
+                    var ver = new Version(major, 0);
 
                     // For example, "1.5" gives the product name alone, "3.2" gives "Name 3", and
                     // "100.0.1309.0203" gives "Name (Debug)".
@@ -166,7 +169,7 @@ namespace Skybound.ApplicationServices {
                         _ProductNameAndMajorVersion = ProductName + " (Debug)";
                     }
                     else {
-                        _ProductNameAndMajorVersion = ProductName + " " + new Version(AppInfo.ProductVersion).Major;
+                        _ProductNameAndMajorVersion = ProductName + " " + ver.Major;
                     }
                 }
 
