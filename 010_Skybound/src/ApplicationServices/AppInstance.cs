@@ -144,7 +144,7 @@ namespace Skybound.ApplicationServices
 				Process.Start(Environment.GetCommandLineArgs().FirstOrDefault());
 			else if(start == AppInstanceStart.WithCommandLine)
 				Process.Start(new ProcessStartInfo(
-					Environment.GetCommandLineArgs().FirstOrDefault(), Environment.GetCommandLineArgs().Skip(1).JoinToString(" ")
+					Environment.GetCommandLineArgs().FirstOrDefault(), Environment.GetCommandLineArgs().Skip(1).Select(arg => '\"' + arg + '\"').JoinToString(" ")
 					) {UseShellExecute = false}
 				);
 			else if(start == AppInstanceStart.WithOpenDocuments)
