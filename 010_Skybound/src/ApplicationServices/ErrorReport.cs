@@ -235,7 +235,7 @@ namespace Skybound.ApplicationServices {
             // Only strings that contain '\n' are rewritten. Each break becomes CRLF followed by
             // four spaces, which keeps multi-line text inside a single name=value entry or
             // exception line.
-            return str.IndexOf('\n') >= 0 ?  Regex.Replace(str, @"\r?\n\S*", "\r\n    ", RegexOptions.Multiline) : str;
+            return str.IndexOf('\n') >= 0 ?  Regex.Replace(str, @"\r?\n", "\r\n    ", RegexOptions.Multiline) : str;
         }
 
         private class TarFile
