@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 
 namespace Skybound
@@ -139,9 +140,10 @@ namespace Skybound
 			double position2, Brush color2,
 			Brush color3)
 		{
-			// Unlike the two-stop overload, dynamic inputs are not wrapped here; their first
-			// colour field is read directly. Stop offsets are used as given, with no range or
+			// Unlike the two-stop overload, dynamic inputs are not wrapped here; they are resolved
+			// once to their current first colour. Stop offsets are used as given, with no range or
 			// order check.
+			color1 = FromColor(color1.FirstColor); color2 = FromColor(color2.FirstColor); color3 = FromColor(color3.FirstColor);
 			ColorStop[] colorStops = new ColorStop[] { new ColorStop {
 				Offset = 0,
 				Color = color1._FirstColor,
@@ -166,6 +168,7 @@ namespace Skybound
 			double position3, Brush color3,
 			Brush color4)
 		{
+			color1 = FromColor(color1.FirstColor); color2 = FromColor(color2.FirstColor); color3 = FromColor(color3.FirstColor); color4 = FromColor(color4.FirstColor);
 			ColorStop[] colorStops = new ColorStop[] { new ColorStop {
 				Offset = 0,
 				Color = color1._FirstColor,
@@ -196,6 +199,7 @@ namespace Skybound
 			double position4, Brush color4,
 			Brush color5)
 		{
+			color1 = FromColor(color1.FirstColor); color2 = FromColor(color2.FirstColor); color3 = FromColor(color3.FirstColor); color4 = FromColor(color4.FirstColor); color5 = FromColor(color5.FirstColor);
 			ColorStop[] colorStops = new ColorStop[] { new ColorStop {
 				Offset = 0,
 				Color = color1._FirstColor,
@@ -232,6 +236,7 @@ namespace Skybound
 			double position5, Brush color5,
 			Brush color6)
 		{
+			color1 = FromColor(color1.FirstColor); color2 = FromColor(color2.FirstColor); color3 = FromColor(color3.FirstColor); color4 = FromColor(color4.FirstColor); color5 = FromColor(color5.FirstColor); color6 = FromColor(color6.FirstColor);
 			ColorStop[] colorStops = new ColorStop[] { new ColorStop {
 				Offset = 0,
 				Color = color1._FirstColor,
@@ -304,9 +309,8 @@ namespace Skybound
 			if (_FirstColor != other._FirstColor)
 				return false;
 
-			// Gradient data is compared with object.Equals, because the GradientData.Equals
-			// overload does not override it.
-			return (_DataObject == null ? other._DataObject == null : _DataObject.Equals(other._DataObject));
+			// Gradient data is compared stop by stop through GradientData.Equals.
+			return (_DataObject == null ? other._DataObject == null : other._DataObject is GradientData && (_DataObject as GradientData).Equals(other._DataObject as GradientData));
 		}
 		/// <summary>Reports whether the current instance is equal to the supplied instance.</summary>
 		/// <param name="obj">object to compare with the current instance</param>
@@ -317,7 +321,8 @@ namespace Skybound
 			return Equals((Brush)obj);
 		}
 		/// <summary>The hash code for the current instance.</summary>
-		public override int GetHashCode() { return base.GetHashCode(); }
+		/// <remarks>A gradient hashes by its first colour, as equal gradients may hold separate gradient data.</remarks>
+		public override int GetHashCode() { return _DataObject is GradientData ? _FirstColor.GetHashCode() : base.GetHashCode(); }
 		/// <summary>Reports whether two instances are equal.</summary>
 		public static bool operator ==(Brush a, Brush b) { return a.Equals(b); }
 		/// <summary>Reports whether two instances are not equal.</summary>
@@ -761,10 +766,11 @@ namespace Skybound
 		/// <example>The 50% yellow appearance is a gradient of green, yellow and red. If you were to reverse that gradient, you would get red, yellow, and green.</example>
 		public Brush ReverseGradient()
 		{
-			// Any dynamic brush is also reported through IsSolidColor; if it resolves to a
-			// gradient, the cast below reads the function's user data as GradientData.
 			if (IsSolidColor)
 				return this;
+			// A dynamic brush that resolves to a gradient is reversed through that gradient.
+			if (this.IsDynamic)
+				return this.CallBrushFunc().ReverseGradient();
 			var colorStops = (_DataObject as GradientData).ColorStops.Clone() as ColorStop[];
 			for (int i = 0; i < colorStops.Length; i++)
 			{
@@ -827,9 +833,9 @@ namespace Skybound
 			var newVal = new Brush();
 			for (int i = 0; i < components.Length; i++)
 			{
-				// Each pass reads the original first colour, so only the last non-null adjustment
-				// shows in the result.
-				AdjustComponent(components[i], valueAdjustments256[i], this._FirstColor, out newVal._FirstColor);
+				// The first pass reads the original first colour; each later pass reads the
+				// colour the previous pass produced.
+				AdjustComponent(components[i], valueAdjustments256[i], i == 0 ? this._FirstColor : newVal._FirstColor, out newVal._FirstColor);
 			}
 			if (this.IsGradient)
 			{
@@ -841,11 +847,10 @@ namespace Skybound
 				{
 					for (int j = 0; j < components.Length; j++)
 					{
-						// Each component pass also starts from the original stop colour and
-						// overwrites the one before it, so stops keep only the last non-null
-						// adjustment as well.
+						// Each component pass after the first starts from the stop colour the
+						// previous pass produced.
 						gdata.ColorStops[i].Offset = oldData.ColorStops[i].Offset;
-						AdjustComponent(components[j], valueAdjustments256[j], oldData.ColorStops[i].Color, out gdata.ColorStops[i].Color);
+						AdjustComponent(components[j], valueAdjustments256[j], j == 0 ? oldData.ColorStops[i].Color : gdata.ColorStops[i].Color, out gdata.ColorStops[i].Color);
 					}
 				}
 				newVal._DataObject = gdata;
@@ -942,10 +947,10 @@ namespace Skybound
 						newEnd.Y = posAngle ? -.5 : .5;
 					else
 					{
-						if (angle < 90)
-							newEnd.Y = -.5 * Math.Sin(rads);
+						if (newEnd.X > 0)
+							newEnd.Y = -.5 * Math.Tan(rads);
 						else
-							newEnd.Y = -.5 * Math.Sin(Math.PI - rads);
+							newEnd.Y = -.5 * Math.Tan(Math.PI - rads);
 
 						if (newEnd.X < 0)
 							newEnd.X = -.5;
@@ -997,18 +1002,16 @@ namespace Skybound
 					str = str.Substring(1) + "ff";
 				else if (str.Length == 9) // 8-digit color
 					str = str.Substring(1);
-				// A hex string of any other length throws instead of returning false, unlike an
-				// unknown name.
-				if (str.Length != 8)
-					throw new FormatException();
+				// A hex string of any other length returns false, like an unknown name.
+				if (str.Length != 8) { brush = Empty; return false; }
 
 				var debugColorComponents = new int[4];
 				for (int i = 0; i < 4; i++)
-					debugColorComponents[i] = Convert.ToInt32(str.Substring(i * 2, 2), 16);
+					if (!int.TryParse(str.Substring(i * 2, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out debugColorComponents[i])) { brush = Empty; return false; }
 
-				// Components run from 0 to 255, so "ff" gives 255 rather than the 256 that counts
-				// as fully opaque in IsOpaque.
-				brush = FromRgb(debugColorComponents[0], debugColorComponents[1], debugColorComponents[2], debugColorComponents[3]);
+				// Components run from 0 to 255 and are scaled to 256ths, so "ff" gives the 256
+				// that counts as fully opaque in IsOpaque.
+				brush = FromRgb(debugColorComponents[0] * 256.0 / 255, debugColorComponents[1] * 256.0 / 255, debugColorComponents[2] * 256.0 / 255, debugColorComponents[3] * 256.0 / 255);
 			}
 			else if (str.StartsWith("rgb("))
 			{
