@@ -317,8 +317,8 @@ namespace Skybound
 		}
 
 		/// <summary>
-		/// Channels are multiplied by alpha and divided by 255 * 255 = 65025, giving a 0..1
-		/// fraction; for example r = 255, a = 128 gives about 0.502.
+		/// Channels are divided by alpha to undo the premultiplication, giving a 0..1
+		/// fraction; for example r = 128, a = 128 gives 1.0. Zero alpha gives zero channels.
 		/// </summary>
 		public static ColorD FromPBgra32(Int32 pbgra32)
 		{
@@ -328,9 +328,9 @@ namespace Skybound
 			var a = (pbgra32 >> 24) & 0xff;
 			return new ColorD
 			{
-				X = FromDouble01(r * a / 65025.0),
-				Y = FromDouble01(g * a / 65025.0),
-				Z = FromDouble01(b * a / 65025.0),
+				X = a == 0 ? 0 : FromDouble01(r / (double)a),
+				Y = a == 0 ? 0 : FromDouble01(g / (double)a),
+				Z = a == 0 ? 0 : FromDouble01(b / (double)a),
 				A_CM = AlphaFromDouble255(a)
 			};
 		}
@@ -668,10 +668,9 @@ namespace Skybound
 		/// </summary>
 		public void SetComponent(ColorChannel channel, double value256)
 		{
-			// ColorChannel values are combined with the model value as bit flags: a nonzero result
-			// means the channel belongs to another model, so the color is converted, the channel
+			// When the channel belongs to another model, the color is converted, the channel
 			// set there, and converted back.
-			if (((int)channel & (int)this.CM) != 0)
+			if (channel != ColorChannel.None && GetColorModel(channel) != this.CM)
 			{
 				ColorD color = MakeColorModel(GetColorModel(channel));
 				color.SetComponent(channel, value256);
@@ -1137,11 +1136,12 @@ namespace Skybound
 			double b = ToDouble256(this.Z);
 			double h, s;
 			double max = (r > g ? (r > b ? r : b) : (b > g ? b : g));
-			// Black returns opaque HSB black and drops this color's alpha, unlike the other paths
-			// that copy this color.
+			// Black returns HSB black with this color's alpha.
 			if (max == 0)
 			{
-				return Hsb(0.0, 0.0, 0.0);
+				ColorD black = Hsb(0.0, 0.0, 0.0);
+				black.A = this.A;
+				return black;
 			}
 			double min = (r < g ? (r < b ? r : b) : (g < b ? g : b));
 			double diff = max - min;
