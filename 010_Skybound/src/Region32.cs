@@ -185,10 +185,11 @@ namespace Skybound
             if (IsEmpty)
                 return false;
 
-            // Inverting a region splits Infinity once per rectangle, so the region with fewer
-            // rectangles is the one inverted.
+            // Inverting a region splits Infinity once per rectangle, so this region is inverted
+            // only when it has no more rectangles than the argument; otherwise this region is
+            // subtracted from a copy of the argument.
             if (rgn.Rectangles.Count < Rectangles.Count)
-                return !rgn.Clone().Invert().IntersectsWith(this); // invert argument region is better/faster
+                return rgn.Clone().Not(this).IsEmpty; // subtracting from the argument region is better/faster
 
             return !Clone().Invert().IntersectsWith(rgn); // invert this is better
         }
