@@ -26,7 +26,8 @@ namespace Skybound.Responsive
 						onTimeout(x);
 					}, state);
 				}
-			}, null, milliseconds, Timeout.Infinite);
+			}, null, Timeout.Infinite, Timeout.Infinite);
+			_Timer.Change(milliseconds, Timeout.Infinite);
 		}
 
 		public void Cancel()
