@@ -35,7 +35,7 @@ namespace Skybound.Responsive
 			}
 			if (returnType == null)
 			{
-				returnType = typeof(void);
+				return input.ToAction(parameterTypes);
 			}
 			// The matching overload is found by name and generic-argument count, which is the
 			// parameter count plus one for the return type. This method itself has no generic
