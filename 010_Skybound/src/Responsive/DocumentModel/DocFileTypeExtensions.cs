@@ -53,11 +53,11 @@ namespace Skybound.Responsive.DocumentModel
 				return fallbackFileType;
 
 			// Includes the leading dot, e.g. "photo.JPG" gives ".JPG". The match below is ordinal
-			// and case-sensitive, so ".JPG" does not match ".jpg".
+			// and ignores case, so ".JPG" matches ".jpg".
 			var extension = Path.GetExtension(fileName);
 
 			return
-				(fileTypes.FirstOrDefault(fileType => fileType.Extensions.Contains(extension)) ?? fallbackFileType);
+				(fileTypes.FirstOrDefault(fileType => fileType.Extensions.Contains(extension, StringComparer.OrdinalIgnoreCase)) ?? fallbackFileType);
 
 		}
 	}
