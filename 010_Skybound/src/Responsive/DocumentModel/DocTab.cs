@@ -226,8 +226,8 @@ namespace Skybound.Responsive.DocumentModel
 
 		private IDisposable AcquireCommandScope ()
 		{
-			// Commands are not reentrant. A second New, Open, Revert or Save while one is running
-			// throws, so callers check the Can* methods first.
+			// Commands are not reentrant. A second New, Open or Revert while one is running
+			// throws, so callers check the Can* methods first; a Save keeps the running scope.
 			if (InCommandScope)
 				throw new InvalidOperationException();
 
@@ -1550,7 +1550,9 @@ namespace Skybound.Responsive.DocumentModel
 			if (!CanSave())
 				return false;
 
-			using (AcquireCommandScope())
+			// A save started from the save-changes alert of New or Open runs inside that
+			// command's scope.
+			using (InCommandScope ? null : AcquireCommandScope())
 			{
 				var returnValue = false;
 				Boolean restart;
