@@ -421,10 +421,10 @@ namespace Skybound.Responsive.DocumentModel
 				} );
 				
 				// If a pass opened or skipped nothing, looping again would retry the same URIs
-				// forever, so give up with false.
+				// forever, so stop with the result of that pass.
 				if ( urisLeftToOpen.Count == originalCount )
 				{
-					return false;
+					return returnValue;
 				}
 			}
 			while ( existingTab != null || urisLeftToOpen.Count > 0 );
