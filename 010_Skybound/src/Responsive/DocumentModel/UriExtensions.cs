@@ -46,7 +46,7 @@ namespace Skybound.Responsive.DocumentModel
 			// A trailing slash is ignored when searching, so "a/b/" gives "a/" as its directory
 			// rather than itself.
 			var slashIndex = (relativePath.Length > 1 && relativePath[relativePath.Length - 1] == '/') ?
-				relativePath.LastIndexOf('/', relativePath.Length - 1) : relativePath.LastIndexOf('/');
+				relativePath.LastIndexOf('/', relativePath.Length - 2) : relativePath.LastIndexOf('/');
 			if (slashIndex >= 0)
 				return relativePath.Substring(0, slashIndex + 1);
 			return null;
