@@ -47,13 +47,16 @@ namespace Skybound.Responsive {
 		}
 
 		/// <summary>
-		/// A null name only removes the forward entry. Removing the null key from
-		/// NameToKeyBindingMap would throw, and the old name's reverse entry stays behind.
+		/// A null name removes the forward entry and the old name's reverse entry, if that
+		/// name still points at this binding.
 		/// </summary>
 		public static void SetName(KeyBinding keyBinding, string name) {
 			if(name == null) {
+				string oldName;
+				KeyBinding current;
+				if(KeyBindingToNameMap.TryGetValue(keyBinding, out oldName) && NameToKeyBindingMap.TryGetValue(oldName, out current) && current == keyBinding)
+					NameToKeyBindingMap.Remove(oldName);
 				KeyBindingToNameMap.Remove(keyBinding);
-				NameToKeyBindingMap.Remove(name);
 			}
 			else {
 				KeyBindingToNameMap[keyBinding] = name;
