@@ -58,9 +58,9 @@ namespace Skybound.Responsive {
 			// The default struct, with no key, char or modifiers, displays as an empty string.
 			if(this == None) return "";
 			// On OS X, symbols are shown with no separators, and a char-based shortcut is rendered
-			// through its Key.
+			// through its character.
 			if(Platform.OS == PlatformOS.OSX) {
-				return OSXToShortcutString(Modifiers) + OSXToShortcutString(Key);
+				return OSXToShortcutString(Modifiers) + (_KeyChar != '\0' ? _KeyChar.ToString().ToUpperInvariant() : OSXToShortcutString(Key));
 			}
 			var s = "";
 			// This assignment starts the string, so Ctrl is always listed first, then Shift, then
