@@ -24,7 +24,8 @@ namespace Skybound.Responsive.Layout
 		{
 			// The offset rectangle is clipped by the cell's min and max constraints before it is
 			// requested.
-			return new LayoutBoundsRequest(ClipBounds(boundsInput, OffsetBounds), boundsInput.State, LayoutState.WithLayoutAreaSize(OffsetBounds.Size, boundsInput.LayoutCell.Parameters.LayoutPadding));
+			var clippedBounds = ClipBounds(boundsInput, OffsetBounds);
+			return new LayoutBoundsRequest(clippedBounds, boundsInput.State, LayoutState.WithLayoutAreaSize(clippedBounds.Size, boundsInput.LayoutCell.Parameters.LayoutPadding));
 		}
 
 	}
