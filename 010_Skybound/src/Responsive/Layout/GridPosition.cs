@@ -130,9 +130,11 @@ namespace Skybound.Responsive.Layout {
                             remainingSpace -= columnWidths[i];
                         }
                     }
-                    // Column 0 takes whatever width is left, so rounding down in the other columns
-                    // never leaves a gap at the edge.
-                    columnWidths[0] = remainingSpace;
+                    // A resizable column 0 takes whatever width is left, so rounding down in the
+                    // other columns never leaves a gap at the edge.
+                    if (nonResizingFlags == null || nonResizingFlags[0] == 0) {
+                        columnWidths[0] = remainingSpace;
+                    }
                 }
             }
             else {
