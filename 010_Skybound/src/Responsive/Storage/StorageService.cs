@@ -376,8 +376,8 @@ namespace Skybound.Responsive.Storage
 						observer.ConnectionErrorChanged(this, kvp.Value.CreateConnectionErrorEventArgs());
 					}
 				}
-				// The returned disposable removes the observer directly, not through the queue.
-				return Task.FromResult((IDisposable)Anonymous.Disposable(() => ObserverList.Remove(observer)));
+				// The returned disposable removes the observer through the queue.
+				return Task.FromResult((IDisposable)Anonymous.Disposable(() => OriginTaskQueue.EnqueueTask(() => { ObserverList.Remove(observer); return Task.FromResult(0); })));
 			});
 		}
 
