@@ -40,10 +40,13 @@ namespace Skybound.Responsive
         /// </summary>
         private static IEnumerable<Type> AllBaseTypes(Type type)
         {
-            if (!AllBaseTypesCache.TryGetValue(type, out var value))
-                value = AllBaseTypesCache[type] = EnumerateBaseTypes(type).ToList();
+            lock (AllBaseTypesCache)
+            {
+                if (!AllBaseTypesCache.TryGetValue(type, out var value))
+                    value = AllBaseTypesCache[type] = EnumerateBaseTypes(type).ToList();
 
-            return value;
+                return value;
+            }
         }
 
         private static IEnumerable<Type> EnumerateBaseTypes(Type type)
@@ -73,23 +76,26 @@ namespace Skybound.Responsive
             if (subscriberType == null)
                 throw new ArgumentNullException("type");
 
-            if (!EnumerateExtenderFieldsForTypeCache.TryGetValue(subscriberType, out var fieldDelegates))
+            lock (EnumerateExtenderFieldsForTypeCache)
             {
-                var list = new List<Func<object, IExtender>>();
-
-                foreach (var type in AllBaseTypes(subscriberType))
+                if (!EnumerateExtenderFieldsForTypeCache.TryGetValue(subscriberType, out var fieldDelegates))
                 {
-                    foreach (var field in GetExtenderFieldsForType(type))
-                        list.Add(CreateGetValueDelegate<object, IExtender>(field));
+                    var list = new List<Func<object, IExtender>>();
+
+                    foreach (var type in AllBaseTypes(subscriberType))
+                    {
+                        foreach (var field in GetExtenderFieldsForType(type))
+                            list.Add(CreateGetValueDelegate<object, IExtender>(field));
+                    }
+
+                    var result = list;
+
+                    EnumerateExtenderFieldsForTypeCache[subscriberType] = result;
+                    fieldDelegates = result;
                 }
 
-                var result = list;
-
-                EnumerateExtenderFieldsForTypeCache[subscriberType] = result;
-                fieldDelegates = result;
+                return fieldDelegates;
             }
-
-            return fieldDelegates;
         }
 
         private static Func<TSource, TField> CreateGetValueDelegate<TSource, TField>(FieldInfo fieldInfo)
@@ -248,7 +254,8 @@ namespace Skybound.Responsive
                 {
                     // AllowMissing skips only a missing event; AllowMissingOrWrongSignature also
                     // permits the later checks to skip.
-                    if (attribute.Relaxation != EventHandlerRelaxation.AllowMissing)
+                    if (attribute.Relaxation != EventHandlerRelaxation.AllowMissing &&
+                        attribute.Relaxation != EventHandlerRelaxation.AllowMissingOrWrongSignature)
                         throw new SubscriberException(string.Format("{0}: No public event member named '{1}' was found on '{2}'",
                             subscriber.GetType(), memberName, source.GetType()));
 
