@@ -35,9 +35,15 @@ namespace Skybound.Responsive
             SyncContext.Post(x =>
             {
                 var r = (AsyncResult)x;
-                r.ReturnValue = method.DynamicInvoke((object[])r.AsyncState);
-                r.IsCompleted = true;
-                ((ManualResetEvent)r.AsyncWaitHandle).Set();
+                try
+                {
+                    r.ReturnValue = method.DynamicInvoke((object[])r.AsyncState);
+                }
+                finally
+                {
+                    r.IsCompleted = true;
+                    ((ManualResetEvent)r.AsyncWaitHandle).Set();
+                }
             }, asyncResult);
 
             return asyncResult;
