@@ -73,12 +73,14 @@ namespace Skybound.Responsive
 
             public bool IsCompleted { get; private set; }
 
+            private readonly object _Lock = new object();
             private ManualResetEvent _AsyncWaitHandle;
             public System.Threading.WaitHandle AsyncWaitHandle
             {
                 get
                 {
-                    return _AsyncWaitHandle ?? (_AsyncWaitHandle = new ManualResetEvent(IsCompleted));
+                    lock (_Lock)
+                        return _AsyncWaitHandle ?? (_AsyncWaitHandle = new ManualResetEvent(IsCompleted));
                 }
             }
 
@@ -92,9 +94,12 @@ namespace Skybound.Responsive
                 set
                 {
                     _ReturnValue = value;
-                    IsCompleted = true;
-                    if (_AsyncWaitHandle != null)
-                        _AsyncWaitHandle.Set();
+                    lock (_Lock)
+                    {
+                        IsCompleted = true;
+                        if (_AsyncWaitHandle != null)
+                            _AsyncWaitHandle.Set();
+                    }
                 }
             }
         }
@@ -105,7 +110,11 @@ namespace Skybound.Responsive
             // During shutdown nothing is posted, so the returned result never completes and
             // EndInvoke on it would wait forever.
             if (!Environment.HasShutdownStarted)
-                SyncContext.Post(a => result.ReturnValue = method.DynamicInvoke((object[])a), args);
+                SyncContext.Post(a =>
+                {
+                    try { result.ReturnValue = method.DynamicInvoke((object[])a); }
+                    catch { result.ReturnValue = null; throw; }
+                }, args);
             return result;
         }
 
