@@ -236,10 +236,10 @@ namespace Skybound.Responsive
                         Engine.OnTransactionCompleted(EventArgs.Empty);
                     }, actions, ++Engine.NextVersion) { OnRedoComplete = OnRedoComplete, OnLeave = OnLeave };
                     Engine.UndoableActions.RemoveRange(FirstAction, numberOfActions);  // Remove all sub-actions, and we'll just add a composite action in their place.
-                    Engine.UndoableActions.Add(action);  // Wrap the sub-actions in a composite action.
+                    Engine.UndoableActions.Insert(FirstAction, action);  // Wrap the sub-actions in a composite action.
                     // The cursor points just past the composite, which now sits where the first
-                    // sub-action was; any entries after it were already pruned when sub-actions
-                    // were recorded.
+                    // sub-action was; any undone entries after it stay redoable after the
+                    // composite.
                     Engine.NextRedoableAction = FirstAction + 1;  // Set the next redoable action to the composite action.
                 }
                 else if (Engine.NextRedoableAction > 0 && Engine.UndoableActions.Count >= Engine.NextRedoableAction)
