@@ -418,8 +418,8 @@ namespace Skybound.TextRendering
 				else if(extendTail)
 				{
 					AttributeSpan<T>[] spans = _Spans.InsertRange(spanNo + 1, run._Spans);
-					spans[spanNo].Length -= index - startIndex;
-					spans[spanNo + run._Spans.Length].Length += index - startIndex;
+					spans[spanNo + run._Spans.Length].Length += spans[spanNo].Length - (index - startIndex);
+					spans[spanNo].Length = index - startIndex;
 					return new AttributeRun<T>(spans, true);
 				}
 				else
