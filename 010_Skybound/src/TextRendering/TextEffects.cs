@@ -769,7 +769,7 @@ namespace Skybound.TextRendering
 
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                return HighlightBrush.GetHashCode() ^ HighlightInflate.GetHashCode() * 3 ^ HighlightRadius.GetHashCode() * 5 ^ UnderlineBrush.GetHashCode() * 7 ^ UnderlineThickness.GetHashCode() * 11;
             }
 
             // Empty instances are stored as null, so we don't need to support checking equality with null
