@@ -316,7 +316,7 @@ namespace Skybound.TextRendering
             if (charIndex == 0 && length == (lastCharacterIndex + 1))
                 return GetClusterFrames();
 
-            if ((charIndex + length) <= 0)
+            if (((long)charIndex + length) <= 0)
                 return new TextFrame[0]; // no results for negative index or zero length
             if (charIndex > lastCharacterIndex)
                 return new TextFrame[0]; // no results for index after the end of text
@@ -328,7 +328,7 @@ namespace Skybound.TextRendering
                 length += charIndex;
                 charIndex = 0;
             }
-            if ((charIndex + length) > (lastCharacterIndex + 1))
+            if (((long)charIndex + length) > (lastCharacterIndex + 1))
             {
                 length = (lastCharacterIndex + 1) - charIndex;
                 // one more than the number of characters is a valid result to get the bounding
