@@ -1085,11 +1085,10 @@ namespace Skybound.Selective {
 			// subscriber of the returned channel shares them.
 			T current = default(T);
 			var hasValue = false;
-			// While the condition is false, the source is followed and each latest value is stored
-			// without being produced, because the source is not yielded downstream. When the
-			// condition becomes true, the stored value is produced as a constant, or nothing if
-			// none was ever seen.
-			return coalesceWhenTrue.SelectMany(coalesce => coalesce ? (hasValue ? Invariant(current) : Empty<T>()) : source.Do(sourceEnumerator => current = sourceEnumerator.GetLatest(out hasValue)));
+			// While the condition is true, the source is followed live and each latest value is
+			// stored as it is produced downstream. While the condition is false, the stored value
+			// is produced as a constant, or nothing if none was ever seen.
+			return coalesceWhenTrue.SelectMany(coalesce => coalesce ? source.Do(sourceEnumerator => current = sourceEnumerator.GetLatest(out hasValue)) : (hasValue ? Invariant(current) : Empty<T>()));
 		}
 
 		#endregion
