@@ -60,6 +60,10 @@ namespace Skybound.Selective
     /// positioned on the insertion of Current.
     /// </summary>
     private const int FLAG_MOVE_NEXT_REVISION_CALLED = 0x80;
+    /// <summary>
+    /// Set by Yield while it runs the publish loop, so reentrant Yield calls only store.
+    /// </summary>
+    private const int FLAG_PUBLISHING            = 0x100;
 
     /// <summary>Makes an attempt to suspend the enumerator, which prevents the publisher from yielding until
     /// the enumerator is later resumed.</summary>
@@ -155,11 +159,11 @@ namespace Skybound.Selective
 
       Flags |= FLAG_HAS_PENDING;
       
-      if ((Flags & FLAG_SUSPENDED) == 0)
+      if ((Flags & (FLAG_SUSPENDED | FLAG_PUBLISHING)) == 0)
       {
-        // Setting the suspended flag while publishing makes reentrant Yield calls from the handler
+        // Setting the publishing flag while publishing makes reentrant Yield calls from the handler
         // store without recursing. The finally block clears the flag even if the handler throws.
-        Flags |= FLAG_SUSPENDED;
+        Flags |= FLAG_PUBLISHING;
 
         try
         {
@@ -168,14 +172,14 @@ namespace Skybound.Selective
             Flags &= ~FLAG_MOVE_NEXT_CALLED;
             OnAvailable(this);
           }
-          while ((Flags & FLAG_MOVE_NEXT_CALLED) != 0 && (Flags & FLAG_HAS_PENDING) != 0);
+          while ((Flags & FLAG_MOVE_NEXT_CALLED) != 0 && (Flags & FLAG_HAS_PENDING) != 0
+            && (Flags & FLAG_SUSPENDED) == 0);
         }
         finally
         {
-          // This also clears a Suspend made by the handler during the loop. Any items still
-          // pending then wait for the next Yield, because Resume returns false once the flag is
-          // cleared.
-          Flags &= ~FLAG_SUSPENDED;
+          // A Suspend made by the handler during the loop is kept, so any items still pending
+          // wait for Resume.
+          Flags &= ~FLAG_PUBLISHING;
         }
       }
     }
