@@ -66,7 +66,7 @@ namespace Skybound.Selective.Hierarchy
         {
             // Walks up while the parent's item is not a T, stopping at the first ancestor whose
             // item is a T, then casts it; a cast that fails yields no value.
-            return Channel.SelectNonNull(Channel.SelectRecursive(node.ParentNode, (ISelectableNode n) => Channel.Where(n.ParentNode, (ISelectableNode m) => m.Item.HasValue && m.Item.Value is T)), (ISelectableNode s) => s as ISelectableNode<T>);
+            return Channel.SelectNonNull(Channel.SelectRecursive(node.ParentNode, (ISelectableNode n) => n.Item.HasValue && n.Item.Value is T ? Channel.Empty<ISelectableNode>() : n.ParentNode), (ISelectableNode s) => s as ISelectableNode<T>);
         }
 
         public static IChannel<T> FirstAncestorOfType<T>(this ISelectableNode node)
