@@ -365,7 +365,7 @@ namespace Skybound.Selective
 							else
 							{
 								this.Items.RemoveAt(revision.Index);
-								this.Items.Insert(revision.Index, result.Item);
+								this.Items.Insert(result.Index, result.Item);
 							}
 							if (outputEnumerator != null)
 							{
