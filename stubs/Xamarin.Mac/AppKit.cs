@@ -556,6 +556,7 @@ namespace AppKit
 		public static NSFont SystemFontOfSize(nfloat fontSize) { return new NSFont { PointSize = fontSize }; }
 		public static NSFont UserFixedPitchFontOfSize(nfloat fontSize) { return new NSFont { PointSize = fontSize }; }
 		public static NSFont TitleBarFontOfSize(nfloat fontSize) { return new NSFont { PointSize = fontSize }; }
+		public static NSFont FromFontName(string fontName, nfloat fontSize) { return null; }
 		public static nfloat SystemFontSizeForControlSize(NSControlSize controlSize) { return SystemFontSize; }
 
 		public string FamilyName { get; private set; }

@@ -31,7 +31,7 @@ namespace Skybound.XApp.CoreText
             if (attributes.Stretch < FontStretch.Normal) traits |= NSFontTraitMask.Condensed;
             else if (attributes.Stretch > FontStretch.Normal) traits |= NSFontTraitMask.Expanded;
             if (attributes.Bold) traits |= NSFontTraitMask.Bold;
-            var weight = attributes.Weight == FontWeight.SemiBold ? 3 : 5;
+            var weight = attributes.Weight == FontWeight.SemiBold ? 8 : 5;
 
             var font = NSFontManager.SharedFontManager.FontWithFamily(attributes.Family, traits, weight, attributes.Size);
 
@@ -47,7 +47,8 @@ namespace Skybound.XApp.CoreText
                     if (newFamily == null) throw new InvalidOperationException("Failed to find a suitable font for " + attributes);
                 }
 
-                font = NSFontManager.SharedFontManager.FontWithFamily(newFamily, traits, 5, attributes.Size);
+                font = NSFont.FromFontName(newFamily, attributes.Size);
+                if (font == null) throw new InvalidOperationException("Failed to find a suitable font for " + attributes);
             }
 
             CTFont = new CTFont(new CTFontDescriptor(new CTFontDescriptorAttributes(font.FontDescriptor.FontAttributes)), attributes.Size);
