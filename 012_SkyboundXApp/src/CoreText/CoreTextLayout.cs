@@ -285,7 +285,7 @@ namespace Skybound.XApp.CoreText
             AttributedString.SetAttributes(paragraph, new NSRange(0, AttributedString.Length));
 
             var runPos = 0;
-            foreach (var it in AttributeMap.GetFlattenedFontAttributes(DefaultFontAttributes))
+            foreach (var it in AttributeMap.GetFlattenedFontAttributes(XPlatform.Current.DialogFont | DefaultFontAttributes))
             {
                 var ctfont = (it.Value.GetFontFace() as CoreTextFontFace).CTFont;
                 var length = runPos + it.Length == TextLength ? it.Length + 1 : it.Length;
