@@ -140,8 +140,8 @@ namespace Skybound.XApp.Mac
 			Key.D2,			//	2 and @ Key
 			Key.D3,			//	3 and # Key
 			Key.D4,			//	4 and $ Key
-			Key.D5,			//	5 and % Key
 			Key.D6,			//	6 and ^ Key
+			Key.D5,			//	5 and % Key
 			Key.OemPlus,	//	= and + Key
 			Key.D9,			//	9 and ( Key
 			Key.D7,			//	7 and & Key
@@ -194,7 +194,7 @@ namespace Skybound.XApp.Mac
 			Key.Unknown,	//	Unused
 			Key.Unknown,	//	Unused
 			Key.NumPadDivide,//	Divide Key (Keypad)
-			Key.Insert,		//	Enter Key (Keypad)
+			Key.Enter,		//	Enter Key (Keypad)
 			Key.Unknown,	//	Unused
 			Key.NumPadSubtract,	//	Subtract Key (Keypad)
 			Key.Unknown,	//	Function Key
