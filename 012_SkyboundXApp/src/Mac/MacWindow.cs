@@ -1008,9 +1008,13 @@ namespace Skybound.XApp.Mac
 
         void IXNativeDialog.SetCustomFrameMetrics(Padding32 extendFrameIntoContent, Padding32 extendContentIntoFrame)
         {
+            var previousTop = this.ExtendContentIntoFrame.Top;
             this.ExtendContentIntoFrame = extendContentIntoFrame;
-            // Reapplying the current size runs SetFrameSize, which adds the new top extension.
-            this.ContentView.SetFrameSize(this.ContentView.Frame.Size);
+            // Reapplying the current size without the previous top runs SetFrameSize, which adds
+            // the new top extension.
+            var currentSize = this.ContentView.Frame.Size;
+            currentSize.Height -= (nfloat)previousTop;
+            this.ContentView.SetFrameSize(currentSize);
         }
 
         void IXNativeDialog.Show(IXNativeDialog modalParent, bool activate)
@@ -1268,7 +1272,7 @@ namespace Skybound.XApp.Mac
 
                 // Parts of the scroll area not covered by copied pixels are invalidated so they
                 // get painted.
-                foreach (var region in new Region32(scroll).And(clip).Not(scrolledPaintArea).EnumRectangles())
+                foreach (var region in new Region32(scroll).And(clip).Not(scrolledPaintArea.OffsetCopy(offset)).EnumRectangles())
                 {
                     this.ContentView.SetNeedsDisplayInRect(region.ToCGRect());
                 }
@@ -1302,7 +1306,8 @@ namespace Skybound.XApp.Mac
 
             // Retained around OrderOut because OrderOut disposes the managed wrapper, and the
             // native object must outlive the calls.
-            CFType.Retain(this.Handle);
+            var handle = this.Handle;
+            CFType.Retain(handle);
 
             if (this.ParentWindow != null)
             {
@@ -1311,7 +1316,7 @@ namespace Skybound.XApp.Mac
 
             this.OrderOut(this);
 
-            CFType.Release(this.Handle);
+            CFType.Release(handle);
         }
 
         void IXNativeDialog.SetWindowState(XWindowState windowState)
