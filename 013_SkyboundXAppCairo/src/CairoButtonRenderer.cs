@@ -416,7 +416,7 @@ public class CairoButtonRenderer<TButton> : XButtonRenderer<TButton>, ICairoButt
 		var contentLeft =
 			ContentAlignment == XHorizontalAlignment.Left ? left :
 			ContentAlignment == XHorizontalAlignment.Center ? (contentSpace - width) / 2 + left :
-			contentSpace - width - left;
+			contentSpace - width + left;
 
 		var font = GetFontAttributes();
 		var fontFaceMetrics = XTextExtensions.GetFontFace(font).Metrics;
