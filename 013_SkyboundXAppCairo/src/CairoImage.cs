@@ -96,9 +96,11 @@ namespace Skybound.XApp.Cairo
         {
             if (surface != null)
             {
-                // Divides the pixel size by the surface's pixel scale, truncated to an integer, to
+                // Divides the pixel size by the surface's pixel scale, truncating the result to integers, to
                 // get the scale-1 Size. For example, a 128x128 surface with scale 2 reports 64x64.
-                return new CairoSurfaceImage(surface, surface.GetSizeOrEmpty() / (int)surface.GetPixelScale());
+                float pixelScale = surface.GetPixelScale();
+                Size32 pixelSize = surface.GetSizeOrEmpty();
+                return new CairoSurfaceImage(surface, new Size32((int)(pixelSize.Width / pixelScale), (int)(pixelSize.Height / pixelScale)));
             }
 
             return null;
@@ -211,7 +213,7 @@ namespace Skybound.XApp.Cairo
                 float pixelScale = context.Target.GetPixelScale();
                 double width = bounds.Width * pixelScale;
                 int i = 0;
-                double error = _ScaledSurfaces[i].Width - width;
+                double error = _ScaledSurfaces[i].Width >= width ? _ScaledSurfaces[i].Width - width : double.MaxValue;
                 for (int i1 = 1; i1 < _ScaledSurfaces.Length; i1++)
                 {
                     if (_ScaledSurfaces[i1].Width >= width && _ScaledSurfaces[i1].Width - width < error)
