@@ -42,7 +42,7 @@ namespace Skybound.XApp.Cairo
 				} else {
 					// Same shape as the horizontal case, rotated: heads at top and bottom, 6
 					// pixels wide around the centre column.
-					c.MoveTo ((int)e.Bounds.CenterX + 1, e.Bounds.Y);
+					c.MoveTo ((int)e.Bounds.CenterX + 3, e.Bounds.Y);
 					c.AddLineToRel (-2, 2);
 					c.AddLineTo (e.Bounds.RightBottom - new Size32 (2, 2));
 					c.AddLineToRel (2, 2);
