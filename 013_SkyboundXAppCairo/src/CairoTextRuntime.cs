@@ -239,11 +239,11 @@ namespace Skybound.XApp.Cairo
 								using (DrawingContext shadowContext = new DrawingContext(offScreenBuffer))
 								{
 									// The layout is drawn so that the union of the shadow rects
-									// lands at the buffer's origin. The shadow offset moves the
-									// glyphs by the same amount inside that rectangle, and NoClip
+									// lands at the buffer's origin. The shadow offset is applied
+									// when the mask is placed, and NoClip
 									// is passed because this surface has no clip region of its
 									// own.
-									DrawTextLayout(shadowContext, null, DrawTextFlags.NoClip | DrawTextFlags.NoSnap, offset - bounds.Location, shadowLayout);
+									DrawTextLayout(shadowContext, null, DrawTextFlags.NoClip | DrawTextFlags.NoSnap, new PointD(-bounds.X, -bounds.Y), shadowLayout);
 								}
 
 								using (DrawingContext shadowContext = new DrawingContext(shadowSurface))
@@ -258,9 +258,10 @@ namespace Skybound.XApp.Cairo
 								new StackBlurEffect(blurRadius).Apply(shadowSurface, new Rect32(0, 0, shadowSurface.Width, shadowSurface.Height));
 
 								// The mask is placed so that its inset content lines up with
-								// bounds in local space. The inflate by blurRadius undoes the
-								// inset used when the sharp text was copied in.
-								RectD shadowBounds = bounds.OffsetCopy(topLeftOrigin).InflateCopy(blurRadius);
+								// bounds in local space, moved by the shadow offset. The inflate
+								// by blurRadius undoes the inset used when the sharp text was
+								// copied in.
+								RectD shadowBounds = bounds.OffsetCopy(topLeftOrigin + offset).InflateCopy(blurRadius);
 								// The blurred surface is used only as an alpha mask, and the
 								// actual colour comes from the shadow brush. Clipping is applied
 								// between save and restore, so the caller's clip state is left
@@ -300,9 +301,9 @@ namespace Skybound.XApp.Cairo
 
 			foreach (AttributeSpan<TextEffects> span in underlineMap.GetFlattenedTextEffects(TextEffects.Empty))
 			{
-				// Spans with neither an underline brush nor a thickness are left as they are. The
+				// Spans with no underline brush, style or thickness are left as they are. The
 				// second pass skips them because their thickness is 0.
-				if (!span.Value.ShouldSerializeUnderlineBrush() && !span.Value.ShouldSerializeUnderlineThickness())
+				if (!span.Value.ShouldSerializeUnderlineBrush() && !span.Value.ShouldSerializeUnderlineThickness() && !span.Value.ShouldSerializeUnderlineStyle())
 				{
 					offset += span.Length;
 					continue;
