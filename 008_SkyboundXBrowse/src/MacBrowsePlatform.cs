@@ -89,7 +89,7 @@ namespace Skybound.XBrowse
         {
             // This indexes three button captions directly, so Buttons must hold at least three
             // entries; only the first gets an "OK" fallback when null.
-            using (var alert = NSAlert.WithMessage(args.DialogTitle, args.Buttons[0] ?? "OK", args.Buttons[1], args.Buttons[2], args.Text))
+            using (var alert = NSAlert.WithMessage(args.DialogTitle, args.Buttons[0] ?? "OK", args.Buttons[1], args.Buttons[2], args.Text?.Replace("%", "%%")))
             {
                 if (args.CheckMessage != null)
                 {
@@ -122,7 +122,7 @@ namespace Skybound.XBrowse
         {
             // ElementAtOrDefault tolerates a Buttons list shorter than three entries, unlike the
             // confirm dialog.
-            using (var alert = NSAlert.WithMessage(args.DialogTitle, args.Buttons.ElementAtOrDefault(0) ?? "OK", args.Buttons.ElementAtOrDefault(1), args.Buttons.ElementAtOrDefault(2), args.Text))
+            using (var alert = NSAlert.WithMessage(args.DialogTitle, args.Buttons.ElementAtOrDefault(0) ?? "OK", args.Buttons.ElementAtOrDefault(1), args.Buttons.ElementAtOrDefault(2), args.Text?.Replace("%", "%%")))
             {
                 // Accessory controls are stacked upward from y = 0 in flipped-free AppKit
                 // coordinates, so items added first end up lowest: checkbox (28), then password
