@@ -33,5 +33,26 @@ namespace Skybound.Tests.XBrowse
 			Assert.False(platform.CanLaunchFactoryProcess("Mozilla_61.0_Mac64"));
 			Directory.Delete(root, true);
 		}
+
+		[Fact]
+		public async Task EngineArchiveWithoutFolderEntriesIsUnpacked()
+		{
+			var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+			var content = Directory.CreateDirectory(Path.Combine(root, "content", "Frameworks")).Parent.FullName;
+			File.WriteAllText(Path.Combine(content, "Frameworks", "plain.txt"), "plain");
+
+			var platform = new MacBrowsePlatform { FactoryArchiveBasePath = root };
+			XBrowsePlatform.Current = platform;
+			var archive = platform.GetFactoryArchivePath("Mozilla_61.0_Mac64");
+			Directory.CreateDirectory(Path.GetDirectoryName(archive));
+			// Naming the file alone puts no entry for its folder into the archive.
+			using (var tar = Process.Start(new ProcessStartInfo("tar", $"-cf \"{archive}\" -C \"{content}\" Frameworks/plain.txt") { UseShellExecute = false }))
+				tar.WaitForExit();
+
+			Assert.True(await platform.InitializeFactoryAsync("Mozilla_61.0_Mac64"));
+			var folder = Path.Combine(Path.GetDirectoryName(archive), ".Mozilla_61.0_Mac64");
+			Assert.Equal("plain", File.ReadAllText(Path.Combine(folder, "Frameworks", "plain.txt")));
+			Directory.Delete(root, true);
+		}
 	}
 }
