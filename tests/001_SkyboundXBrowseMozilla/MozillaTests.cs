@@ -94,6 +94,46 @@ namespace Skybound.Tests.XBrowseMozilla
 			Assert.Equal("XUL", Assert.IsType<DllNotFoundException>(error.InnerException).Message);
 		}
 
+		[Fact]
+		public void PromptConfirmCheckAnswersEngineWithStatusAndChoice()
+		{
+			XBrowsePlatform.Current = new ConfirmingPlatform();
+			var assembly = typeof(Xpcom).Assembly;
+			var prompt = Activator.CreateInstance(assembly.GetType("Skybound.XBrowse.Mozilla.MozPromptService"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { null }, null);
+			IntPtr pInterface = Xpcom.QueryNativeInterface(prompt, assembly.GetType("Skybound.XBrowse.Mozilla.XpcomInterop.nsIPrompt").GUID);
+			IntPtr confirmCheck = Marshal.ReadIntPtr(Marshal.ReadIntPtr(pInterface), 6 * IntPtr.Size);
+
+			// Calls the slot as the engine would: the strings, the check state and the answer's slot.
+			var call = new DynamicMethod("CallSlot", typeof(int), new[] { typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr) }, typeof(MozillaTests).Module);
+			var il = call.GetILGenerator();
+			for (short i = 0; i < 7; i++)
+				il.Emit(OpCodes.Ldarg, i);
+			il.EmitCalli(OpCodes.Calli, CallingConvention.Cdecl, typeof(int), new[] { typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(IntPtr) });
+			il.Emit(OpCodes.Ret);
+
+			IntPtr text = Marshal.StringToHGlobalUni("Go on?");
+			IntPtr states = Marshal.AllocHGlobal(2);
+			Marshal.WriteInt16(states, 0);
+			try
+			{
+				Assert.Equal(0, (int)call.Invoke(null, new object[] { pInterface, text, text, IntPtr.Zero, states, states + 1, confirmCheck }));
+				Assert.Equal(1, Marshal.ReadByte(states, 1));
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(states);
+				Marshal.FreeHGlobal(text);
+			}
+		}
+
+		/// <summary>
+		/// A platform whose confirmations are answered with the first button.
+		/// </summary>
+		class ConfirmingPlatform : LocalPlatform
+		{
+			public override int ShowConfirmDialog(XBrowseConfirmArgs args) { return 1; }
+		}
+
 		/// <summary>
 		/// A platform whose engines need no archive.
 		/// </summary>
