@@ -38,6 +38,13 @@ namespace Skybound.Tests.XApp
 		}
 
 		[Fact]
+		public void MoveToEndOfDocumentOnAnEmptyTreeFindsNoNode()
+		{
+			var tree = new XTreeView();
+			Assert.False(tree.MoveToEndOfDocument());
+		}
+
+		[Fact]
 		public async Task TabsAreAddedCheckedOneAtATimeAndClosedToTheirNeighbour()
 		{
 			var bar = new XTabBar();
