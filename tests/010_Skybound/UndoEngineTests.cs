@@ -24,5 +24,22 @@ namespace Skybound.Tests.Base
 			Assert.True(engine.Redo());
 			Assert.Equal(new[] { "x", "d", "a" }, list);
 		}
+
+		[Fact]
+		public void UndoesTransactionWithAnUndoneAction()
+		{
+			var engine = new UndoEngine();
+			var list = new List<string> { "a" };
+			using (engine.EnterTransaction(null, null, null, null))
+			{
+				engine.InsertItem(list, 1, "b");
+				engine.InsertItem(list, 2, "c");
+				Assert.True(engine.Undo());
+			}
+			Assert.Equal(new[] { "a", "b" }, list);
+
+			Assert.True(engine.Undo());
+			Assert.Equal(new[] { "a" }, list);
+		}
 	}
 }
