@@ -73,5 +73,18 @@ namespace Skybound.Tests.Base
 			Assert.Equal(new Rect32(0, 15, 45, 5), bounds[c]);
 			Assert.Equal(new Rect32(45, 15, 55, 5), bounds[d]);
 		}
+
+		[Fact]
+		public void KeepsTheWidthOfANonResizingLastColumn()
+		{
+			Cell a, b;
+			var bounds = Layout(new Cell(new AbsolutePosition(0, 0, 150, 100), Size32.Empty,
+				a = new Cell(GridPosition.Cell, new Size32(20, 10)),
+				b = new Cell(GridPosition.NonResizingLastCell, new Size32(30, 10))));
+
+			// Only the resizable column (20 wide) stretches, by the factor 150 / 50.
+			Assert.Equal(new Rect32(0, 0, 60, 10), bounds[a]);
+			Assert.Equal(new Rect32(60, 0, 30, 10), bounds[b]);
+		}
 	}
 }
