@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using Skybound.ApplicationServices;
 using Xunit;
 
@@ -31,6 +33,19 @@ namespace Skybound.Tests.Base
 			Assert.Equal("test", sent.GetNamedValue("Platform"));
 			Assert.Equal("notes.txt", sent.AttachedFiles[0].FileName);
 			Assert.Equal("broken", sent.AttachedExceptions[0].Message);
+		}
+
+		[Fact]
+		public void SavedReportKeepsEachLineOfAnExceptionMessage()
+		{
+			var report = new ErrorReport();
+			report.AddException(new InvalidOperationException("first line\nsecond line"));
+			var stream = new MemoryStream();
+			report.SaveTarGZip(stream, "Report.txt");
+
+			stream.Position = 0;
+			using (var reader = new StreamReader(new GZipStream(stream, CompressionMode.Decompress)))
+				Assert.Contains("first line\r\n    second line", reader.ReadToEnd());
 		}
 	}
 }
