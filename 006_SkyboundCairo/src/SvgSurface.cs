@@ -16,6 +16,8 @@ namespace Skybound.Cairo {
 		[return: MarshalAs(UnmanagedType.LPStr)]
 		private static extern string cairo_svg_version_to_string (SvgVersion version);
 
+		private cairo_write_func_t writeFunc;
+
 		internal SvgSurface() { }
 
 		public SvgSurface(string filename, double widthInPoints, double heightInPoints) {
@@ -23,8 +25,9 @@ namespace Skybound.Cairo {
 		}
 		public SvgSurface(Stream output, double widthInPoints, double heightInPoints) {
 			// Same ordering as the PDF stream surface: the handle is created first and the stream
-			// assigned after, and nothing shown here keeps the write delegate alive.
-			AssignHandle(cairo_svg_surface_create_for_stream(new cairo_write_func_t(WriteData), System.IntPtr.Zero, widthInPoints, heightInPoints), true);
+			// assigned after, and the write delegate is kept alive in a field.
+			writeFunc = new cairo_write_func_t(WriteData);
+			AssignHandle(cairo_svg_surface_create_for_stream(writeFunc, System.IntPtr.Zero, widthInPoints, heightInPoints), true);
 			OutputStream = output;
 		}
 
