@@ -168,7 +168,7 @@ namespace Skybound.Cairo
 		/// </summary>
 		public TextCluster[] ToArray()
 		{
-			if(Element0 == IntPtr.Zero)
+			if(Element0 == IntPtr.Zero && _Length > 0)
 				throw new ObjectDisposedException("TextClusterArray");
 				
 			var a = new TextCluster[Length];
