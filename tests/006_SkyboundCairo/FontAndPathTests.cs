@@ -35,6 +35,19 @@ namespace Skybound.Tests.Cairo
 		}
 
 		[Fact]
+		public void TextToGlyphsGivesOneGlyphPerCharacterAtItsAdvance()
+		{
+			using (var font = ScaledFont.Create(ToyFontFace.Create("DejaVu Sans", FontStyle.Normal, FontWeight.Normal), 12))
+			{
+				GlyphArray glyphs;
+				font.TextToGlyphs(0, 0, "WW", out glyphs);
+				Assert.Equal(2, glyphs.Length);
+				Assert.Equal(glyphs[0].Index, glyphs[1].Index);
+				Assert.Equal(font.GetTextExtents("W").XAdvance, glyphs[1].X, 6);
+			}
+		}
+
+		[Fact]
 		public void CopiedPathIsTransformedByAMatrixAndTheOriginalIsNot()
 		{
 			var path = DrawingPath.FromSvgString("M0 0 L10 0 C10 5 5 10 0 10 Z");
