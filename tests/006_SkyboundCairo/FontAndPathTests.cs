@@ -64,5 +64,17 @@ namespace Skybound.Tests.Cairo
 			Assert.Equal(0, turned.X, 9);
 			Assert.Equal(10, turned.Y, 9);
 		}
+
+		[Fact]
+		public void SvgPairsAfterAMoveAreLinesAndALowercaseCloseReturnsToTheStart()
+		{
+			var path = DrawingPath.FromSvgString("M10 0 20 0 20 10z l5 5");
+
+			Assert.Equal(5, path.Length);
+			Assert.Equal(DrawingPathDataType.LineTo, path[1].DataType);
+			Assert.Equal(new PointD(20, 10), path[2].Point1);
+			Assert.Equal(DrawingPathDataType.ClosePath, path[3].DataType);
+			Assert.Equal(new PointD(15, 5), path[4].Point1);
+		}
 	}
 }
