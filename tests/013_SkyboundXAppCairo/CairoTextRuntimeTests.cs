@@ -82,5 +82,24 @@ namespace Skybound.Tests.XAppCairo
 				Assert.Equal(0u, Pixels.At(surface, 30, 41));
 			}
 		}
+
+		[Fact]
+		public void AnUnderlineStyleAloneUnderlinesInTheTextBrush()
+		{
+			var runtime = new CellRuntime();
+			using (var layout = runtime.CreateTextLayout())
+			using (var surface = new ImageSurface(PixelFormat.Argb32, 30, 30))
+			{
+				layout.ReplaceText(0, 0, "a");
+				layout.DefaultTextEffects = new TextEffects(Brush.Black) { UnderlineStyle = TextLineStyle.Solid };
+
+				using (var context = new DrawingContext(surface))
+					runtime.DrawTextLayout((object)context, null, DrawTextFlags.None, new PointD(5, 5), layout);
+
+				// The glyph block covers x 7..13; the underline spans the whole cell, one pixel below the baseline.
+				Assert.Equal(0xFF000000u, Pixels.At(surface, 14, 21));
+				Assert.Equal(0u, Pixels.At(surface, 14, 10));
+			}
+		}
 	}
 }
