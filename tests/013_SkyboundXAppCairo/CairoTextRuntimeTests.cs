@@ -101,5 +101,23 @@ namespace Skybound.Tests.XAppCairo
 				Assert.Equal(0u, Pixels.At(surface, 14, 10));
 			}
 		}
+
+		[Fact]
+		public void ABlurredShadowIsMovedWholeByItsOffset()
+		{
+			var runtime = new CellRuntime();
+			using (var layout = runtime.CreateTextLayout())
+			using (var surface = new ImageSurface(PixelFormat.Argb32, 40, 30))
+			{
+				layout.ReplaceText(0, 0, "a");
+				layout.DefaultTextEffects = new TextEffects(Brush.Black) { ShadowBrush = Brush.Red, ShadowOffset = new Point32(6, 0), ShadowBlurRadius = 1 };
+
+				using (var context = new DrawingContext(surface))
+					runtime.DrawTextLayout((object)context, null, DrawTextFlags.None, new PointD(5, 5), layout);
+
+				// The glyph block covers x 7..13, so its shadow covers x 13..19.
+				Assert.Equal(0xFFFF0000u, Pixels.At(surface, 17, 15));
+			}
+		}
 	}
 }
