@@ -40,6 +40,9 @@ namespace Skybound.Tests.Syntax
 			Assert.Equal("min-width", query.MediaExpressions.Single().Property.PropertyName);
 			Assert.Equal(":first", ((CssPageRule)rules[3]).PageSelector.PseudoPages.Single());
 			Assert.Equal("size", ((CssStyleDeclaration)Ann(root.ChildNodes[3].ChildNodes[0])).CssProperty.PropertyName);
+
+			var nth = (CssStyleRule)Ann(CssAnnotator.ParseAndAnnotate("li:nth-child(10n+1) { color: red }").ChildNodes[0]);
+			Assert.Equal("10n+1", nth.SelectorList.Selectors.Single().Parts.Last().ArgumentList.Single().Parts.Single().Value);
 		}
 
 		[Fact]
