@@ -69,6 +69,9 @@ namespace Skybound.Tests.Syntax
 
 			Assert.Empty(Ann(root.ChildNodes[3]).Errors);
 			Assert.Empty(Ann(root.ChildNodes[3].ChildNodes[0]).Errors);
+
+			var url = CssAnnotator.ParseAndAnnotate("p { background: url( a.png ) no-repeat }");
+			Assert.Empty(Ann(url.ChildNodes[0].ChildNodes[0]).Errors);
 		}
 
 		[Fact]
