@@ -99,6 +99,8 @@ namespace Skybound.Tests.Syntax
 			Assert.Equal("div > p,\r\na {\r\n  color: #abcdef;\r\n}\r\n", root.ToCssString(Unix.Update(htmlElementCase: CssFormattingCase.Lower, hexColorCodeCase: CssFormattingCase.Lower,
 				indent: (CssFormattingIndent)2, lineEnding: CssFormattingLineEnding.Windows, openBraceOnSameLine: true, oneSelectorPerLine: true)));
 			Assert.Equal("div>p,a{color:#ABCDEF;}", root.ToCssString(CssFormatting.Compressed));
+			Assert.Equal("p{background-image:repeating-linear-gradient(to right,red,blue);}",
+				CssAnnotator.ParseAndAnnotate("p { background-image: repeating-linear-gradient(to right, red, blue) }").ToCssString(CssFormatting.Compressed));
 		}
 
 		[Fact]
