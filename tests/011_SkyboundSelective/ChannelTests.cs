@@ -41,6 +41,11 @@ namespace Skybound.Tests.Selective
 			Assert.False(first.IsSubscribed);
 			anySub.Cancel();
 			Assert.Equal(1, count);
+
+			var moved = new SelectableCollection<string>(new[] { "a", "b", "c" });
+			var movedBuffer = moved.GetSelector().SubscribeBuffer();
+			moved.ApplyRevisions(p => { p.RemoveAt(0); p.Insert(2, "a"); });
+			Assert.Equal(new[] { "b", "c", "a" }, movedBuffer);
 		}
 	}
 }
