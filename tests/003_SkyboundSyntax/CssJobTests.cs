@@ -88,6 +88,9 @@ namespace Skybound.Tests.Syntax
 			var content = (CssStyleDeclaration)Ann(root.ChildNodes[1].ChildNodes[0].ChildNodes[0]);
 			Assert.Equal("content", content.CssProperty.PropertyName);
 			Assert.Empty(content.Errors);
+
+			var boxes = CssAnnotator.ParseAndAnnotate("p { background-image: url(a.png); background-origin: content-box; background-clip: padding-box }").ChildNodes[0].ChildNodes.Select(n => (CssStyleDeclaration)Ann(n)).ToArray();
+			Assert.Equal("background: url(a.png) content-box padding-box", CssStyleDeclaration.MergeShorthand(boxes, 0, Unix).InsertText);
 		}
 
 		[Fact]
