@@ -58,6 +58,9 @@ namespace Skybound.Tests.Stylizer
 				Assert.Equal("site.css", tab.Title);
 				Assert.Equal("site.css", ((HostPlatform.Window)dialog.NativeWindow).Title);
 				Assert.Equal(new Size32(800, 600), dialog.Size);
+				// Opening it again shows the tab that holds it.
+				Assert.True(await DocWorkspace.Instance.OpenTabsOrNew(path));
+				Assert.Single(dialog.DocWindow.Tabs);
 
 				var editor = Editor(tab);
 				Assert.Equal("p { color: red }", editor.TextView.Text);
@@ -70,6 +73,13 @@ namespace Skybound.Tests.Stylizer
 				Assert.True(await tab.Save());
 				Assert.Equal("em p { color: red }", File.ReadAllText(path));
 				Assert.Equal("site.css", dialog.Title);
+
+				// New on a tab with unsaved changes asks to save them; Yes saves, then the new document opens.
+				Type(tab, "a ");
+				tab.ShowAlert += (sender, e) => { e.DialogResult = DocDialogResult.Yes; return Task.FromResult(0); };
+				Assert.True(await tab.NewForFileType(tab.Document.FileType, false));
+				Assert.Equal("em a p { color: red }", File.ReadAllText(path));
+				Assert.Equal("", ((StyleSheetState)tab.Document.VersionedState).Text);
 
 				var missing = (await Open(Path.Combine(folder, "missing.css"))).DocWindow.Tabs.Single();
 				Assert.True(missing.LoadError.IsNotFoundError);
