@@ -844,12 +844,12 @@ namespace Skybound.XBrowse.Mozilla
 				}
 				else
 				{
-					var paranRichBrowser = parent as MozBrowseView;
+					var parentBrowseView = parent as MozBrowseView;
 
-					if (paranRichBrowser != null)
+					if (parentBrowseView != null)
 					{
 						MozCreateWindowEventArgs createWindow = new MozCreateWindowEventArgs((MozWindowFlags)chromeFlags);
-						paranRichBrowser.OnCreateWindow(createWindow);
+						parentBrowseView.OnCreateWindow(createWindow);
 						// A view supplied by the host receives the requested chrome flags before
 						// it is returned.
 						if (createWindow.BrowseView != null)
