@@ -70,14 +70,7 @@ namespace Skybound.XBrowse.Internal
                 Header512 = new byte[512];
             }
 
-            // A single Read may return fewer than 512 bytes on network streams, so reads repeat
-            // until the block is full or the stream ends.
-            int read = 0;
-            int n;
-            while (read < 512 && (n = InputStream.Read(Header512, read, 512 - read)) > 0)
-            {
-                read += n;
-            }
+            int read = ReadFully(Header512);
             if (read <= 0)
             {
                 // end of stream (no more header blocks)
@@ -412,6 +405,21 @@ namespace Skybound.XBrowse.Internal
             RewindOrPreventRead();
         }
 
+        /// <summary>
+        /// A single Read may return fewer bytes than asked on network streams, so reads repeat
+        /// until the buffer is full or the stream ends. Returns the count read.
+        /// </summary>
+        private int ReadFully(byte[] buffer)
+        {
+            int read = 0;
+            int n;
+            while (read < buffer.Length && (n = InputStream.Read(buffer, read, buffer.Length - read)) > 0)
+            {
+                read += n;
+            }
+            return read;
+        }
+
         private void RewindOrPreventRead()
         {
             if (InputStream.CanSeek)
@@ -424,12 +432,7 @@ namespace Skybound.XBrowse.Internal
                 {
                     // rewind to file end (pad to 512)
                     byte[] buffer = new byte[512 - EntrySize % 512];
-                    int done = 0;
-                    int n;
-                    while (done < buffer.Length && (n = InputStream.Read(buffer, done, buffer.Length - done)) > 0)
-                    {
-                        done += n;
-                    }
+                    ReadFully(buffer);
                 }
 
                 // Marks the data as already consumed, so MoveNext must not skip it again and the
