@@ -226,14 +226,13 @@ namespace Skybound.XApp
 				{
 					// Screens are ranked by the area of their overlap with the rectangle; screens
 					// the rectangle does not touch have no overlap and are skipped.
-					var overlapWidth = Math.Min(screen.Bounds.Right, rect.Right) - Math.Max(screen.Bounds.X, rect.X);
-					var overlapHeight = Math.Min(screen.Bounds.Bottom, rect.Bottom) - Math.Max(screen.Bounds.Y, rect.Y);
-					if(overlapWidth > 0 && overlapHeight > 0)
+					var overlapRect = screen.Bounds.IntersectCopy(rect);
+					if(overlapRect.HasArea)
 					{
 						//we use decimal here for the wide data type to prevent overflow in the math.  don't use doubles or
 						//floats here because it causes tests that use exact values to break due to approximations in
 						//floating-point math.
-						var area = (decimal)overlapWidth * (decimal)overlapHeight;
+						var area = (decimal)overlapRect.Width * (decimal)overlapRect.Height;
 						if(area > biggestArea)
 						{
 							biggestArea = area;
