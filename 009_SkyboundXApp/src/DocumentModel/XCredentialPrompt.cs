@@ -27,13 +27,8 @@ namespace Skybound.XApp.DocumentModel
 
 		public async Task CredentialRequired(object sender, StorageCredentialEventArgs e)
 		{
-			// The key is the same one CredentialValidated stores under for this kind of
-			// challenge.
-			var credentialUri = Equals(e.Status, HttpStatusCode.Unauthorized)
-				? e.RequestingUri.RemoveCredential().GetDirectory()
-				: Equals(e.Status, HttpStatusCode.ProxyAuthenticationRequired)
-					? e.RequestingUri.RemoveCredential()
-					: e.RequestingUri.RemovePassword().RemovePathAndQuery();
+			// The key is the same one CredentialValidated stores under.
+			var credentialUri = GetCredentialUri(e);
 
 			// Stored credentials are tried only on the first attempt; a later attempt means the
 			// server rejected them, so the user is asked again.
@@ -109,22 +104,23 @@ namespace Skybound.XApp.DocumentModel
 		/// Storage keys depend on the challenge: directory for 401, whole URI for proxy, host and
 		/// scheme for services that need a connection.
 		/// </summary>
+		private static Uri GetCredentialUri(StorageCredentialEventArgs e)
+		{
+			if (Equals(e.Status, HttpStatusCode.Unauthorized))
+				return e.RequestingUri.RemoveCredential().GetDirectory();
+			if (Equals(e.Status, HttpStatusCode.ProxyAuthenticationRequired))
+				return e.RequestingUri.RemoveCredential();
+			return e.RequestingUri.RemovePassword().RemovePathAndQuery();
+		}
+
 		public Task CredentialValidated(object sender, StorageCredentialEventArgs e)
 		{
-			if (CredentialStorage != null)
+			// Other services store a credential only when they need a connection.
+			if (CredentialStorage != null &&
+				(Equals(e.Status, HttpStatusCode.Unauthorized) || Equals(e.Status, HttpStatusCode.ProxyAuthenticationRequired) ||
+				StorageService.FromScheme(e.RequestingUri.Scheme).IfNotNull(service => service.IsConnectionRequired)))
 			{
-				if (Equals(e.Status, HttpStatusCode.Unauthorized))
-				{
-					CredentialStorage.SetCredential(e.RequestingUri.RemoveCredential().GetDirectory(), e.Credential);
-				}
-				else if (Equals(e.Status, HttpStatusCode.ProxyAuthenticationRequired))
-				{
-					CredentialStorage.SetCredential(e.RequestingUri.RemoveCredential(), e.Credential);
-				}
-				else if (StorageService.FromScheme(e.RequestingUri.Scheme).IfNotNull(service => service.IsConnectionRequired))
-				{
-					CredentialStorage.SetCredential(e.RequestingUri.RemovePassword().RemovePathAndQuery(), e.Credential);
-				}
+				CredentialStorage.SetCredential(GetCredentialUri(e), e.Credential);
 			}
 			return Task.FromResult(0);
 		}
