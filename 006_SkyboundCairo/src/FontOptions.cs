@@ -347,6 +347,15 @@ namespace Skybound.Cairo
     }
 
     /// <summary>
+    /// Whether native glyphs use the 20-byte cairo_glyph_t32 layout: on 32-bit non-Windows
+    /// platforms. Reads and writes all choose their stride by it.
+    /// </summary>
+    private static bool IsGlyph32Layout
+    {
+      get { return Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4; }
+    }
+
+    /// <summary>
     /// Points at native memory from Glyph.Allocate, or from the internal constructor. It is
     /// IntPtr.Zero once disposed.
     /// </summary>
@@ -393,7 +402,7 @@ namespace Skybound.Cairo
 
       // Chooses the element layout: the packed 20-byte struct on 32-bit non-Windows, the managed
       // Glyph struct (24 bytes: long plus two doubles) elsewhere.
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
+      if (IsGlyph32Layout)
       {
         // Pointer arithmetic uses the 20-byte stride, so destStartIndex 3 starts 60 bytes past the
         // base address.
@@ -433,7 +442,7 @@ namespace Skybound.Cairo
       // For example, destStartIndex 1 and glyphsToCopy 4 fill dest[1] through dest[4].
       int end = destStartIndex + glyphsToCopy;
 
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
+      if (IsGlyph32Layout)
       {
         // The native range starts at startIndex elements of 20 bytes each.
         cairo_glyph_t32* p = (cairo_glyph_t32*)cairo_glyph_t + startIndex;
@@ -514,7 +523,7 @@ namespace Skybound.Cairo
 
         // Reads through the platform layout. On other platforms the 32-bit index widens into
         // Glyph's long.
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
+        if (IsGlyph32Layout)
         {
           cairo_glyph_t32* p = (cairo_glyph_t32*)Element0 + index;
           return new Glyph { Index = p->index, X = p->x, Y = p->y };
@@ -533,7 +542,7 @@ namespace Skybound.Cairo
           throw new ArgumentOutOfRangeException("index");
 
         // Writes must use the same stride as reads, or neighbouring elements get corrupted.
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
+        if (IsGlyph32Layout)
         {
           cairo_glyph_t32* p = (cairo_glyph_t32*)Element0 + index;
           // Narrowed to 32 bits, as in Copy.
@@ -576,7 +585,7 @@ namespace Skybound.Cairo
 
       // The address of an element depends on the platform stride: index times 20 bytes on 32-bit
       // non-Windows, or times 24 elsewhere.
-      if (Environment.OSVersion.Platform != PlatformID.Win32NT && IntPtr.Size == 4)
+      if (IsGlyph32Layout)
         return (IntPtr)((cairo_glyph_t32*)Element0 + index);
 
       return (IntPtr)((Glyph*)Element0 + index);
