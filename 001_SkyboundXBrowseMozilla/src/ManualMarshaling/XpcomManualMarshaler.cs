@@ -217,7 +217,7 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 					{
 						// Loads the out-parameter address first so that it sits under the call's
 						// result for the stind below.
-						il.Emit(OpCodes.Ldarg, xm.Parameters.Count - 1);
+						il.Emit(OpCodes.Ldarg, (short)(xm.Parameters.Count - 1));
 					}
 
 					// object instance = GCHandle.FromIntPtr(((IntPtr*)pUnk)[1]).Target;
@@ -226,7 +226,7 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 					il.Emit(OpCodes.Sizeof, typeof(IntPtr)); // (IntPtr*)pUnk, sizeof(IntPtr)
 					il.Emit(OpCodes.Add); // (IntPtr*)pUnk + 1
 					il.Emit(OpCodes.Ldobj, typeof(IntPtr)); // ((IntPtr*)pUnk)[1]
-					il.EmitCall(OpCodes.Call, typeof(GCHandle).GetMethod("FromIntPtr", BindingFlags.Public | BindingFlags.Static), new[] { typeof(IntPtr) }); // GCHandle.FromIntPtr(((IntPtr*)pUnk)[1])
+					il.EmitCall(OpCodes.Call, typeof(GCHandle).GetMethod("FromIntPtr", BindingFlags.Public | BindingFlags.Static), null); // GCHandle.FromIntPtr(((IntPtr*)pUnk)[1])
 					il.Emit(OpCodes.Stloc_S, localGch); // var gch = .. ; stloc gch
 					il.Emit(OpCodes.Ldloca_S, localGch); // ldloca gch
 					il.EmitCall(OpCodes.Call, typeof(GCHandle).GetMethod("get_Target", BindingFlags.Public | BindingFlags.Instance), null); // gch.Target
@@ -235,7 +235,7 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 					// object.Method(..)
 					for (int j = 0; j < method.GetParameters().Length; j++)
 					{
-						il.Emit(OpCodes.Ldarg, j + 1); // ldarg.x = argument pushed onto CLR stack
+						il.Emit(OpCodes.Ldarg, (short)(j + 1)); // ldarg.x = argument pushed onto CLR stack
 					}
 					il.EmitCall(OpCodes.Callvirt, method, null);
 					if (isPreserveSig && !returnsVoid)
@@ -249,7 +249,7 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 						il.Emit(OpCodes.Stobj, method.ReturnType);
 						il.Emit(OpCodes.Ldc_I4_0);
 						il.Emit(OpCodes.Stloc, localReturnVariable);
-						il.Emit(OpCodes.Br, endOfMethod);
+						il.Emit(OpCodes.Leave, endOfMethod);
 					}
 
 					// default exception handling
@@ -258,7 +258,7 @@ namespace Skybound.XBrowse.Mozilla.ManualMarshaling
 					il.Emit(OpCodes.Ldloc, localException); // ..so that it can be restored here
 					il.EmitCall(OpCodes.Call, typeof(Marshal).GetMethod("GetHRForException", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(Exception) }, null), null); // Marshal.GetHRForException(ex)
 					il.Emit(OpCodes.Stloc, localReturnVariable);
-					il.Emit(OpCodes.Br, endOfMethod);
+					il.Emit(OpCodes.Leave, endOfMethod);
 					il.EndExceptionBlock();
 					il.MarkLabel(endOfMethod);
 					// Thunks that return void load nothing here, so the stack is empty at ret.
