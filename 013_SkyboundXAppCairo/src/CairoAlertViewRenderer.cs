@@ -125,7 +125,7 @@ namespace Skybound.XApp.Cairo
                     default: return;
                 }
 
-                image.Draw(e.Context(), e.Bounds, 256, XThemeFlags.None);
+                image?.Draw(e.Context(), e.Bounds, 256, XThemeFlags.None);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using System.Reflection;
 using Skybound.Cairo;
 using Skybound.Responsive;
@@ -32,6 +33,21 @@ namespace Skybound.Tests.XAppCairo
 				foreach (DictionaryEntry entry in saved)
 					renderers[entry.Key] = entry.Value;
 			}
+		}
+
+		[Fact]
+		public void AlertWithTheApplicationIconPaintsWhenThereIsNoApplicationImage()
+		{
+			HostPlatform.Run(async () =>
+			{
+				var shown = XAlert.Show(null, "Saved.", "Style sheet", XAlertIcon.Application);
+				var alert = (XDialog)XWindow.TopLevelWindows.Last();
+				using (var surface = new ImageSurface(PixelFormat.Argb32, alert.Width, alert.Height))
+				using (var context = new DrawingContext(surface))
+					((IXNativeWindowInterface)alert).NotifyDraw(context.ToCreateDrawEventArgs(), PointD.Empty, new Region32(new Rect32(0, 0, alert.Width, alert.Height)));
+				await alert.CloseWindow();
+				await shown;
+			});
 		}
 	}
 }
