@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Skybound.Responsive.DocumentModel;
 using Skybound.Responsive.Storage;
 using Xunit;
 
@@ -34,6 +35,14 @@ namespace Skybound.Tests.Base
 				return true;
 			});
 			Directory.Delete(dir, true);
+		}
+
+		[Fact]
+		public void FragmentWithRepeatedNameDecodesToLastValue()
+		{
+			var pairs = new Uri("http://example.com/a.css#Accept=text%2Fcss&X=1&X=2").DecodeFragment();
+			Assert.Equal("text/css", pairs["Accept"]);
+			Assert.Equal("2", pairs["X"]);
 		}
 
 		[Fact]

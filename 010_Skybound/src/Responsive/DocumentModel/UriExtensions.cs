@@ -503,13 +503,13 @@ namespace Skybound.Responsive.DocumentModel
 			foreach (var pair in fragment.Split('&'))
 			{
 				// Only the first '=' separates name from value, so "a=b=c" gives name "a" and
-				// value "b=c"; a repeated name throws from Dictionary.Add.
+				// value "b=c"; a repeated name keeps its last value.
 				var nameValue = pair.Split('=');
 				if (nameValue.Length == 1)
-					dictionary.Add(Uri.UnescapeDataString(nameValue[0]), "");
+					dictionary[Uri.UnescapeDataString(nameValue[0])] = "";
 				else if (nameValue.Length >= 2)
-					dictionary.Add(Uri.UnescapeDataString(nameValue[0]),
-						Uri.UnescapeDataString(nameValue.Skip(1).JoinToString("=")));
+					dictionary[Uri.UnescapeDataString(nameValue[0])] =
+						Uri.UnescapeDataString(nameValue.Skip(1).JoinToString("="));
 			}
 			return dictionary;
 		}
