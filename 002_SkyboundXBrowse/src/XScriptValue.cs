@@ -481,8 +481,7 @@ namespace Skybound.XBrowse
 
             public override bool ToBoolean()
             {
-                // Even an empty string is true here.
-                return true;
+                return _StringValue.Length != 0;
             }
 
             public override int ToInt32()

@@ -20,6 +20,13 @@ namespace Skybound.Tests.XBrowse
 			Assert.Equal(new[] { "name", "list", "ref" }, parsed.Keys);
 		}
 
+		[Fact]
+		public void OnlyTheEmptyStringIsFalse()
+		{
+			Assert.False((bool)XScriptValue.Parse("\"\""));
+			Assert.True((bool)XScriptValue.Parse("\"0\""));
+		}
+
 		[Theory]
 		[InlineData("{\"a\":1,}")]
 		[InlineData("[1,2")]
