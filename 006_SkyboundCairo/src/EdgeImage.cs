@@ -49,11 +49,10 @@ namespace Skybound.Cairo
 		/// <summary>Creates an <see cref="EdgeImage"/> for which the center is transparent.</summary>
 		public static EdgeImage CreateShadow(int depth, ColorD color, RectRadiusD radius)
 		{
-			// Zero passes this check and goes on to the general branch, building a 0×0 surface.
 			if (depth < 0) throw new ArgumentOutOfRangeException("depth");
 
 			// Only one pixel is needed to represent the whole thing in this case.
-			if (depth == 1)
+			if (depth == 0)
 			{
 				var surface = new ImageSurface(PixelFormat.Argb32, 1, 1);
 				using (var ctx = new DrawingContext(surface))

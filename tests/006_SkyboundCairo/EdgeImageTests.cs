@@ -45,13 +45,15 @@ namespace Skybound.Tests.Cairo
 			}
 		}
 
-		[Fact]
-		public void ShadowFadesFromItsCenterToItsEdge()
+		[Theory]
+		[InlineData(8)]
+		[InlineData(1)]
+		public void ShadowFadesFromItsCenterToItsEdge(int depth)
 		{
-			var shadow = EdgeImage.CreateShadow(8, ColorD.Black);
+			var shadow = EdgeImage.CreateShadow(depth, ColorD.Black);
 			using (var image = shadow.GetImage(new Size32(40, 30)))
 			{
-				uint center = Pixels.At(image, 20, 15) >> 24, edge = Pixels.At(image, 20, 4) >> 24, corner = Pixels.At(image, 0, 0) >> 24;
+				uint center = Pixels.At(image, 20, 15) >> 24, edge = Pixels.At(image, 20, depth / 2) >> 24, corner = Pixels.At(image, 0, 0) >> 24;
 				Assert.Equal(0xFFu, center);
 				Assert.True(corner < edge && edge < center, $"{corner} {edge} {center}");
 			}
