@@ -479,7 +479,7 @@ namespace Skybound.XApp.Mac
 			if (dialogs.Length == 0 && DocWorkspace.Instance != null)
 				await DocWorkspace.Instance.NewEmptyWindow();
 			else if (dialogs.All(w => w.WindowState == XWindowState.Minimized))
-				dialogs.LastOrDefault().Restore();
+				dialogs.LastOrDefault()?.Restore();
 		}
 
 		private void SharedApplication_WillBecomeActive(object sender, EventArgs e)
