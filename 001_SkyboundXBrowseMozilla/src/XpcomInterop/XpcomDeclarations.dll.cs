@@ -73,7 +73,7 @@ namespace Skybound.XBrowse.Mozilla.XpcomInterop
         void ClearNativeTouchSequence(nsIObserver aObserver);
         void ActivateNativeMenuItemAt(nsAString indexString);
         void ForceUpdateNativeMenuAt(nsAString indexString);
-        nsAString GetSelectionAsPlaintext();
+        void GetSelectionAsPlaintext(nsAString retval);
         void GarbageCollect([MarshalAs(UnmanagedType.Interface)] object aListener);
         void CycleCollect([MarshalAs(UnmanagedType.Interface)] object aListener);
         void RunNextCollectorTimer();
