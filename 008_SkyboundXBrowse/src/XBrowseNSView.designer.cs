@@ -56,10 +56,9 @@ namespace Skybound.XBrowse
 			}
 		}
 		
-		public void RemoveBrowseView()
+		public async void RemoveBrowseView()
 		{
-			_BrowseView = null;
-			OnBrowseViewChanged(EventArgs.Empty);
+			await SetBrowseView(null);
 		}
 
 		public event EventHandler BrowseViewChanged;
